@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using Nest.Core.Domain;
+using Nest.Core.Domain.Data;
+using UntamedTactics.Domain;
+using UntamedTactics.Overworld.Domain.GameDesign.Loot;
+
+namespace UntamedTactics.PlayerActions
+{
+    /// <summary>
+    /// Player action for taking a tome; the tome is held in a ModVar.
+    /// </summary>
+    public class LootTomeAction : PlayerAction
+    {
+        private readonly Action<int, int> callback;
+        public ModVar<Tome> Tome = new ModVar<Tome>(null, "Tome");
+
+        public LootTomeAction(Player player, Tome tome, Action<int, int> callback = null) : base(
+            "LootTome", player)
+        {
+            Tome.Value = tome;
+            this.callback = callback;
+        }
+
+        public override double Weight(params object[] parameters)
+        {
+            return 1;
+        }
+
+        /// <summary>
+        /// Does nothing when used: the callback and parameters are never touched.
+        /// </summary>
+        public override IEnumerator<IFlowResponse> Use(params object[] parameters)
+        {
+            yield break;
+        }
+
+        public override bool RequiresTarget => false;
+    }
+}
