@@ -13,6 +13,7 @@ using UntamedTactics.Overworld.Domain.GameDesign.WorldSetup;
 using UntamedTactics.Overworld.Domain.GameDesign.Loot;
 using UntamedTactics.Overworld.Domain.SessionReport;
 using Nest.Core.Logging;
+using Unit = UntamedTactics.Domain.Unit;
 
 namespace UntamedTactics
 {

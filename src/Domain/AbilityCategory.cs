@@ -8,6 +8,7 @@ namespace UntamedTactics.Domain
         Primary = 1,
         Secondary,
         Special,
-        Item
+        Item,
+        Free
     }
 }

@@ -7,7 +7,6 @@ using UntamedTactics.Generation;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UntamedTactics.Components;
 using UntamedTactics.Overworld.Domain.GameDesign;
 using UntamedTactics.Overworld.Domain.GameDesign.Battle;
 using UntamedTactics.Overworld.Domain.GameDesign.Loot;
@@ -353,15 +352,15 @@ namespace UntamedTactics.Domain
                 case CompositeEffectData.EffectType.DamageTarget:
                     // When BoolParameter is true, damage scales with stacks. For example, 5 damage
                     // at 3 stacks deals 15. Pure damage ignores defense.
-                    if (target is Hero) (target as Hero).ReceiveDamage(effect.BoolParameter ? effect.IntParameter * Stacks : effect.IntParameter, this, false, DamageType.Pure, DamageSourceType.StatusEffect, ignoreDefense: true);
-                    else target.ReceiveDamage(effect.BoolParameter ? effect.IntParameter * Stacks : effect.IntParameter, this, false, DamageType.Pure, DamageSourceType.StatusEffect, ignoreDefense: true);
+                    if (target is Hero) (target as Hero).ReceiveDamage(effect.BoolParameter ? effect.IntParameter * Stacks : effect.IntParameter, this, false, DamageType.Pure, DamageSourceType.StatusEffect, isPure: true);
+                    else target.ReceiveDamage(effect.BoolParameter ? effect.IntParameter * Stacks : effect.IntParameter, this, false, DamageType.Pure, DamageSourceType.StatusEffect, isPure: true);
                     hasEffect = true;
                     break;
                 case CompositeEffectData.EffectType.DamageTargetPercent:
                     // Integer division rounds down. For example, 10% of a MaxHealth of 45 is 4.
                     var finalDamage = target.MaxHealth * effect.IntParameter / 100;
-                    if (target is Hero) (target as Hero).ReceiveDamage(finalDamage, this, false, DamageType.Pure, DamageSourceType.StatusEffect, ignoreDefense: true);
-                    else target.ReceiveDamage(finalDamage, this, false, DamageType.Pure, DamageSourceType.StatusEffect, ignoreDefense: true);
+                    if (target is Hero) (target as Hero).ReceiveDamage(finalDamage, this, false, DamageType.Pure, DamageSourceType.StatusEffect, isPure: true);
+                    else target.ReceiveDamage(finalDamage, this, false, DamageType.Pure, DamageSourceType.StatusEffect, isPure: true);
                     hasEffect = true;
                     break;
                 case CompositeEffectData.EffectType.ChangeTileOfUnit:
@@ -397,8 +396,8 @@ namespace UntamedTactics.Domain
                     hasEffect = true;
                     break;
                 case CompositeEffectData.EffectType.DamageSelfPure:
-                    if (UnitOwner is Hero) (UnitOwner as Hero).ReceiveDamage(effect.BoolParameter ? effect.IntParameter * Stacks : effect.IntParameter, this, false, DamageType.Pure, DamageSourceType.StatusEffect, ignoreDefense: true);
-                    else UnitOwner.ReceiveDamage(effect.BoolParameter ? effect.IntParameter * Stacks : effect.IntParameter, this, false, DamageType.Pure, DamageSourceType.StatusEffect, ignoreDefense: true);
+                    if (UnitOwner is Hero) (UnitOwner as Hero).ReceiveDamage(effect.BoolParameter ? effect.IntParameter * Stacks : effect.IntParameter, this, false, DamageType.Pure, DamageSourceType.StatusEffect, isPure: true);
+                    else UnitOwner.ReceiveDamage(effect.BoolParameter ? effect.IntParameter * Stacks : effect.IntParameter, this, false, DamageType.Pure, DamageSourceType.StatusEffect, isPure: true);
                     hasEffect = true;
                     break;
                 case CompositeEffectData.EffectType.DamageSelfMagic:

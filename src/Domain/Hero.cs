@@ -237,7 +237,7 @@ namespace UntamedTactics.Domain
                     if (usedAbilities.Contains(ability.StaticId))
                         return;
                     
-                    ability.UpdateValue(Ability.Attr.Category.ToString(), Ability.AbilityCategory.Free);
+                    ability.UpdateValue(Ability.Attr.Category.ToString(), AbilityCategory.Free);
                     ability.UpdateValue(Ability.Attr.Charges.ToString(), 1);
                     ability.Owner = this;
                     

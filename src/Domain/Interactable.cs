@@ -4,7 +4,6 @@ using Nest.Core.Domain;
 using Nest.Core.Compliance;
 using UntamedTactics.Overworld.Domain.GameDesign.Loot;
 using Nest.Core.Domain.Data;
-using UntamedTactics.Overworld.Domain.Serialization;
 
 namespace UntamedTactics.Domain {
   public class Interactable : Placeable, IInteractable {

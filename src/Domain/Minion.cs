@@ -9,7 +9,6 @@ using Nest.Core.Util;
 using UntamedTactics.Overworld.Domain;
 using UntamedTactics.Overworld.Domain.GameDesign.Battle;
 using UntamedTactics.Overworld.Domain.GameDesign.Loot;
-using UntamedTactics.Overworld.Domain.GameDesign.Minion;
 using UntamedTactics.MinionBehaviour;
 using ILogger = Nest.Core.Logging.ILogger;
 using Action = System.Action;
@@ -80,7 +79,7 @@ namespace UntamedTactics.Domain
         protected IEnumerator<IFlowResponse> ActRoutine()
         {
             // A fresh behaviour targeting the closest target is built every turn.
-            minionBehaviour = new GeneralAIBehaviour(new TargetSelectors.ClosestTarget(this));
+            minionBehaviour = new GeneralAIBehaviour(new MinionBehaviour.TargetSelectors.ClosestTarget(this));
             
             if (IsAlive)
                 yield return new Coroutine(minionBehaviour.OnPlay(this));

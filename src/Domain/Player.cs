@@ -16,7 +16,7 @@ using Logger = Nest.Core.Logging.Logger;
 
 namespace UntamedTactics.Domain
 {
-    public class Player : Nest.Core.Domain.Player
+    public class Player : Nest.Core.Domain.NestPlayer
     {
         public int ParleyUses;
         public int HeroSwitches;

@@ -6,8 +6,6 @@ using Nest.Core.Domain.Data;
 using UntamedTactics.Overworld.Domain.GameDesign.Battle;
 using UntamedTactics.Domain;
 using UntamedTactics.Generation;
-using UntamedTactics.Overworld.Domain.Serialization;
-using UntamedTactics.Domain.LogicHandlers;
 using Nest.Core.Domain;
 
 namespace UntamedTactics.Domain {

@@ -34,7 +34,7 @@ namespace UntamedTactics.Domain {
     /// Returns null at the grid edge or when the neighbour is not a Tile. Diagonals step vertically
     /// first.
     /// </summary>
-    public static Tile GetNextTileByDirection(Tile tile, Direction direction) {
+    public static Tile GetNextTileByDirection(this Tile tile, Direction direction) {
       switch (direction) {
         case Direction.Left:
           return tile.Left as Tile;

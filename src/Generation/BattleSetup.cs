@@ -9,7 +9,6 @@ using Nest.Core.Logging;
 using Nest.Core.Util;
 using Nest.Components.Grid;
 using UntamedTactics.Domain;
-using UntamedTactics.Overworld.Domain.Data;
 
 using Data = UntamedTactics.Overworld.Domain;
 using Tile = UntamedTactics.Domain.Tile;

@@ -238,7 +238,7 @@ namespace UntamedTactics.Generation
                         var eliteLevel = // On Nightmare they change statuses depending the gear so they are like mini mooses
                         difficultyScaling == 3 ? 2 : 1;
 
-                        spawn.Elitify(level: eliteLevel);
+                        spawn.Elitify(runeAmount: eliteLevel);
                     }
 
                     // Status Effects

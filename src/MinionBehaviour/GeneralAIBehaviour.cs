@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UntamedTactics.Domain;
-using UntamedTactics.Effects;
 using Tile = UntamedTactics.Domain.Tile;
 
 namespace UntamedTactics.MinionBehaviour

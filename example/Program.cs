@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Nest.Core.Domain;
+using Nest.Core.Flows;
+using UntamedTactics.Domain;
+using UntamedTactics.PlayerActions;
+
+namespace UntamedTactics.Example
+{
+    /// <summary>
+    /// The start: runs one battle in the console. The player at the keyboard answers each prompt
+    /// with "N [param ...]"; the minions play themselves.
+    /// Usage: dotnet run --project example -- [encounter] [difficulty 0-3]
+    /// </summary>
+    public static class Program
+    {
+        private static Battle battle;
+
+        public static int Main(string[] args)
+        {
+            var name = args.Length > 0 ? args[0] : "Skirmish";
+            battle = Battle.Create(name, args.Length > 1 ? int.Parse(args[1]) : 1);
+            if (battle == null)
+            {
+                var data = Overworld.GameDataController.Load(Battle.DataPath);
+                Console.WriteLine($"Unknown encounter '{name}'. Encounters: {string.Join(", ", data.EncounterNames)}");
+                return 1;
+            }
+            battle.Context.EventHandler.OnAnyEvent += (evt, a) => Console.WriteLine($"  * {evt}({string.Join(", ", a.Select(Show))})");
+            Console.WriteLine($"Encounter {battle.Encounter.Name}: {battle.Encounter.WinCondition}");
+
+            FlowRunner.Run(battle.Flow, battle.Context, Choose);
+
+            Console.WriteLine(battle.Local.Won || battle.Local.IsAlive ? "You won." : "You lost.");
+            foreach (var s in battle.Overworld.ReceivedBattleStats)
+                Console.WriteLine($"Stats sent to the overworld: encounter {s.EncounterName}, {s.Duration:0.0} s, parley uses {s.ParleyUses}, hero switches {s.HeroSwitches}, casts {string.Join(", ", s.AbilityCasts.Select(c => $"{c.Item1} x{c.Item2}"))}; gold {battle.Overworld.Gold}");
+            return 0;
+        }
+
+        private static (PlayerAction, object[]) Choose(WaitForPlayerResponse response)
+        {
+            PrintBoard();
+            for (var i = 0; i < response.Actions.Count; i++)
+            {
+                var a = response.Actions[i];
+                Console.WriteLine($"{i}. {Describe(a)}{(a.AvailableTargets.Any() ? " -> " + string.Join(" ", a.AvailableTargets.Select(t => t.Id)) : "")}");
+            }
+            while (true)
+            {
+                Console.Write("> ");
+                var line = Console.ReadLine();
+                if (line == null)
+                    return (response.Actions.FirstOrDefault(a => a is EndTurnAction) ?? response.Actions[0], new object[0]);
+                var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length > 0 && int.TryParse(words[0], out var n) && n >= 0 && n < response.Actions.Count)
+                    return (response.Actions[n], words.Skip(1).Select(w => int.TryParse(w, out var v) ? (object)v : w).ToArray());
+                Console.WriteLine($"Choose an action from 0 to {response.Actions.Count - 1}.");
+            }
+        }
+
+        private static string Describe(PlayerAction a)
+        {
+            return a switch
+            {
+                ActivateUnitAbility u => $"{a.Name} {u.ability.StaticId} (cost {u.ability.PowerCost})",
+                SellLootAction s => $"{a.Name} {s.Item.Value.Name} for {s.Item.Value.SellPrice}",
+                LootItemAction l => $"{a.Name} {l.Item.Value.Name} [hero OW id, item to replace]",
+                LootRuneAction l => $"{a.Name} {l.Rune.Value.Name} [hero OW id, rune to replace]",
+                LootGemAction l => $"{a.Name} {l.Gem.Value.Name} [hero OW id, ability name]",
+                LootTomeAction l => $"{a.Name} {l.Tome.Value.Name} [hero OW id]",
+                LootResourceAction l => $"{a.Name} {l.LootItem.Value.Name}",
+                ParleyAction => $"{a.Name} [minion tile, effect, level]",
+                _ => a.Name
+            };
+        }
+
+        private static void PrintBoard()
+        {
+            var grid = Generation.BattleSetup.Grid;
+            var tiles = grid.Tiles.Cast<Tile>().ToList();
+            for (var y = tiles.Max(t => t.Coordinates.Value.Y); y >= 0; y--)
+                Console.WriteLine(string.Join(" ", tiles.Where(t => t.Coordinates.Value.Y == y).OrderBy(t => t.Coordinates.Value.X).Select(Cell)));
+            foreach (var u in battle.Context.NestObjects.OfType<Unit>().Where(u => u.IsAlive))
+                Console.WriteLine($"  {u} {(u.Owner == battle.Local.Actor ? "yours" : "enemy")} HP {u.Health}/{u.MaxHealth} at ({u.Tile.Coordinates.Value.X},{u.Tile.Coordinates.Value.Y})" +
+                    (u is Hero h ? $" power {h.Power}/{h.PowerMax} moves {h.MovePointsRemaining}" : "") + (u.IsSleeping ? " asleep" : "") + (u.IsStunned ? " stunned" : "") +
+                    string.Concat(u.StatusEffects.Where(s => !s.IsHidden).Select(s => $" [{s.Name} {s.Duration}]")));
+            Console.WriteLine($"  parley {battle.Local.ParleyBarFill}/15, gold {battle.Overworld.Gold}");
+        }
+
+        private static string Cell(Tile t)
+        {
+            var p = t.Placeables.FirstOrDefault();
+            var what = p switch
+            {
+                Unit u => u.UniqueId,
+                Interactable i => i.InteractableId.Value,
+                Obstacle o => o.Name,
+                _ => "."
+            };
+            return $"{t.Id,4}:{what,-8}{(t.TileEffect != null ? "*" : t.IsObjectiveRelevant ? "E" : " ")}";
+        }
+
+        private static string Show(object o)
+        {
+            return o is System.Collections.IEnumerable e && !(o is string) ? "[" + string.Join(" ", e.Cast<object>()) + "]" : o?.ToString();
+        }
+    }
+}
