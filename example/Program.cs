@@ -95,7 +95,7 @@ namespace UntamedTactics.Example
             {
                 Unit u => u.UniqueId,
                 Interactable i => i.InteractableId.Value,
-                Obstacle o => o.Name,
+                Obstacle o => o.ObstacleId.Value,
                 _ => "."
             };
             return $"{t.Id,4}:{what,-8}{(t.TileEffect != null ? "*" : t.IsObjectiveRelevant ? "E" : " ")}";
@@ -103,7 +103,13 @@ namespace UntamedTactics.Example
 
         private static string Show(object o)
         {
-            return o is System.Collections.IEnumerable e && !(o is string) ? "[" + string.Join(" ", e.Cast<object>()) + "]" : o?.ToString();
+            return o switch
+            {
+                Ability a => a.StaticId,
+                Nest.Core.Domain.NestObject n when n.GetType().Name == "Tile" => $"tile {n.Id}",
+                System.Collections.IEnumerable e when !(o is string) => "[" + string.Join(" ", e.Cast<object>().Select(Show)) + "]",
+                _ => o?.ToString()
+            };
         }
     }
 }
