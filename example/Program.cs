@@ -35,6 +35,8 @@ namespace UntamedTactics.Example
             Console.WriteLine(battle.Local.Won || battle.Local.IsAlive ? "You won." : "You lost.");
             foreach (var s in battle.Overworld.ReceivedBattleStats)
                 Console.WriteLine($"Stats sent to the overworld: encounter {s.EncounterName}, {s.Duration:0.0} s, parley uses {s.ParleyUses}, hero switches {s.HeroSwitches}, casts {string.Join(", ", s.AbilityCasts.Select(c => $"{c.Item1} x{c.Item2}"))}; gold {battle.Overworld.Gold}");
+            foreach (var h in battle.Overworld.Heroes)
+                Console.WriteLine($"Party hero OW#{h.Id} {h.Name}: MaxHealth {h.ValueOf<int>("MaxHealth")}, items [{string.Join(", ", h.Items.Select(i => i.Name))}], runes [{string.Join(", ", h.Runes.Select(r => r.Name))}], gems [{string.Join(", ", battle.Overworld.EquippedGems.Where(g => g.Key.HeroId == h.Id).Select(g => $"{g.Key.AbilityId}: {g.Value.Name}"))}]");
             return 0;
         }
 
@@ -52,7 +54,7 @@ namespace UntamedTactics.Example
                 var line = Console.ReadLine();
                 if (line == null)
                     return (response.Actions.FirstOrDefault(a => a is EndTurnAction) ?? response.Actions[0], new object[0]);
-                var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                var words = System.Text.RegularExpressions.Regex.Matches(line, "\"[^\"]*\"|\\S+").Select(m => m.Value.Trim('"')).ToArray();
                 if (words.Length > 0 && int.TryParse(words[0], out var n) && n >= 0 && n < response.Actions.Count)
                     return (response.Actions[n], words.Skip(1).Select(w => int.TryParse(w, out var v) ? (object)v : w).ToArray());
                 Console.WriteLine($"Choose an action from 0 to {response.Actions.Count - 1}.");

@@ -27,11 +27,10 @@ namespace UntamedTactics.PlayerActions
             return 1;
         }
 
-        /// <summary>
-        /// Does nothing when used: the callback and parameters are never touched.
-        /// </summary>
         public override IEnumerator<IFlowResponse> Use(params object[] parameters)
         {
+            var id = parameters[0] as Hero != null ? (parameters[0] as Hero).Id : int.Parse(parameters[0].ToString());
+            callback.Invoke(id, 0);
             yield break;
         }
 
