@@ -1,0 +1,177 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Nest.Core.Domain;
+using Nest.Core.Flows;
+using UntamedTactics.Domain;
+using UntamedTactics.Example;
+using UntamedTactics.PlayerActions;
+using Xunit;
+
+namespace UntamedTactics.Tests
+{
+    /// <summary>
+    /// The hero's turn, run through MainGameFlow on Skirmish with seed 7: Knight on (2,1), Mage
+    /// on (1,0), Cleric on (3,0); Goblin (2,3), Spider (3,3), Warlord (3,4), Ogre (5,5) asleep.
+    /// Tiles are named by 10x + y.
+    /// </summary>
+    public class HeroTurnTests
+    {
+        private delegate (PlayerAction, object[])? Step(Battle b, WaitForPlayerResponse p);
+
+        /// <summary>
+        /// Each step answers the next prompt of its hero; other heroes' prompts end their turn. A
+        /// step answering null ends that hero's turn.
+        /// </summary>
+        private static Battle Run(string encounter, params (string hero, Step step)[] steps)
+        {
+            var i = 0;
+            var battle = Play.Battle(encounter, (b, p) =>
+                i < steps.Length && (Acting(p)?.HeroId.Value == steps[i].hero || p.Actions.Any(a => a.Name == steps[i].hero)) ? steps[i++].step(b, p) : null);
+            Assert.Equal(steps.Length, i);
+            return battle;
+        }
+
+        /// <summary>
+        /// Records every event by name with its arguments while the battle runs.
+        /// </summary>
+        private static Step Listen(List<(string evt, object[] args)> events, Step step) => (b, p) =>
+        {
+            b.Context.EventHandler.OnAnyEvent += (evt, a) => events.Add((evt, a));
+            return step(b, p);
+        };
+
+        private static Hero Acting(WaitForPlayerResponse p) => p.Actions.OfType<ActivateUnitAbility>().FirstOrDefault()?.ability.Owner as Hero;
+
+        private static Step Cast(string ability, int xy, Action<Battle> before = null) => (b, p) =>
+        {
+            before?.Invoke(b);
+            var a = Play.Cast(p, ability);
+            Assert.NotNull(a);
+            return (a, new object[] { T(b, xy).Id });
+        };
+
+        private static Step Check(Action<Battle, WaitForPlayerResponse> check) => (b, p) => { check(b, p); return null; };
+
+        private static Unit U(Battle b, string name) => b.Context.NestObjects.OfType<Unit>().First(u => u.IsAlive && u.UniqueId == name);
+        private static Hero H(Battle b, string name) => (Hero)U(b, name);
+        private static Tile T(Battle b, int xy) => b.Context.NestObjects.OfType<Tile>().First(t => XY(t) == xy);
+        private static int XY(Tile t) => 10 * t.Coordinates.Value.X + t.Coordinates.Value.Y;
+        private static int At(Unit u) => XY(u.Tile);
+        private static int[] Targets(WaitForPlayerResponse p, string ability) => Play.Cast(p, ability)?.AvailableTargets.Select(t => XY((Tile)t)).OrderBy(x => x).ToArray();
+        private static int[] Ids(params int[] ids) => ids.OrderBy(x => x).ToArray();
+
+        [Fact]
+        public void MoveOffersReachableFreeTilesAndSpendsMovePoints()
+        {
+            ActivateUnitAbility oldMove = null;
+            Run("Skirmish",
+                ("Knight", (b, p) =>
+                {
+                    Assert.Equal(Ids(20, 40, 11, 31, 41, 51, 02, 12, 22, 32, 42, 13), Targets(p, "Move"));
+                    return Cast("Move", 22)(b, p);
+                }),
+                ("Knight", Check((b, p) =>
+                {
+                    Assert.Equal(22, At(H(b, "Knight")));
+                    Assert.Equal(2, H(b, "Knight").MovePointsRemaining);
+                    Assert.Equal(Ids(20, 11, 21, 31, 02, 12, 32, 42, 13), Targets(p, "Move"));
+                })),
+                ("Mage", (b, p) =>
+                {
+                    oldMove = Play.Cast(p, "Move");
+                    return Cast("Stone Wall", 00)(b, p);
+                }),
+                // The Mage's earlier move to 00 is refused: a boulder stands there now.
+                ("Mage", (b, p) => (oldMove, new object[] { T(b, 00).Id })),
+                ("Mage", Check((b, p) =>
+                {
+                    Assert.Equal(10, At(H(b, "Mage")));
+                    Assert.Equal(3, H(b, "Mage").MovePointsRemaining);
+                    Assert.DoesNotContain(00, Targets(p, "Move"));
+                })));
+        }
+    
+        [Fact]
+        public void EachPatternOffersItsTargets()
+        {
+            Run("Skirmish",
+                ("Knight", Check((b, p) =>
+                {
+                    Assert.Equal(Ids(23, 33), Targets(p, "Hook"));
+                    Assert.Empty(Targets(p, "Slash"));
+                    Assert.Equal(Ids(10, 30, 03, 23, 33), Targets(p, "Switcheroo"));
+                    Assert.Equal(Ids(21), Targets(p, "Drink Potion"));
+                    Assert.Equal(Targets(p, "Move"), Targets(p, "Charge"));
+                    Assert.Equal(1, H(b, "Mage").Abilities.First(a => a.StaticId == "Arcane Lance").CurrentCooldown);
+                })),
+                ("Mage", Check((b, p) =>
+                {
+                    Assert.Equal(Ids(00, 01, 11, 12, 13, 20, 30, 21), Targets(p, "Lightning Bolt"));
+                    Assert.Equal(Ids(00, 01, 11, 12, 13, 14, 20, 30, 21), Targets(p, "Arcane Lance"));
+                    Assert.Equal(Ids(00, 20, 40, 11, 31, 02, 12, 22, 32, 13), Targets(p, "Blink"));
+                    Assert.Equal(Ids(00, 20, 11, 12), Targets(p, "Summon Wolf"));
+                })),
+                ("Cleric", Check((b, p) =>
+                {
+                    Assert.Equal(Ids(10, 30, 21), Targets(p, "Mend"));
+                    Assert.Empty(Targets(p, "Hammer of Stunning"));
+                })));
+        }
+
+        [Fact]
+        public void DamageFollowsTypeResistanceCritAndDodge()
+        {
+            var events = new List<(string evt, object[] args)>();
+            Run("Skirmish",
+                ("Knight", Listen(events, Cast("Move", 22))),
+                ("Knight", Cast("Venom Strike", 23, b => U(b, "Goblin").UpdateValue("Dodge", 100))),
+                ("Knight", Check((b, p) =>
+                {
+                    // First attack dodged; the second cannot be, and it poisons.
+                    Assert.Single(events, e => e.evt == "Unit.OnUnitDodged");
+                    Assert.True(U(b, "Goblin").Health < 13);
+                    Assert.Contains(U(b, "Goblin").StatusEffects, s => s.Name == "Poison");
+                    Assert.False(b.Local.HasMissedRecently);
+                })),
+                ("Mage", Cast("Fireball", 33, b =>
+                {
+                    U(b, "Goblin").UpdateValue("Dodge", 0);
+                    H(b, "Mage").UpdateValue("CritChance", 100);
+                })),
+                ("Mage", Check((b, p) =>
+                {
+                    // The Spider is weak to elemental damage and dies; the Goblin lives.
+                    Assert.DoesNotContain(b.Context.NestObjects.OfType<Unit>(), u => u.IsAlive && u.UniqueId == "Spider");
+                    var hits = events.Where(e => e.evt == "Placeable.OnUnitHealthUpdate" && (int)e.args[5] == (int)DamageType.Elemental).ToList();
+                    Assert.Equal(3, hits.Count);
+                    Assert.All(hits, e => Assert.True((bool)e.args[6]));
+                })));
+        }
+
+        [Fact]
+        public void PushCollidesOrHitsTheEdgeForSevenPureAndPullStopsShort()
+        {
+            var events = new List<(string evt, object[] args)>();
+            int warlord = 0, ogre = 0;
+            Run("Skirmish",
+                ("Knight", Listen(events, Cast("Switcheroo", 23))),
+                ("Knight", Cast("Shield Bash", 34, b => warlord = U(b, "Warlord").Health)),
+                ("Knight", Check((b, p) =>
+                {
+                    Assert.Equal(23, At(H(b, "Knight")));
+                    Assert.Equal(21, At(U(b, "Goblin")));
+                    // Pushed top-right onto 45, then off the map's top edge.
+                    Assert.Equal(45, At(U(b, "Warlord")));
+                    Assert.Contains(events, e => e.evt == "Placeable.OnUnitHealthUpdate" && (int)e.args[3] == (int)DamageSourceType.Environmental && (int)e.args[5] == (int)DamageType.Pure);
+                    Assert.True(warlord - U(b, "Warlord").Health >= 7);
+                })),
+                ("Knight", Cast("Hook", 33, b => ogre = U(b, "Ogre").Health)),
+                ("Knight", Check((b, p) =>
+                {
+                    // Pulled toward the Knight, it stops next to the Knight without damage.
+                    Assert.Equal(ogre, U(b, "Ogre").Health);
+                })));
+        }
+    }
+}
