@@ -343,6 +343,11 @@ namespace UntamedTactics.Domain
                             UpdateValue(f.Type.ToString(), pullAmt);
                             break;
                         case GemEffectType.Pierce:
+                            // Line abilities read Piercing, so the gem's Pierce is written there; the
+                            // line selector is made again to take it.
+                            UpdateValue(Attr.Piercing.ToString(), addEffect ? f.BoolValue : !f.BoolValue);
+                            castSelector = null;
+                            break;
                         case GemEffectType.ClearsDebuffs:
                         case GemEffectType.ClearsBuffs:
                             // On removal, the boolean is set to the inverse of the gem's value.

@@ -173,5 +173,36 @@ namespace UntamedTactics.Tests
                     Assert.Equal(ogre, U(b, "Ogre").Health);
                 })));
         }
+    
+        [Fact]
+        public void ARubyLootedMidBattleMakesLightningBoltPierce()
+        {
+            // Lever Heist, seed 7: Knight (3,0), Mage (1,0), Cleric (2,1); Treasure (0,2). The
+            // Mage on (0,1) bolts right: the Cleric on (2,1) stops the line unless it pierces.
+            var casts = new List<int[]>();
+            Step bolt = Cast("Lightning Bolt", 11);
+            Run("Lever Heist",
+                ("Knight", Cast("Move", 31, b => b.Context.EventHandler.Subscribe<Unit.OnUnitUseAbility>((u, a, t, s, tiles) =>
+                    { if (a.StaticId == "Lightning Bolt") casts.Add(tiles.Select(id => XY(b.Context.NestObjects.OfType<Tile>().First(x => x.Id == id))).ToArray()); }))),
+                ("Knight", Check((b, p) => { })),
+                ("Mage", Cast("Move", 01)),
+                ("Mage", bolt),
+                ("Mage", (b, p) =>
+                {
+                    var interact = p.Actions.First(a => a.Name == "Interact");
+                    return (interact, new object[] { interact.AvailableTargets.Single(t => XY(((Placeable)t).Tile) == 02).Id });
+                }),
+                ("LootGem", (b, p) => (p.Actions.Single(a => a.Name == "LootGem"), new object[] { H(b, "Mage").OverworldId, "Lightning Bolt" })),
+                ("Mage", Check((b, p) =>
+                {
+                    var ability = H(b, "Mage").Abilities.Single(a => a.StaticId == "Lightning Bolt");
+                    Assert.Equal("Ruby", ability.Gem);
+                    Assert.Equal(6, ability.ValueOf<int>("DamageMaxElemental"));
+                    Assert.Contains(ability.ValueOf<List<UntamedTactics.Overworld.Domain.GameDesign.StatusEffectInflict>>("AppliedStatusEffects"), s => s.StatusEffect.Name == "Burning");
+                })),
+                ("Mage", Check((b, p) => Assert.Null(Play.Cast(p, "Lightning Bolt")))),
+                ("Mage", bolt));
+            Assert.Equal(new[] { new[] { 11, 21 }, new[] { 11, 21, 31 } }, casts);
+        }
     }
 }
