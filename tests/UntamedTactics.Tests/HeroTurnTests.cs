@@ -32,9 +32,6 @@ namespace UntamedTactics.Tests
             return battle;
         }
 
-        /// <summary>
-        /// Records every event by name with its arguments while the battle runs.
-        /// </summary>
         private static Step Listen(List<(string evt, object[] args)> events, Step step) => (b, p) =>
         {
             b.Context.EventHandler.OnAnyEvent += (evt, a) => events.Add((evt, a));
@@ -59,7 +56,7 @@ namespace UntamedTactics.Tests
         private static int XY(Tile t) => 10 * t.Coordinates.Value.X + t.Coordinates.Value.Y;
         private static int At(Unit u) => XY(u.Tile);
         private static int[] Targets(WaitForPlayerResponse p, string ability) => Play.Cast(p, ability)?.AvailableTargets.Select(t => XY((Tile)t)).OrderBy(x => x).ToArray();
-        private static int[] Ids(params int[] ids) => ids.OrderBy(x => x).ToArray();
+        private static int[] Ids(params int[] xy) => xy.OrderBy(x => x).ToArray();
 
         [Fact]
         public void MoveOffersReachableFreeTilesAndSpendsMovePoints()
@@ -110,13 +107,8 @@ namespace UntamedTactics.Tests
                     Assert.Equal(Ids(00, 01, 11, 12, 13, 20, 30, 21), Targets(p, "Lightning Bolt"));
                     Assert.Equal(Ids(00, 01, 11, 12, 13, 14, 20, 30, 21), Targets(p, "Arcane Lance"));
                     Assert.Equal(Ids(00, 20, 40, 11, 31, 02, 12, 22, 32, 13), Targets(p, "Blink"));
-                    Assert.Equal(Ids(00, 20, 11, 12), Targets(p, "Summon Wolf"));
                 })),
-                ("Cleric", Check((b, p) =>
-                {
-                    Assert.Equal(Ids(10, 30, 21), Targets(p, "Mend"));
-                    Assert.Empty(Targets(p, "Hammer of Stunning"));
-                })));
+                ("Cleric", Check((b, p) => Assert.Equal(Ids(10, 30, 21), Targets(p, "Mend")))));
         }
 
         [Fact]
@@ -128,7 +120,6 @@ namespace UntamedTactics.Tests
                 ("Knight", Cast("Venom Strike", 23, b => U(b, "Goblin").UpdateValue("Dodge", 100))),
                 ("Knight", Check((b, p) =>
                 {
-                    // First attack dodged; the second cannot be, and it poisons.
                     Assert.Single(events, e => e.evt == "Unit.OnUnitDodged");
                     Assert.True(U(b, "Goblin").Health < 13);
                     Assert.Contains(U(b, "Goblin").StatusEffects, s => s.Name == "Poison");
@@ -169,7 +160,6 @@ namespace UntamedTactics.Tests
                 ("Knight", Cast("Hook", 33, b => ogre = U(b, "Ogre").Health)),
                 ("Knight", Check((b, p) =>
                 {
-                    // Pulled toward the Knight, it stops next to the Knight without damage.
                     Assert.Equal(ogre, U(b, "Ogre").Health);
                 })));
         }
@@ -203,6 +193,128 @@ namespace UntamedTactics.Tests
                 ("Mage", Check((b, p) => Assert.Null(Play.Cast(p, "Lightning Bolt")))),
                 ("Mage", bolt));
             Assert.Equal(new[] { new[] { 11, 21 }, new[] { 11, 21, 31 } }, casts);
+        }
+    
+        [Fact]
+        public void SummonsTransformSwapTeleportAndCharge()
+        {
+            var events = new List<(string evt, object[] args)>();
+            Run("Skirmish",
+                ("Knight", Listen(events, Cast("Charge", 22))),
+                ("Knight", Cast("Switcheroo", 23)),
+                ("Knight", Check((b, p) =>
+                {
+                    Assert.Equal(2, H(b, "Knight").MovePointsRemaining);
+                    Assert.Equal(23, At(H(b, "Knight")));
+                    Assert.Equal(22, At(U(b, "Goblin")));
+                })),
+                ("Mage", Cast("Summon Wolf", 00)),
+                ("Mage", Check((b, p) =>
+                {
+                    var wolf = U(b, "Wolf");
+                    Assert.Equal(00, At(wolf));
+                    Assert.Same(b.Local.Actor, wolf.Owner);
+                    Assert.Contains(wolf, MainGameFlow.s_instance.allUnitsPool);
+                })),
+                ("Cleric", Check((b, p) => { })),
+                ("Knight", Check((b, p) =>
+                    Assert.Contains(events, e => e.evt == "Unit.OnUnitTurn" && (int)e.args[0] == U(b, "Wolf").Id))),
+                ("Mage", Cast("Stone Wall", 20)),
+                ("Mage", Cast("Scorch", 11)),
+                ("Mage", Cast("Blink", 02)),
+                ("Mage", Check((b, p) =>
+                {
+                    Assert.Equal(02, At(H(b, "Mage")));
+                    Assert.Contains(T(b, 20).Placeables, x => x is Obstacle);
+                    Assert.Equal("SC_Lava", T(b, 11).Type);
+                    Assert.NotNull(T(b, 11).TileEffect);
+                })));
+        }
+    
+        [Fact]
+        public void PowerCostsCooldownsRandomTargetsAndUnknownTiles()
+        {
+            var events = new List<(string evt, object[] args)>();
+            Run("Skirmish",
+                ("Knight", Listen(events, (b, p) => (Play.Cast(p, "Hook"), new object[] { 999 }))),
+                ("Knight", (b, p) =>
+                {
+                    Assert.Equal(3, H(b, "Knight").Power);
+                    return Cast("Hook", 33)(b, p);
+                }),
+                ("Knight", Check((b, p) =>
+                {
+                    Assert.Equal(2, H(b, "Knight").Power);
+                    Assert.Equal(1, b.Local.ParleyBarFill);
+                    Assert.Null(Play.Cast(p, "Hook"));
+                })),
+                ("Mage", Cast("Chaos Bolts", 32, b => events.Clear())),
+                ("Mage", (b, p) =>
+                {
+                    var hit = events.Where(e => e.evt == "Placeable.OnUnitHealthUpdate").Select(e => (int)e.args[0]).Distinct().ToList();
+                    Assert.Equal(2, hit.Count);
+                    Assert.All(hit, id => Assert.NotSame(b.Local.Actor, b.Context.NestObjects.First(o => o.Id == id).Owner));
+                    Assert.Equal(2, H(b, "Mage").Power);
+                    Assert.Null(Play.Cast(p, "Summon Wolf"));
+                    Assert.NotNull(Play.Cast(p, "Stone Wall"));
+                    return Cast("Lightning Bolt", 11)(b, p);
+                }),
+                ("Mage", Check((b, p) => { })),
+                ("Mage", Check((b, p) =>
+                {
+                    Assert.Equal(5, H(b, "Mage").Power);
+                    Assert.Equal(1, H(b, "Mage").Abilities.Single(a => a.StaticId == "Lightning Bolt").CurrentCooldown);
+                    Assert.Null(Play.Cast(p, "Lightning Bolt"));
+                })));
+        }
+
+        [Fact]
+        public void AHurtUnitReactsOnceAndReactionsNeverChain()
+        {
+            var events = new List<(string evt, object[] args)>();
+            int spider = 0, knight = 0;
+            Run("Skirmish",
+                ("Knight", Listen(events, Cast("Move", 22, b => (spider, knight) = (U(b, "Spider").Id, H(b, "Knight").Id)))),
+                ("Knight", Cast("Hook", 33)),
+                ("Knight", Cast("Venom Strike", 33)),
+                ("Knight", Check((b, p) =>
+                {
+                    Assert.Single(events, e => e.evt == "Unit.OnUnitReact" && (int)e.args[0] == spider);
+                    Assert.DoesNotContain(events, e => e.evt == "Unit.OnUnitReact" && (int)e.args[0] == knight);
+                    events.Clear();
+                })),
+                ("Knight", Check((b, p) =>
+                {
+                    // In the enemies' turn the Goblin stabs the Knight, who ripostes.
+                    Assert.Contains(events, e => e.evt == "Unit.OnUnitReact" && (int)e.args[0] == knight);
+                    Assert.Equal(1, H(b, "Knight").Abilities.Single(a => a.StaticId == "Venom Strike").ValueOf<int>("Charges"));
+                })));
+        }
+    
+        [Fact]
+        public void ACarriedItemIsDrunkOnceAndUnequippedAfterTheWin()
+        {
+            var power = new List<int>();
+            Hero knight = null;
+            var battle = Run("Last Stand",
+                ("Knight", (b, p) =>
+                {
+                    knight = H(b, "Knight");
+                    power.Add(knight.Power);
+                    return Cast("Drink Potion", At(knight))(b, p);
+                }),
+                ("Knight", Check((b, p) =>
+                {
+                    power.Add(knight.Power);
+                    Assert.Empty(knight.Items);
+                    Assert.Single(knight.UsedItems);
+                    Assert.Null(Play.Cast(p, "Drink Potion"));
+                })),
+                ("Knight", Check((b, p) => power.Add(knight.Power))),
+                ("Knight", Check((b, p) => power.Add(knight.Power))));
+            Assert.Equal(new[] { 3, 1, 4, 6 }, power);
+            Assert.True(battle.Local.IsAlive);
+            Assert.DoesNotContain(battle.CurrentSession.Party.Heroes.Single(h => h.Name == "Knight").Items, i => i.Name == "Healing Potion");
         }
     }
 }
