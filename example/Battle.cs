@@ -42,7 +42,7 @@ namespace UntamedTactics.Example
             Flow = new MainGameFlow(Context, this, data, Overworld, encounter);
             var bonus = data.GetBonusObjective(encounter.Name);
             if (bonus != null)
-                BonusObjective = (BonusObjective)Activator.CreateInstance(Type.GetType($"UntamedTactics.BonusObjectives.{bonus}, UntamedTactics", true), Context, Local);
+                Context.EventHandler.Subscribe<MainGameFlow.BattleStart>(_ => BonusObjective = (BonusObjective)Activator.CreateInstance(Type.GetType($"UntamedTactics.BonusObjectives.{bonus}, UntamedTactics", true), Context, Local));
         }
 
         /// <summary>

@@ -30,9 +30,9 @@ namespace UntamedTactics.BonusObjectives
             var nestObject = Context.NestObjects.FirstOrDefault(n => n.Id == unit);
 
             Logger.Log($"[BonusObjective] Unit found {unit}");
-            // A null lookup makes the left side null, which differs from the player's id, so an
-            // unknown id still adds progress.
-            if (nestObject?.Owner.Player.Id != Player.Id)
+            // A null lookup or an ownerless piece (an obstacle) makes the left side null, which
+            // differs from the player's id, so it still adds progress.
+            if (nestObject?.Owner?.Player.Id != Player.Id)
             {
                 UpdateProgress(Progress + 1);
             }
