@@ -63,13 +63,12 @@ namespace UntamedTactics.Domain
         public override bool BlocksTile => true;
 
         /// <summary>
-        /// Tile effects, the turn trigger and Upkeep run here, before the coroutine starts, even
-        /// for a dead minion.
+        /// Tile effects and Upkeep run here, before the coroutine starts, even for a dead minion;
+        /// Act has already raised the turn trigger.
         /// </summary>
         protected override Coroutine ActHandler()
         {
             Tile.TriggerEffectOnTile();
-            Trigger<OnUnitTurn>(Id);
 
             Upkeep(); 
         
