@@ -22,6 +22,7 @@ namespace UntamedTactics.Tests
             public int Round, From, To, TurnEvents = 1, EndEvents;
             public bool Slept, Stunned, Died;
             public List<Unit> CastOn = new List<Unit>();
+            public List<int> Blocked, State, Path;
         }
 
         /// <summary>
@@ -47,7 +48,12 @@ namespace UntamedTactics.Tests
                         if (evt == "Unit.OnUnitTurn" && current?.Minion == m && current.EndEvents == 0) current.TurnEvents++;
                         else if (evt == "Unit.OnUnitTurn") turns.Add(current = new Turn { Minion = m, Round = round, From = m.Tile.Id, To = m.Tile.Id });
                         if (current?.Minion != m) return;
-                        if (evt == "Unit.OnUnitTurnEnd") { current.EndEvents++; current.To = m.Tile?.Id ?? -1; }
+                        if (evt == "Unit.OnUnitTurnEnd" && current.EndEvents++ == 0)
+                        {
+                            current.To = m.Tile.Id;
+                            current.Blocked = Generation.BattleSetup.Grid.Tiles.Cast<Tile>().Where(t => !t.HasFreeSpot).Select(t => t.Id).ToList();
+                            (current.State, current.Path) = (m.TileStateAfterMovement, m.MovementPath);
+                        }
                         if (evt == "Unit.OnUnitSleeping") current.Slept = true;
                         if (evt == "Unit.OnUnitStunned") current.Stunned = true;
                         if (evt == "Unit.OnUnitDeath") current.Died = true;
@@ -160,6 +166,79 @@ namespace UntamedTactics.Tests
             // A minion killed during its own turn (here by a reaction) ends it without the event.
             Assert.Contains(turns, t => t.Died && t.EndEvents == 0);
             Assert.All(turns.Where(t => !t.Died), t => Assert.True(t.EndEvents >= 1));
+        }
+        [Fact]
+        public void SleepEndsWhenTheMinionIsHealedHurtMovedOrGivenAStatusAndReturnsOutOfRange()
+        {
+            Minion ogre = null;
+            var checkedStart = false;
+            var (_, turns) = Run("Skirmish", (b, prompt, round) =>
+            {
+                ogre ??= MinionNamed(b, "Ogre");
+                var hero = Acting(prompt);
+                if (!checkedStart)
+                {
+                    checkedStart = true;
+                    // Ogre's SleepRange 2 keeps it asleep; the others have none set and wake at 10.
+                    Assert.True(ogre.IsSleeping);
+                    Assert.All(b.Enemy.Units.Where(u => u != ogre), u => Assert.False(u.IsSleeping));
+                    Assert.Same(ogre, b.Flow.allUnitsPool.Last());
+
+                    ogre.RestoreHealth(0, hero);
+                    Assert.False(ogre.IsSleeping);
+                    ogre.DetermineHeroProximity();
+                    Assert.True(ogre.IsSleeping);
+                    ogre.ReceiveDamage(1, hero, false);
+                    Assert.False(ogre.IsSleeping);
+                    ogre.DetermineHeroProximity();
+                    ogre.TeleportTo((Tile)ogre.Tile.Bottom);
+                    Assert.False(ogre.IsSleeping);
+                    ogre.DetermineHeroProximity();
+                    Assert.True(ogre.IsSleeping);
+                }
+                var intimidate = Play.Cast(prompt, "Intimidate");
+                if (round == 2 && intimidate != null) return (intimidate, new object[] { ogre.Tile.Id });
+                return null;
+            });
+
+            // Round 1 it slept; given Stunned, it woke but lost round 2; round 3 it plays.
+            var ogreTurns = turns.Where(t => t.Minion == ogre).ToList();
+            Assert.True(ogreTurns[0].Slept);
+            Assert.True(ogreTurns[1].Stunned && !ogreTurns[1].Slept);
+            Assert.False(ogreTurns[2].Slept || ogreTurns[2].Stunned);
+            Assert.NotEqual(ogreTurns[2].From, ogreTurns[2].To);
+        }
+
+        [Fact]
+        public void TheClosestLivingHeroIsThePrimaryTargetAndTheMoveIsRecorded()
+        {
+            Minion warlord = null;
+            Hero killed = null;
+            var (battle, turns) = Run("Skirmish", (b, prompt, round) =>
+            {
+                warlord ??= MinionNamed(b, "Warlord");
+                var target = new MinionBehaviour.TargetSelectors.ClosestTarget(warlord).GetPrimaryTarget();
+                if (killed == null && target != Acting(prompt))
+                {
+                    // The closest hero falls: the next closest living one is targeted.
+                    (killed = (Hero)target).ReceiveDamage(999, warlord, false);
+                    target = new MinionBehaviour.TargetSelectors.ClosestTarget(warlord).GetPrimaryTarget();
+                    Assert.NotSame(killed, target);
+                }
+                var living = b.Local.HeroesAlive;
+                Assert.Contains(target, living);
+                Assert.Equal(living.Min(h => Vector(h.Tile, warlord.Tile)), Vector(target.Tile, warlord.Tile));
+                return null;
+            });
+            Assert.NotNull(killed);
+
+            // After its first move the goblin keeps the path walked and the tiles then blocked,
+            // its own left out, for line abilities.
+            var first = turns.First(t => t.Minion.UniqueId == "Goblin");
+            Assert.Equal((first.From, first.To), (first.Path.First(), first.Path.Last()));
+            Assert.InRange(first.Path.Count, 2, 4);
+            Assert.All(first.Path.Skip(1).Zip(first.Path), p => Assert.Equal(1, Manhattan(TileOf(battle, p.First), TileOf(battle, p.Second))));
+            Assert.Equal(first.Blocked.Where(id => id != first.To).OrderBy(i => i), first.State.OrderBy(i => i));
         }
     }
 }
