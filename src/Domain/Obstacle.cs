@@ -38,6 +38,7 @@ namespace UntamedTactics.Domain
             IsUntargetable.Value = isUntargetable;
             Movable.Value = movable;
             DisablesTile.Value = disablesTile;
+            Health = health;
         }
 
         public NestObject SourceComponent { get => this; }

@@ -232,6 +232,20 @@ namespace UntamedTactics.Tests
         }
     
         [Fact]
+        public void ADestructibleObstacleTakesDamageUpToItsHealthThenCastsItsDestroyAbility()
+        {
+            var events = new List<(string evt, object[] args)>();
+            Run("Skirmish",
+                ("Mage", Listen(events, Cast("Fireball", 42))),
+                ("Mage", Check((b, p) =>
+                {
+                    Assert.DoesNotContain(b.Context.NestObjects.OfType<Obstacle>(), o => o.ObstacleId.Value == "Barrel");
+                    Assert.Contains(events, e => e.evt == "Placeable.OnUnitHealthUpdate" && (int)e.args[2] == 5);
+                    Assert.Contains(events, e => e.evt == "Unit.OnUnitUseAbility" && ((Ability)e.args[1]).StaticId == "Explode");
+                })));
+        }
+
+        [Fact]
         public void PowerCostsCooldownsRandomTargetsAndUnknownTiles()
         {
             var events = new List<(string evt, object[] args)>();
