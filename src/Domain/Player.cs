@@ -145,8 +145,7 @@ namespace UntamedTactics.Domain
 		        }
 	        }
 	        
-	        // The rescue target is matched by Name, not by InteractableId.
-	        if (currentWinCondition == WinCondition.Rescue && interactable.Name == currentBattleMap.SelectedLayout.TargetNPC)
+	        if (currentWinCondition == WinCondition.Rescue && interactable.InteractableId == currentBattleMap.SelectedLayout.TargetNPC)
 	        {
 		        hasRescuedNPC = true;
 	        }
