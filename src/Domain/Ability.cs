@@ -214,7 +214,7 @@ namespace UntamedTactics.Domain
         }
 
         private Gem currentGem = null;
-        internal Ability(string staticId, int castRange = 3, int effectRange = 0) : base(null, "", null)
+        internal Ability(string staticId, int castRange = 3, int effectRange = 0) : base(null, staticId, null)
         {
             Id = RNG.NextId;
             StaticId = staticId;
