@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Nest.Core.Domain;
+using Nest.Core.Flows;
+using UntamedTactics.Domain;
+using UntamedTactics.Example;
+using UntamedTactics.Generation;
+using UntamedTactics.PlayerActions;
+using Xunit;
+using Tile = UntamedTactics.Domain.Tile;
+
+namespace UntamedTactics.Tests
+{
+    public class BattleFlowTests
+    {
+        private static readonly object[] None = new object[0];
+
+        /// <summary>
+        /// Records every event from the first prompt on, then hands the prompt to the script.
+        /// </summary>
+        private static Play.Script Logged(List<string> log, Play.Script script)
+        {
+            var hooked = false;
+            return (b, p) =>
+            {
+                if (!hooked) b.Context.EventHandler.OnAnyEvent += (e, a) => log.Add($"{e}({string.Join(",", a)})");
+                hooked = true;
+                return script?.Invoke(b, p);
+            };
+        }
+
+        private static Hero Acting(WaitForPlayerResponse p) => p.Actions.OfType<ActivateUnitAbility>().FirstOrDefault()?.ability.Owner as Hero;
+        private static List<Minion> Enemies(Battle b) => b.Enemy.MinionsAlive;
+        private static Tile At(int x, int y) => (Tile)BattleSetup.Grid.GetTileAt(x, y);
+        private static void Kill(Battle b, Unit u) => u.ReceiveDamage(999, b.Local.HeroesAlive.First(), false);
+
+        /// <summary>
+        /// Escapes where offered, uses the named interactable, else moves onto an open escape tile.
+        /// </summary>
+        private static Play.Script Escaper(string target, Action<Battle, WaitForPlayerResponse> check = null) => (b, p) =>
+        {
+            check?.Invoke(b, p);
+            var escape = p.Actions.OfType<UnitEscape>().FirstOrDefault();
+            if (escape != null) return (escape, None);
+            var use = p.Actions.OfType<InteractAction>().Select(a => (a, t: a.AvailableTargets.OfType<Interactable>().FirstOrDefault(i => i.InteractableId.Value == target))).FirstOrDefault(x => x.t != null);
+            if (use.t != null) return (use.a, new object[] { use.t.Id });
+            var move = Play.Cast(p, "Move");
+            var tile = move?.AvailableTargets.OfType<Tile>().FirstOrDefault(t => t.IsObjectiveRelevant);
+            return tile != null && !Acting(p).Tile.IsObjectiveRelevant ? (move, new object[] { tile.Id }) : null;
+        };
+
+        [Fact]
+        public void UnitsActByInitiativeOnceARoundAndSummonsJoinAtTheEnd()
+        {
+            var log = new List<string>();
+            List<string> opening = null;
+            Unit wolf = null;
+            var battle = Play.Battle("Skirmish", Logged(log, (b, p) =>
+            {
+                opening ??= b.Flow.allUnitsPool.Select(u => u.UniqueId).ToList();
+                var summon = Play.Cast(p, "Summon Wolf");
+                if (wolf != null || summon == null) return null;
+                var before = b.Local.Units.ToList();
+                summon.Use(summon.AvailableTargets[0].Id).MoveNext();
+                wolf = b.Local.Units.Except(before).Single();
+                return null;
+            }));
+
+            // Speed 6, 5, 4, 3, then the two speed-2 minions by id, the sleeping Ogre last.
+            Assert.Equal(new[] { "Spider", "Knight", "Mage", "Cleric", "Warlord", "Goblin", "Ogre" }, opening);
+            Assert.NotNull(wolf);
+            var rounds = string.Join(" ", log).Split("MainGameFlow.RoundEnd()");
+            var turns = rounds.Select(r => r.Split(' ').Where(e => e.StartsWith("Unit.OnUnitTurn(")).Distinct().ToList()).ToList();
+            Assert.Equal($"Unit.OnUnitTurn({wolf.Id})", turns[0].Last());
+            Assert.Contains("MainGameFlow.RoundStart()", rounds[1]);
+            // Every unit alive at a round's start acts once in it, the wolf among them.
+            Assert.True(turns.Count > 2);
+            Assert.Equal(8, turns[1].Count);
+            Assert.True(log.Count(e => e.StartsWith("Unit.OnUnitTurnEnd(")) >= turns.Sum(t => t.Count));
+            Assert.False(battle.Local.IsAlive);
+        }
+
+        [Fact]
+        public void FewerThanTwoPlayersEndTheFlowWithAMessage()
+        {
+            var battle = Battle.Create("Skirmish");
+            var context = new Context();
+            new Player(context, "Alone");
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            try { FlowRunner.Run(new MainGameFlow(context, battle, battle.Data, battle.Overworld, battle.Encounter), context, Play.Default); }
+            finally { Console.SetOut(console); }
+
+            Assert.Contains("Game requires at least two players", output.ToString());
+            Assert.Empty(context.NestObjects.OfType<Unit>());
+            Assert.Empty(battle.Overworld.ReceivedBattleStats);
+        }
+
+        [Fact]
+        public void ADelayedSpawnAppearsAwakeAndActsWhileAFriendlySpawnFightsForThePlayer()
+        {
+            var log = new List<string>();
+            Minion late = null;
+            Unit wolf = null;
+            Play.Battle("Last Stand", Logged(log, (b, p) =>
+            {
+                if (!log.Contains("MainGameFlow.RoundEnd()"))
+                {
+                    Assert.Equal(new[] { "Goblin" }, Enemies(b).Select(m => m.UniqueId));
+                    wolf ??= b.Local.Units.Single(u => u.UniqueId == "Wolf");
+                }
+                else late ??= Enemies(b).FirstOrDefault(m => m.Tile == At(4, 4));
+                return null;
+            }));
+
+            Assert.NotNull(late);
+            Assert.False(late.IsSleeping);
+            var round2 = log.SkipWhile(e => e != "MainGameFlow.RoundStart()").ToList();
+            Assert.Contains($"Unit.OnUnitTurn({late.Id})", round2.TakeWhile(e => e != "MainGameFlow.RoundEnd()"));
+            // The wolf, the player's, hits the enemy.
+            Assert.Contains(log, e => e.StartsWith("Placeable.OnUnitHealthUpdate(") && e.Split(',')[4] == wolf.Id.ToString());
+        }
+
+        [Fact]
+        public void ADelayedSpawnTakesAFreeNeighbourOrNoTileAtAll()
+        {
+            foreach (var blocked in new[] { 1, 4 })
+            {
+                var spawns = new List<Unit>();
+                Tile spawnedOn = null;
+                var hooked = false;
+                Play.Battle("Last Stand", (b, p) =>
+                {
+                    spawnedOn ??= spawns.FirstOrDefault()?.Tile;
+                    if (hooked) return null;
+                    hooked = true;
+                    var boulder = b.Data.GetDefaultObstacle("Boulder");
+                    new[] { At(4, 4), At(3, 4), At(4, 3), At(3, 3) }.Take(blocked).ToList().ForEach(t => ObjectFactory.GenerateObstacle(boulder, t));
+                    b.Context.EventHandler.OnAnyEvent += (e, a) =>
+                    {
+                        if (e == "Unit.OnSpawn") spawns.Add(b.Context.NestObjects.OfType<Unit>().First(u => u.Id == Convert.ToInt32(a[0])));
+                    };
+                    return null;
+                });
+
+                if (blocked == 1) Assert.Contains(At(4, 4), Assert.Single(spawns) == null ? null : spawnedOn.AllNeighbours);
+                else Assert.Empty(spawns);
+            }
+        }
+    }
+}
