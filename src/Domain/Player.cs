@@ -76,9 +76,9 @@ namespace UntamedTactics.Domain
 	        {
 		        if (u.UniqueId == currentBattleMap.SelectedLayout.TargetEnemy)
 		        {
-			        // Another owned unit sharing the target's UniqueId keeps the win back, so
-			        // every copy of the target must be killed.
-			        if (!Units.Exists(o => o != u && o.UniqueId == u.UniqueId))
+			        // Another unit of the target's owner sharing its UniqueId keeps the win
+			        // back, so every copy of the target must be killed.
+			        if (!((Player) u.Owner.Player).Units.Exists(o => o != u && o.UniqueId == u.UniqueId))
 			        {
 				        Won = true;
 				        Logger.Log("[WinCon] Player won", 1);

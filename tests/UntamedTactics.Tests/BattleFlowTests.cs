@@ -146,9 +146,121 @@ namespace UntamedTactics.Tests
                     return null;
                 });
 
-                if (blocked == 1) Assert.Contains(At(4, 4), Assert.Single(spawns) == null ? null : spawnedOn.AllNeighbours);
-                else Assert.Empty(spawns);
+                if (blocked == 1) Assert.Contains(At(4, 4), spawnedOn.AllNeighbours);
+                Assert.Equal(blocked == 1 ? 1 : 0, spawns.Count);
             }
+        }
+
+        [Fact]
+        public void KillingEveryCopyOfTheEliteTargetWins()
+        {
+            Minion copy = null;
+            var won = new List<bool>();
+            var battle = Play.Battle("Skirmish", (b, p) =>
+            {
+                var target = Enemies(b).FirstOrDefault(m => m.UniqueId == "Warlord" && m != copy);
+                if (copy == null)
+                {
+                    Assert.True(target.IsObjectiveRelevant.Value);
+                    Assert.True(target.Elite);
+                    Assert.All(Enemies(b).Where(m => m != target), m => Assert.False(m.IsObjectiveRelevant.Value || m.Elite));
+                    copy = (Minion)ObjectFactory.GenerateUnit(b.Data.GetDefaultUnit("Warlord"), At(0, 5), b.Context, b.Enemy.Actor);
+                    Kill(b, target);
+                }
+                else if (!copy.IsAlive) return null;
+                else Kill(b, copy);
+                won.Add(b.Local.Won);
+                return null;
+            });
+
+            Assert.Equal(new[] { false, true }, won);
+            Assert.True(battle.Local.Won);
+
+            var hold = Play.Battle("Hold the Line", (b, p) =>
+            {
+                if (b.Local.Won) return null;
+                var target = Enemies(b).First(m => m.UniqueId == "Warlord");
+                Assert.True(target.IsObjectiveRelevant.Value);
+                Assert.False(target.Elite);
+                Kill(b, Enemies(b).First(m => m.UniqueId == "Goblin"));
+                Assert.False(b.Local.Won);
+                Kill(b, target);
+                return null;
+            });
+            Assert.True(hold.Local.Won);
+        }
+
+        [Fact]
+        public void SurviveIsWonAtTheTargetNumberOfKills()
+        {
+            var kills = new List<(int, bool)>();
+            var battle = Play.Battle("Last Stand", (b, p) =>
+            {
+                // The lone goblin waits for the late one: a side with no unit left ends the battle.
+                if (Enemies(b).Count > 1 || kills.Count == 1)
+                {
+                    Kill(b, Enemies(b)[0]);
+                    kills.Add((b.Local.enemiesDefeatedTotal, b.Local.Won));
+                }
+                return null;
+            });
+
+            Assert.Equal(new[] { (1, false), (2, true) }, kills);
+            Assert.True(battle.Local.Won);
+        }
+
+        [Fact]
+        public void EscapeIsWonByTwoEscapesAndLostByTwoDeaths()
+        {
+            var offered = new List<bool>();
+            var battle = Play.Battle("Breakout", Escaper(null, (b, p) =>
+            {
+                if (Acting(p) != null) offered.Add(p.Actions.OfType<UnitEscape>().Any() == Acting(p).Tile.IsObjectiveRelevant);
+            }));
+
+            Assert.Equal(2, BattleSetup.Grid.Tiles.Cast<Tile>().Count(t => t.IsObjectiveRelevant));
+            Assert.All(offered, Assert.True);
+            Assert.True(battle.Local.Won);
+            Assert.Single(battle.Local.HeroesAlive);
+
+            var lost = Play.Battle("Breakout", (b, p) =>
+            {
+                b.Local.HeroesAlive.Take(2).ToList().ForEach(h => h.ReceiveDamage(999, Enemies(b)[0], false));
+                return null;
+            });
+            Assert.False(lost.Local.IsAlive);
+            Assert.Single(lost.Local.HeroesAlive);
+        }
+
+        [Fact]
+        public void RescueLetsHeroesOutOnceThePrisonerIsFreedAndTheLastOneOutWins()
+        {
+            var freed = false;
+            var wonEarly = false;
+            var battle = Play.Battle("Rescue", Escaper("Prisoner", (b, p) =>
+            {
+                freed |= !b.Context.NestObjects.OfType<Interactable>().Any(i => i.InteractableId.Value == "Prisoner");
+                Assert.True(freed || !p.Actions.OfType<UnitEscape>().Any());
+                wonEarly |= b.Local.Won;
+            }));
+
+            Assert.True(freed);
+            Assert.False(wonEarly);
+            Assert.True(battle.Local.Won);
+            Assert.Empty(battle.Local.HeroesAlive);
+        }
+
+        [Fact]
+        public void PullingTheLeverOpensTheEscapeTilesAndTwoEscapesWin()
+        {
+            var closed = new List<bool>();
+            var battle = Play.Battle("Lever Heist", Escaper("Lever", (b, p) =>
+                closed.Add(!BattleSetup.Grid.Tiles.Cast<Tile>().Any(t => t.IsObjectiveRelevant))));
+
+            Assert.True(closed.First());
+            Assert.False(closed.Last());
+            Assert.True(battle.Local.Won);
+            Assert.Single(battle.Local.HeroesAlive);
         }
     }
 }
