@@ -262,5 +262,40 @@ namespace UntamedTactics.Tests
             Assert.True(battle.Local.Won);
             Assert.Single(battle.Local.HeroesAlive);
         }
+
+        [Fact]
+        public void AWonBattleHandsOutTheChestsKeepsTheItemsAndReportsTheStats()
+        {
+            var log = new List<string>();
+            Hero mage = null;
+            var battle = Play.Battle("Last Stand", Logged(log, (b, p) =>
+            {
+                var loot = p.Actions.OfType<LootItemAction>().FirstOrDefault();
+                if (loot != null) return (loot, new object[] { mage.OverworldId, 0 });
+                var parley = p.Actions.OfType<ParleyAction>().FirstOrDefault();
+                if (parley != null) return (parley, new object[] { parley.AvailableTargets[0].Id, "Intimidate", 1 });
+                mage ??= b.Local.HeroesAlive.First(h => h.UniqueId == "Mage");
+                var potion = Play.Cast(p, "Drink Potion");
+                if (potion != null) return (potion, new object[] { potion.AvailableTargets[0].Id });
+                if (b.Local.ParleyUses == 0) b.Local.AddParleyMeterFill(15);
+                // The first goblin falls where its chest stays; the late one ends the battle.
+                if (Enemies(b).Count > 1 || b.Local.enemiesDefeatedTotal == 1) Kill(b, Enemies(b)[0]);
+                return null;
+            }));
+
+            Assert.True(battle.Local.Won);
+            var heroes = battle.CurrentSession.Party.Heroes;
+            Assert.Contains(heroes.First(h => h.Name == "Mage").Items, i => i.Name == "Healing Potion");
+            Assert.DoesNotContain(heroes.First(h => h.Name == "Knight").Items, i => i.Name == "Healing Potion");
+            var stats = Assert.Single(battle.Overworld.ReceivedBattleStats);
+            Assert.Equal("Last Stand", stats.EncounterName);
+            Assert.Equal(1, stats.ParleyUses);
+            Assert.Equal(0, stats.HeroSwitches);
+            Assert.Contains(Tuple.Create("Drink Potion", 1), stats.AbilityCasts);
+            Assert.True(stats.Duration > 0);
+            var end = log.SkipWhile(e => e != "MainGameFlow.FightEnd()").ToList();
+            Assert.Equal(new[] { "MainGameFlow.FightEnd()", "Player.LootingStart()" }, end.Take(2));
+            Assert.Equal("MainGameFlow.BattleEnd(True)", log.Last());
+        }
     }
 }
