@@ -1067,6 +1067,9 @@ namespace UntamedTactics.Domain
                     
                     if (b.InflictChance > 0 && chance > b.InflictChance)
                     {
+                        u.Trigger<Unit.OnUnitResisted>(u.Id, effectToApply.Name);
+                        u.OnResist(this, Owner, effectToApply);
+                        Owner.OnTargetResist(this, u, effectToApply);
                         return;
                     }
 

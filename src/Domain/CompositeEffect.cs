@@ -183,9 +183,9 @@ namespace UntamedTactics.Domain
                 case CompositeEffectData.ConditionType.TargetHasStatus:
                     return target.StatusEffects.Any(s => s.Name == condition.StringParameter);
                 case CompositeEffectData.ConditionType.TargetDoesntHaveStatus:
-                    return target.StatusEffects.Any(s => s.Name == condition.StringParameter);
+                    return !target.StatusEffects.Any(s => s.Name == condition.StringParameter);
                 case CompositeEffectData.ConditionType.TargetHasBuff:
-                    return target.StatusEffects.Any(s => !s.IsBuff);
+                    return target.StatusEffects.Any(s => s.IsBuff);
                 case CompositeEffectData.ConditionType.OutOfRange:
                     return target.coords.Value.GetHamiltonianDistance(UnitOwner.coords.Value) >= condition.IntParameter;
             }
@@ -480,7 +480,7 @@ namespace UntamedTactics.Domain
                     var buffsSelf = UnitOwner.StatusEffects.Where(s => s.IsBuff).ToList();
                     if (buffsSelf.Any())
                     {
-                        target.ClearStatusEffect(buffsSelf.Randomize().First().Id);
+                        UnitOwner.ClearStatusEffect(buffsSelf.Randomize().First().Id);
                         hasEffect = true;
                     }
                     break;
@@ -497,10 +497,12 @@ namespace UntamedTactics.Domain
                     }
                     break;
                 case CompositeEffectData.EffectType.StealBuffSelf:
-                    var stealBuffsSelf = UnitOwner.StatusEffects.Where(s => s.IsBuff).ToList();
+                    var stealBuffsSelf = target.StatusEffects.Where(s => s.IsBuff).ToList();
                     if (stealBuffsSelf.Any())
                     {
-                        target.ClearStatusEffect(stealBuffsSelf.Randomize().First().Id);
+                        var stolen = stealBuffsSelf.Randomize().First();
+                        target.ClearStatusEffect(stolen.Id);
+                        UnitOwner.ApplyStatusEffect(stolen, UnitOwner);
                         hasEffect = true;
                     }
                     break;
