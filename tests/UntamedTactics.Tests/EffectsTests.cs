@@ -1,0 +1,347 @@
+using System.Collections.Generic;
+using System.Linq;
+using Nest.Components.Grid;
+using Nest.Core.Domain;
+using Nest.Core.Flows;
+using UntamedTactics.Domain;
+using UntamedTactics.Example;
+using UntamedTactics.Generation;
+using UntamedTactics.Overworld.Domain.GameDesign;
+using UntamedTactics.Overworld.Domain.GameDesign.Battle;
+using UntamedTactics.Overworld.Domain.GameDesign.Loot;
+using UntamedTactics.PlayerActions;
+using Xunit;
+using Hero = UntamedTactics.Domain.Hero;
+using Tile = UntamedTactics.Domain.Tile;
+using Unit = UntamedTactics.Domain.Unit;
+using CE = UntamedTactics.Overworld.Domain.GameDesign.Battle.CompositeEffectData;
+
+namespace UntamedTactics.Tests
+{
+    public class EffectsTests
+    {
+        private static Unit U(Battle b, string id) => b.Context.NestObjects.OfType<Unit>().FirstOrDefault(u => u.UniqueId == id && u.IsAlive);
+        private static Tile At(int x, int y) => (Tile)BattleSetup.Grid.GetTileAt(x, y);
+        private static Hero Who(WaitForPlayerResponse p) => p.Actions.OfType<ActivateUnitAbility>().FirstOrDefault()?.ability.Owner as Hero;
+        private static int Attack(Unit u) => u.ValueOf<int>("Attack");
+
+        private static (PlayerAction, object[])? Cast(WaitForPlayerResponse p, string ability, Tile t)
+        {
+            var a = Play.Cast(p, ability);
+            return a != null && a.AvailableTargets.Contains(t) ? (a, new object[] { t }) : null;
+        }
+
+        // Difficulty 2 leaves minions without advanced abilities to nothing, so such a battle is ended by taking its target.
+        private static void KillTarget(Battle b) => U(b, "Warlord").ReceiveDamage(99999, U(b, "Knight"), false);
+
+        private static CompositeEffect Effect(Unit owner, CE.TriggerType trigger, CE.ConditionType? condition, string parameter, CE.EffectType effect, int amount = 1)
+        {
+            var data = new CE { Name = "Probe", Trigger = trigger, Effects = { new CE.EffectSetup { Effect = effect, IntParameter = amount } } };
+            if (condition != null) data.Conditions.Add(new CE.ConditionSetup { Condition = condition.Value, StringParameter = parameter });
+            var e = ObjectFactory.GenerateCompositeEffect(null, data);
+            owner.AddCompositeEffect(e, owner);
+            return e;
+        }
+
+        [Fact]
+        public void StatusEffectsFromSpawnAndAbilitiesStackStunAndWearOff()
+        {
+            List<(string, object[])> events = null;
+            object knightId = null;
+            int blessedAttack = -1, plainAttack = -1, poison = -1;
+            bool ogreWokeStunned = false;
+            Play.Battle("Skirmish", (b, p) =>
+            {
+                var hero = Who(p);
+                if (events == null) b.Context.EventHandler.OnAnyEvent += (e, a) => events.Add((e, a));
+                events ??= new List<(string, object[])>();
+                knightId ??= U(b, "Knight").Id;
+                if (hero == null) return null;
+                var warlord = U(b, "Warlord");
+                var ogre = U(b, "Ogre");
+                var knightTurn = 1 + events.Count(e => e.Item1 == "Unit.OnUnitTurn" && Equals(e.Item2[0], knightId));
+                if (hero.UniqueId == "Knight" && knightTurn == 1 && blessedAttack < 0) blessedAttack = warlord.StatusEffects.Single().Name == "Blessed" ? Attack(warlord) : 0;
+                if (hero.UniqueId == "Knight" && knightTurn == 3 && plainAttack < 0 && !warlord.StatusEffects.Any()) plainAttack = Attack(warlord);
+                if (hero.UniqueId == "Cleric" && ogre.IsSleeping)
+                {
+                    ogreWokeStunned = true;
+                    return Cast(p, "Intimidate", ogre.Tile);
+                }
+                if (hero.UniqueId == "Cleric" && knightTurn == 1 && ogreWokeStunned) ogreWokeStunned = !ogre.IsSleeping && ogre.IsStunned;
+                return null;
+            });
+            Play.Battle("Hex Den", (b, p) =>
+            {
+                var hexer = U(b, "Hexer");
+                if (poison >= 0 || Who(p)?.UniqueId != "Knight") return null;
+                if (!hexer.StatusEffects.Any(s => s.Name == "Poison")) return Cast(p, "Venom Strike", hexer.Tile);
+                poison = hexer.StatusEffects.Single(s => s.Name == "Poison").Duration;
+                return null;
+            });
+
+            Assert.Equal(blessedAttack - 3, plainAttack);
+            Assert.Equal(4, poison);
+            Assert.True(ogreWokeStunned);
+            var stunned = events.FindIndex(e => e.Item1 == "Unit.OnUnitStunned");
+            var ogreId = events[stunned].Item2[0];
+            var turn = events.FindLastIndex(stunned, e => e.Item1 == "Unit.OnUnitTurn" && Equals(e.Item2[0], ogreId));
+            Assert.Contains(events.Skip(turn).Take(stunned - turn), e => e.Item1 == "Unit.OnUnitClearStatusEffect");
+            Assert.DoesNotContain(events.Skip(turn).Take(stunned - turn), e => e.Item1 == "Unit.OnUnitUseAbility" || e.Item1 == "Placeable.OnUnitStartMove");
+        }
+
+        [Fact]
+        public void StatusEffectsCombineByNameOrGroupAndClearOnlyRemovableOnes()
+        {
+            var updates = new List<int>();
+            Play.Battle("Skirmish", (b, p) =>
+            {
+                if (updates.Count > 0 || Who(p)?.UniqueId != "Knight") return null;
+                var mage = U(b, "Mage");
+                var f = ((Player)b.Local).ObjectFactory;
+                int attack = Attack(mage), health = mage.Health;
+
+                mage.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Blessed"), mage);
+                Assert.Equal(attack + 3, Attack(mage));
+                mage.StatusEffects[0].Duration = 1;
+                mage.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Blessed"), mage);
+                Assert.Equal(2, mage.StatusEffects.Single().Duration);
+                var rage = new StatusEffect("Rage");
+                rage.UpdateValue("CombineGroup", "Attack");
+                rage.UpdateValue("MaxDuration", 5);
+                mage.ApplyStatusEffect(rage, mage);
+                Assert.Equal(5, mage.StatusEffects.Single().Duration);
+                Assert.Equal(attack + 3, Attack(mage));
+
+                mage.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Poison"), mage);
+                mage.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Poison"), mage);
+                Assert.Equal(4, mage.StatusEffects.Single(s => s.Name == "Poison").Stacks);
+                b.Context.EventHandler.OnAnyEvent += (e, a) => { if (e == "Unit.OnUnitApplyStatusEffect") updates.Add(0); };
+                mage.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Spiteful"), mage);
+                Assert.Empty(updates);
+                Assert.Equal(3, mage.StatusEffects.Count);
+
+                mage.ClearAllDebuffs();
+                Assert.Equal(new[] { "Blessed", "Spiteful" }, mage.StatusEffects.Select(s => s.Name));
+                mage.ClearAllBuffs();
+                Assert.Equal(attack, Attack(mage));
+                mage.ClearAllStatusEffects();
+                Assert.Equal("Spiteful", mage.StatusEffects.Single().Name);
+
+                mage.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Poison"), mage);
+                mage.Upkeep();
+                Assert.Equal(health - 2, mage.Health);
+                Assert.Equal(1, mage.StatusEffects.Single(s => s.Name == "Poison").Duration);
+                updates.Add(1);
+                return null;
+            });
+            Assert.NotEmpty(updates);
+        }
+
+        [Fact]
+        public void PassivesOfAStatusStealBuffsAndPoisonAttackers()
+        {
+            bool blessed = false, stolen = false;
+            var poison = new List<int>();
+            Play.Battle("Hex Den", (b, p) =>
+            {
+                var hero = Who(p);
+                var knight = U(b, "Knight");
+                var hexer = U(b, "Hexer");
+                if (hero == null || knight == null || hexer == null || poison.Count >= 3) return null;
+                if (!blessed && hero.UniqueId == "Cleric")
+                {
+                    var bless = Cast(p, "Bless", knight.Tile);
+                    blessed = bless != null;
+                    return bless ?? Cast(p, "Move", At(2, 0));
+                }
+                if (!blessed || hero.UniqueId != "Knight") return null;
+                if (Play.Cast(p, "Slash") == null)
+                {
+                    poison.Add(knight.StatusEffects.Single(s => s.Name == "Poison").Duration);
+                    return null;
+                }
+                if (poison.Count == 0) stolen = !knight.StatusEffects.Any() && hexer.StatusEffects.Any(s => s.Name == "Blessed");
+                else poison.Add(knight.StatusEffects.Single(s => s.Name == "Poison").Duration);
+                return Cast(p, "Slash", hexer.Tile);
+            });
+            Assert.True(stolen);
+            Assert.Equal(new[] { 2, 1, 1 }, poison);
+        }
+
+        [Fact]
+        public void ConditionsFilterAndBuffEffectsActOnTheRightUnit()
+        {
+            bool done = false;
+            Play.Battle("Skirmish", (b, p) =>
+            {
+                if (done || Who(p)?.UniqueId != "Knight") return null;
+                done = true;
+                var f = ((Player)b.Local).ObjectFactory;
+                var knight = U(b, "Knight");
+                var mage = U(b, "Mage");
+                var cleric = U(b, "Cleric");
+                int Gold() => b.Overworld.Gold;
+                mage.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Poison"), mage);
+                cleric.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Blessed"), cleric);
+
+                var has = Effect(knight, CE.TriggerType.OnKill, CE.ConditionType.TargetHasStatus, "Poison", CE.EffectType.AwardGold);
+                var hasNot = Effect(knight, CE.TriggerType.OnKill, CE.ConditionType.TargetDoesntHaveStatus, "Poison", CE.EffectType.AwardGold, 10);
+                var buff = Effect(knight, CE.TriggerType.OnKill, CE.ConditionType.TargetHasBuff, null, CE.EffectType.AwardGold, 100);
+                has.Trigger(null, mage);
+                hasNot.Trigger(null, mage);
+                buff.Trigger(null, mage);
+                Assert.Equal(1, Gold());
+                has.Trigger(null, cleric);
+                hasNot.Trigger(null, cleric);
+                buff.Trigger(null, cleric);
+                Assert.Equal(111, Gold());
+                Effect(knight, CE.TriggerType.OnKill, CE.ConditionType.Chance, null, CE.EffectType.AwardGold, 1000).Trigger(null, cleric);
+                Assert.Equal(111, Gold());
+
+                knight.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Blessed"), knight);
+                Effect(knight, CE.TriggerType.OnKill, null, null, CE.EffectType.RemoveBuffSelf).Trigger(null, cleric);
+                Assert.Empty(knight.StatusEffects);
+                Assert.Single(cleric.StatusEffects);
+                int attack = Attack(knight);
+                Effect(knight, CE.TriggerType.OnKill, null, null, CE.EffectType.StealBuffSelf).Trigger(null, cleric);
+                Assert.Empty(cleric.StatusEffects);
+                Assert.Equal("Blessed", knight.StatusEffects.Single().Name);
+                Assert.Equal(attack + 3, Attack(knight));
+                return null;
+            });
+            Assert.True(done);
+        }
+
+        [Fact]
+        public void AResistedStatusFiresTheResistTriggers()
+        {
+            var resisted = new List<object>();
+            int gold = -1;
+            var battle = Play.Battle("Hex Den", (b, p) =>
+            {
+                if (gold >= 0 || Who(p)?.UniqueId != "Knight") return null;
+                b.Context.EventHandler.OnAnyEvent += (e, a) => { if (e == "Unit.OnUnitResisted") resisted.Add(a[1]); };
+                var knight = U(b, "Knight");
+                Effect(knight, CE.TriggerType.OnTargetResist, null, null, CE.EffectType.AwardGold);
+                var strike = Play.Cast(p, "Venom Strike");
+                strike.ability.ValueOf<List<StatusEffectInflict>>("AppliedStatusEffects").ForEach(s => s.InflictChance = 1);
+                gold = 0;
+                return (strike, new object[] { U(b, "Hexer").Tile });
+            }, seed: 3);
+            Assert.NotEmpty(resisted);
+            Assert.All(resisted, r => Assert.Equal("Poison", r));
+            Assert.Equal(resisted.Count, battle.Overworld.Gold);
+        }
+
+        [Fact]
+        public void RunesFromDataAndLootAddTheirEffects()
+        {
+            foreach (var difficulty in new[] { 1, 2 })
+            {
+                List<CE.TriggerType> ogre = null, knight = null;
+                int mageAttack = -1, equipped = -1, unequipped = -1;
+                Play.Battle("Skirmish", (b, p) =>
+                {
+                    if (ogre != null) return null;
+                    ogre = U(b, "Ogre").ActiveCompositeEffects.Select(e => e.TriggerType).ToList();
+                    knight = U(b, "Knight").ActiveCompositeEffects.Select(e => e.TriggerType).ToList();
+                    var mage = (Hero)U(b, "Mage");
+                    mageAttack = Attack(mage);
+                    var rune = (Rune)b.Data.GetDefaultLoot("Rune of Fury");
+                    mage.EquipRune(rune);
+                    equipped = Attack(mage);
+                    mage.UnequipRune(rune.Id);
+                    unequipped = Attack(mage);
+                    KillTarget(b);
+                    return null;
+                }, difficulty);
+                Assert.Equal(difficulty == 1 ? new[] { CE.TriggerType.OnStart } : new[] { CE.TriggerType.OnStart, CE.TriggerType.OnTakingDamage }, ogre);
+                Assert.Equal(new[] { CE.TriggerType.OnStart }, knight);
+                Assert.Equal(mageAttack + 1, equipped);
+                Assert.Equal(mageAttack, unequipped);
+            }
+        }
+
+        [Fact]
+        public void ATileTypeWithAStatusGivesItOnEntryAndTakesItOnLeaving()
+        {
+            int stage = 0, burningOnEntry = 0, healthBefore = 0, healthAfterTick = 0;
+            bool clearedOnLeaving = false;
+            Play.Battle("Skirmish", (b, p) =>
+            {
+                var knight = U(b, "Knight");
+                if (Who(p) != knight || knight == null) return null;
+                var lava = At(3, 1);
+                if (stage == 0) { stage = 1; return Cast(p, "Move", lava); }
+                if (stage == 1)
+                {
+                    burningOnEntry = knight.StatusEffects.Count(s => s.Name == "Burning");
+                    lava.TileEffect.Apply(lava);
+                    burningOnEntry += 10 * (knight.StatusEffects.Count - 1);
+                    stage = 2;
+                    healthBefore = knight.Health;
+                    return null;
+                }
+                if (stage == 2)
+                {
+                    healthAfterTick = knight.Health;
+                    stage = 3;
+                    return Cast(p, "Move", At(4, 1));
+                }
+                if (stage == 3) { clearedOnLeaving = !knight.StatusEffects.Any(); stage = 4; }
+                return null;
+            });
+            Assert.Equal(1, burningOnEntry);
+            Assert.True(healthAfterTick <= healthBefore - 3);
+            Assert.True(clearedOnLeaving);
+        }
+
+        [Fact]
+        public void PathsStepAroundDamagingTiles()
+        {
+            bool done = false;
+            Play.Battle("Skirmish", (b, p) =>
+            {
+                if (done) return null;
+                done = true;
+                var lava = At(3, 1);
+                Assert.True(lava.TileEffect.IsDamaging);
+                Assert.Equal(-10000, lava.PathfinderValue);
+                var path = Pathfinder.GetPath(At(2, 0), At(4, 2), 100, (t1, t2) => true);
+                Assert.Equal(5, path.Count);
+                Assert.DoesNotContain(lava, path);
+                return null;
+            });
+        }
+
+        [Fact]
+        public void MinionsAreScaledElitifiedAndHeroesStartWithoutPower()
+        {
+            foreach (var difficulty in new[] { 1, 2 })
+            {
+                var seen = new Dictionary<string, (int health, int max, bool elite, int effects, string abilities)>();
+                int magePower = -1, attackFloor = -1;
+                Play.Battle("Skirmish", (b, p) =>
+                {
+                    if (seen.Count > 0) return null;
+                    foreach (var name in new[] { "Warlord", "Goblin", "Ogre" })
+                    {
+                        var u = U(b, name);
+                        seen[name] = (u.Health, u.MaxHealth, u.Elite, u.ActiveCompositeEffects.Count, string.Join(",", u.Abilities.Select(a => a.StaticId)));
+                    }
+                    magePower = ((Hero)U(b, "Mage")).Power;
+                    var goblin = U(b, "Goblin");
+                    goblin.AddModifier(new Nest.Core.Domain.Data.ValueModifier("Attack", 100, Nest.Core.Domain.Data.ValueModifier.AttributeChangeType.Subtraction));
+                    attackFloor = Attack(goblin);
+                    KillTarget(b);
+                    return null;
+                }, difficulty);
+                Assert.Equal(difficulty == 1 ? (37, 37, true, 2, "Stab,Cleave") : (48, 48, true, 2, ""), seen["Warlord"]);
+                Assert.Equal(difficulty == 1 ? (13, 13, false, 0, "Stab") : (16, 16, false, 0, "Stab,Cleave"), seen["Goblin"]);
+                Assert.Equal(difficulty == 1 ? (35, 35, false, 1, "Club") : (42, 42, false, 2, ""), seen["Ogre"]);
+                Assert.Equal(0, magePower);
+                Assert.Equal(0, attackFloor);
+            }
+        }
+    }
+}
