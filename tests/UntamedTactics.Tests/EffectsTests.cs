@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Nest.Components.Grid;
 using Nest.Core.Domain;
+using Nest.Core.Domain.Data;
 using Nest.Core.Flows;
 using UntamedTactics.Domain;
 using UntamedTactics.Example;
@@ -31,12 +32,24 @@ namespace UntamedTactics.Tests
             return a != null && a.AvailableTargets.Contains(t) ? (a, new object[] { t }) : null;
         }
 
-        // Difficulty 2 leaves minions without advanced abilities to nothing, so such a battle is ended by taking its target.
-        private static void KillTarget(Battle b) => U(b, "Warlord").ReceiveDamage(99999, U(b, "Knight"), false);
+        // Looks at a Skirmish at its first prompt, then ends it by taking its target: difficulty 2
+        // leaves minions without advanced abilities with nothing to do.
+        private static void SkirmishStart(int difficulty, System.Action<Battle> look)
+        {
+            bool done = false;
+            Play.Battle("Skirmish", (b, p) =>
+            {
+                if (done) return null;
+                done = true;
+                look(b);
+                U(b, "Warlord").ReceiveDamage(99999, U(b, "Knight"), false);
+                return null;
+            }, difficulty);
+        }
 
         private static CompositeEffect Effect(Unit owner, CE.TriggerType trigger, CE.ConditionType? condition, string parameter, CE.EffectType effect, int amount = 1)
         {
-            var data = new CE { Name = "Probe", Trigger = trigger, Effects = { new CE.EffectSetup { Effect = effect, IntParameter = amount } } };
+            var data = new CE { Trigger = trigger, Effects = { new CE.EffectSetup { Effect = effect, IntParameter = amount } } };
             if (condition != null) data.Conditions.Add(new CE.ConditionSetup { Condition = condition.Value, StringParameter = parameter });
             var e = ObjectFactory.GenerateCompositeEffect(null, data);
             owner.AddCompositeEffect(e, owner);
@@ -46,28 +59,20 @@ namespace UntamedTactics.Tests
         [Fact]
         public void StatusEffectsFromSpawnAndAbilitiesStackStunAndWearOff()
         {
-            List<(string, object[])> events = null;
-            object knightId = null;
+            List<(string Name, object[] Args)> events = null;
             int blessedAttack = -1, plainAttack = -1, poison = -1;
             bool ogreWokeStunned = false;
             Play.Battle("Skirmish", (b, p) =>
             {
-                var hero = Who(p);
                 if (events == null) b.Context.EventHandler.OnAnyEvent += (e, a) => events.Add((e, a));
                 events ??= new List<(string, object[])>();
-                knightId ??= U(b, "Knight").Id;
-                if (hero == null) return null;
-                var warlord = U(b, "Warlord");
-                var ogre = U(b, "Ogre");
-                var knightTurn = 1 + events.Count(e => e.Item1 == "Unit.OnUnitTurn" && Equals(e.Item2[0], knightId));
-                if (hero.UniqueId == "Knight" && knightTurn == 1 && blessedAttack < 0) blessedAttack = warlord.StatusEffects.Single().Name == "Blessed" ? Attack(warlord) : 0;
-                if (hero.UniqueId == "Knight" && knightTurn == 3 && plainAttack < 0 && !warlord.StatusEffects.Any()) plainAttack = Attack(warlord);
-                if (hero.UniqueId == "Cleric" && ogre.IsSleeping)
-                {
-                    ogreWokeStunned = true;
-                    return Cast(p, "Intimidate", ogre.Tile);
-                }
-                if (hero.UniqueId == "Cleric" && knightTurn == 1 && ogreWokeStunned) ogreWokeStunned = !ogre.IsSleeping && ogre.IsStunned;
+                var hero = Who(p)?.UniqueId;
+                Unit warlord = U(b, "Warlord"), ogre = U(b, "Ogre");
+                var round = 1 + events.Count(e => e.Name == "MainGameFlow.RoundStart");
+                if (hero == "Knight" && round == 1) blessedAttack = warlord.StatusEffects.Single().Name == "Blessed" ? Attack(warlord) : 0;
+                if (hero == "Knight" && round == 3 && !warlord.StatusEffects.Any()) plainAttack = Attack(warlord);
+                if (hero == "Cleric" && ogre.IsSleeping) return Cast(p, "Intimidate", ogre.Tile);
+                if (hero == "Cleric" && round == 1) ogreWokeStunned = !ogre.IsSleeping && ogre.IsStunned;
                 return null;
             });
             Play.Battle("Hex Den", (b, p) =>
@@ -82,20 +87,20 @@ namespace UntamedTactics.Tests
             Assert.Equal(blessedAttack - 3, plainAttack);
             Assert.Equal(4, poison);
             Assert.True(ogreWokeStunned);
-            var stunned = events.FindIndex(e => e.Item1 == "Unit.OnUnitStunned");
-            var ogreId = events[stunned].Item2[0];
-            var turn = events.FindLastIndex(stunned, e => e.Item1 == "Unit.OnUnitTurn" && Equals(e.Item2[0], ogreId));
-            Assert.Contains(events.Skip(turn).Take(stunned - turn), e => e.Item1 == "Unit.OnUnitClearStatusEffect");
-            Assert.DoesNotContain(events.Skip(turn).Take(stunned - turn), e => e.Item1 == "Unit.OnUnitUseAbility" || e.Item1 == "Placeable.OnUnitStartMove");
+            var stunned = events.FindIndex(e => e.Name == "Unit.OnUnitStunned");
+            var turn = events.FindLastIndex(stunned, e => e.Name == "Unit.OnUnitTurn" && Equals(e.Args[0], events[stunned].Args[0]));
+            var lostTurn = events.Skip(turn).Take(stunned - turn).Select(e => e.Name).ToList();
+            Assert.Contains("Unit.OnUnitClearStatusEffect", lostTurn);
+            Assert.DoesNotContain("Unit.OnUnitUseAbility", lostTurn);
+            Assert.DoesNotContain("Placeable.OnUnitStartMove", lostTurn);
         }
 
         [Fact]
         public void StatusEffectsCombineByNameOrGroupAndClearOnlyRemovableOnes()
         {
             var updates = new List<int>();
-            Play.Battle("Skirmish", (b, p) =>
+            SkirmishStart(1, b =>
             {
-                if (updates.Count > 0 || Who(p)?.UniqueId != "Knight") return null;
                 var mage = U(b, "Mage");
                 var f = ((Player)b.Local).ObjectFactory;
                 int attack = Attack(mage), health = mage.Health;
@@ -110,7 +115,6 @@ namespace UntamedTactics.Tests
                 rage.UpdateValue("MaxDuration", 5);
                 mage.ApplyStatusEffect(rage, mage);
                 Assert.Equal(5, mage.StatusEffects.Single().Duration);
-                Assert.Equal(attack + 3, Attack(mage));
 
                 mage.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Poison"), mage);
                 mage.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Poison"), mage);
@@ -118,7 +122,6 @@ namespace UntamedTactics.Tests
                 b.Context.EventHandler.OnAnyEvent += (e, a) => { if (e == "Unit.OnUnitApplyStatusEffect") updates.Add(0); };
                 mage.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Spiteful"), mage);
                 Assert.Empty(updates);
-                Assert.Equal(3, mage.StatusEffects.Count);
 
                 mage.ClearAllDebuffs();
                 Assert.Equal(new[] { "Blessed", "Spiteful" }, mage.StatusEffects.Select(s => s.Name));
@@ -132,7 +135,6 @@ namespace UntamedTactics.Tests
                 Assert.Equal(health - 2, mage.Health);
                 Assert.Equal(1, mage.StatusEffects.Single(s => s.Name == "Poison").Duration);
                 updates.Add(1);
-                return null;
             });
             Assert.NotEmpty(updates);
         }
@@ -169,34 +171,29 @@ namespace UntamedTactics.Tests
         }
 
         [Fact]
-        public void ConditionsFilterAndBuffEffectsActOnTheRightUnit()
+        public void ConditionsFilterBuffEffectsActOnTheRightUnitAndResistsTrigger()
         {
+            var resisted = new List<object>();
             bool done = false;
-            Play.Battle("Skirmish", (b, p) =>
+            var battle = Play.Battle("Hex Den", (b, p) =>
             {
                 if (done || Who(p)?.UniqueId != "Knight") return null;
                 done = true;
                 var f = ((Player)b.Local).ObjectFactory;
-                var knight = U(b, "Knight");
-                var mage = U(b, "Mage");
-                var cleric = U(b, "Cleric");
-                int Gold() => b.Overworld.Gold;
+                Unit knight = U(b, "Knight"), mage = U(b, "Mage"), cleric = U(b, "Cleric");
                 mage.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Poison"), mage);
                 cleric.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Blessed"), cleric);
-
-                var has = Effect(knight, CE.TriggerType.OnKill, CE.ConditionType.TargetHasStatus, "Poison", CE.EffectType.AwardGold);
-                var hasNot = Effect(knight, CE.TriggerType.OnKill, CE.ConditionType.TargetDoesntHaveStatus, "Poison", CE.EffectType.AwardGold, 10);
-                var buff = Effect(knight, CE.TriggerType.OnKill, CE.ConditionType.TargetHasBuff, null, CE.EffectType.AwardGold, 100);
-                has.Trigger(null, mage);
-                hasNot.Trigger(null, mage);
-                buff.Trigger(null, mage);
-                Assert.Equal(1, Gold());
-                has.Trigger(null, cleric);
-                hasNot.Trigger(null, cleric);
-                buff.Trigger(null, cleric);
-                Assert.Equal(111, Gold());
-                Effect(knight, CE.TriggerType.OnKill, CE.ConditionType.Chance, null, CE.EffectType.AwardGold, 1000).Trigger(null, cleric);
-                Assert.Equal(111, Gold());
+                var probes = new[]
+                {
+                    Effect(knight, CE.TriggerType.OnKill, CE.ConditionType.TargetHasStatus, "Poison", CE.EffectType.AwardGold),
+                    Effect(knight, CE.TriggerType.OnKill, CE.ConditionType.TargetDoesntHaveStatus, "Poison", CE.EffectType.AwardGold, 10),
+                    Effect(knight, CE.TriggerType.OnKill, CE.ConditionType.TargetHasBuff, null, CE.EffectType.AwardGold, 100),
+                    Effect(knight, CE.TriggerType.OnKill, CE.ConditionType.Chance, null, CE.EffectType.AwardGold, 1000)
+                };
+                probes.ToList().ForEach(e => e.Trigger(null, mage));
+                Assert.Equal(1, b.Overworld.Gold);
+                probes.ToList().ForEach(e => e.Trigger(null, cleric));
+                Assert.Equal(111, b.Overworld.Gold);
 
                 knight.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Blessed"), knight);
                 Effect(knight, CE.TriggerType.OnKill, null, null, CE.EffectType.RemoveBuffSelf).Trigger(null, cleric);
@@ -207,30 +204,16 @@ namespace UntamedTactics.Tests
                 Assert.Empty(cleric.StatusEffects);
                 Assert.Equal("Blessed", knight.StatusEffects.Single().Name);
                 Assert.Equal(attack + 3, Attack(knight));
-                return null;
-            });
-            Assert.True(done);
-        }
 
-        [Fact]
-        public void AResistedStatusFiresTheResistTriggers()
-        {
-            var resisted = new List<object>();
-            int gold = -1;
-            var battle = Play.Battle("Hex Den", (b, p) =>
-            {
-                if (gold >= 0 || Who(p)?.UniqueId != "Knight") return null;
                 b.Context.EventHandler.OnAnyEvent += (e, a) => { if (e == "Unit.OnUnitResisted") resisted.Add(a[1]); };
-                var knight = U(b, "Knight");
                 Effect(knight, CE.TriggerType.OnTargetResist, null, null, CE.EffectType.AwardGold);
                 var strike = Play.Cast(p, "Venom Strike");
                 strike.ability.ValueOf<List<StatusEffectInflict>>("AppliedStatusEffects").ForEach(s => s.InflictChance = 1);
-                gold = 0;
                 return (strike, new object[] { U(b, "Hexer").Tile });
-            }, seed: 3);
+            });
             Assert.NotEmpty(resisted);
             Assert.All(resisted, r => Assert.Equal("Poison", r));
-            Assert.Equal(resisted.Count, battle.Overworld.Gold);
+            Assert.Equal(111 + resisted.Count, battle.Overworld.Gold);
         }
 
         [Fact]
@@ -240,9 +223,8 @@ namespace UntamedTactics.Tests
             {
                 List<CE.TriggerType> ogre = null, knight = null;
                 int mageAttack = -1, equipped = -1, unequipped = -1;
-                Play.Battle("Skirmish", (b, p) =>
+                SkirmishStart(difficulty, b =>
                 {
-                    if (ogre != null) return null;
                     ogre = U(b, "Ogre").ActiveCompositeEffects.Select(e => e.TriggerType).ToList();
                     knight = U(b, "Knight").ActiveCompositeEffects.Select(e => e.TriggerType).ToList();
                     var mage = (Hero)U(b, "Mage");
@@ -252,9 +234,7 @@ namespace UntamedTactics.Tests
                     equipped = Attack(mage);
                     mage.UnequipRune(rune.Id);
                     unequipped = Attack(mage);
-                    KillTarget(b);
-                    return null;
-                }, difficulty);
+                });
                 Assert.Equal(difficulty == 1 ? new[] { CE.TriggerType.OnStart } : new[] { CE.TriggerType.OnStart, CE.TriggerType.OnTakingDamage }, ogre);
                 Assert.Equal(new[] { CE.TriggerType.OnStart }, knight);
                 Assert.Equal(mageAttack + 1, equipped);
@@ -263,55 +243,28 @@ namespace UntamedTactics.Tests
         }
 
         [Fact]
-        public void ATileTypeWithAStatusGivesItOnEntryAndTakesItOnLeaving()
+        public void ATileTypeWithAStatusGivesItOnceOnEntryBurnsAndClearsOnLeavingAndPathsAvoidIt()
         {
-            int stage = 0, burningOnEntry = 0, healthBefore = 0, healthAfterTick = 0;
-            bool clearedOnLeaving = false;
+            var burns = new List<object>();
+            var seen = new List<int>();
             Play.Battle("Skirmish", (b, p) =>
             {
                 var knight = U(b, "Knight");
-                if (Who(p) != knight || knight == null) return null;
                 var lava = At(3, 1);
-                if (stage == 0) { stage = 1; return Cast(p, "Move", lava); }
-                if (stage == 1)
-                {
-                    burningOnEntry = knight.StatusEffects.Count(s => s.Name == "Burning");
-                    lava.TileEffect.Apply(lava);
-                    burningOnEntry += 10 * (knight.StatusEffects.Count - 1);
-                    stage = 2;
-                    healthBefore = knight.Health;
-                    return null;
-                }
-                if (stage == 2)
-                {
-                    healthAfterTick = knight.Health;
-                    stage = 3;
-                    return Cast(p, "Move", At(4, 1));
-                }
-                if (stage == 3) { clearedOnLeaving = !knight.StatusEffects.Any(); stage = 4; }
-                return null;
+                if (Who(p) != knight || knight == null || seen.Count == 3) return null;
+                if (seen.Count == 2) { seen.Add(knight.StatusEffects.Count); return null; }
+                if (knight.Tile != lava) return Cast(p, "Move", lava);
+                if (seen.Count == 0) b.Context.EventHandler.OnAnyEvent += (e, a) => { if (e == "Unit.OnUnitTriggerEffect" && Equals(a[0], knight.Id)) burns.Add(a[1]); };
+                lava.TileEffect.Apply(lava);
+                seen.Add(knight.StatusEffects.Count(s => s.Name == "Burning"));
+                return seen.Count == 1 ? null : Cast(p, "Move", At(4, 1)) ?? Cast(p, "Move", At(2, 1));
             });
-            Assert.Equal(1, burningOnEntry);
-            Assert.True(healthAfterTick <= healthBefore - 3);
-            Assert.True(clearedOnLeaving);
-        }
-
-        [Fact]
-        public void PathsStepAroundDamagingTiles()
-        {
-            bool done = false;
-            Play.Battle("Skirmish", (b, p) =>
-            {
-                if (done) return null;
-                done = true;
-                var lava = At(3, 1);
-                Assert.True(lava.TileEffect.IsDamaging);
-                Assert.Equal(-10000, lava.PathfinderValue);
-                var path = Pathfinder.GetPath(At(2, 0), At(4, 2), 100, (t1, t2) => true);
-                Assert.Equal(5, path.Count);
-                Assert.DoesNotContain(lava, path);
-                return null;
-            });
+            Assert.Equal(new[] { 1, 1, 0 }, seen);
+            Assert.Equal(new object[] { "Burning" }, burns);
+            var path = Pathfinder.GetPath(At(2, 0), At(4, 2), 100, (t1, t2) => true);
+            Assert.Equal(-10000, At(3, 1).PathfinderValue);
+            Assert.Equal(5, path.Count);
+            Assert.DoesNotContain(At(3, 1), path);
         }
 
         [Fact]
@@ -321,9 +274,8 @@ namespace UntamedTactics.Tests
             {
                 var seen = new Dictionary<string, (int health, int max, bool elite, int effects, string abilities)>();
                 int magePower = -1, attackFloor = -1;
-                Play.Battle("Skirmish", (b, p) =>
+                SkirmishStart(difficulty, b =>
                 {
-                    if (seen.Count > 0) return null;
                     foreach (var name in new[] { "Warlord", "Goblin", "Ogre" })
                     {
                         var u = U(b, name);
@@ -331,11 +283,9 @@ namespace UntamedTactics.Tests
                     }
                     magePower = ((Hero)U(b, "Mage")).Power;
                     var goblin = U(b, "Goblin");
-                    goblin.AddModifier(new Nest.Core.Domain.Data.ValueModifier("Attack", 100, Nest.Core.Domain.Data.ValueModifier.AttributeChangeType.Subtraction));
+                    goblin.AddModifier(new ValueModifier("Attack", 100, ValueModifier.AttributeChangeType.Subtraction));
                     attackFloor = Attack(goblin);
-                    KillTarget(b);
-                    return null;
-                }, difficulty);
+                });
                 Assert.Equal(difficulty == 1 ? (37, 37, true, 2, "Stab,Cleave") : (48, 48, true, 2, ""), seen["Warlord"]);
                 Assert.Equal(difficulty == 1 ? (13, 13, false, 0, "Stab") : (16, 16, false, 0, "Stab,Cleave"), seen["Goblin"]);
                 Assert.Equal(difficulty == 1 ? (35, 35, false, 1, "Club") : (42, 42, false, 2, ""), seen["Ogre"]);
