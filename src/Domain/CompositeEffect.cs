@@ -453,10 +453,10 @@ namespace UntamedTactics.Domain
                     hasEffect = true;
                     break;
                 case CompositeEffectData.EffectType.ClearDebuff:
-                    if (target.StatusEffects.Any())
+                    if (target.StatusEffects.Any(s => !s.IsBuff))
                     {
-                        // One status is picked at random and cleared by its Id.
-                        target.ClearStatusEffect(target.StatusEffects.Randomize().First().Id);
+                        // One debuff is picked at random and cleared by its Id.
+                        target.ClearStatusEffect(target.StatusEffects.Where(s => !s.IsBuff).Randomize().First().Id);
                         hasEffect = true;
                     }
                     break;
@@ -507,9 +507,9 @@ namespace UntamedTactics.Domain
                     }
                     break;
                 case CompositeEffectData.EffectType.ClearDebuffSelf:
-                    if (UnitOwner.StatusEffects.Any())
+                    if (UnitOwner.StatusEffects.Any(s => !s.IsBuff))
                     {
-                        UnitOwner.ClearStatusEffect(UnitOwner.StatusEffects.Randomize().First().Id);
+                        UnitOwner.ClearStatusEffect(UnitOwner.StatusEffects.Where(s => !s.IsBuff).Randomize().First().Id);
                         hasEffect = true;
                     }
                     break;

@@ -204,6 +204,10 @@ namespace UntamedTactics.Tests
                 Assert.Empty(cleric.StatusEffects);
                 Assert.Equal("Blessed", knight.StatusEffects.Single().Name);
                 Assert.Equal(attack + 3, Attack(knight));
+                knight.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Poison"), knight);
+                Effect(knight, CE.TriggerType.OnKill, null, null, CE.EffectType.ClearDebuffSelf).Trigger(null, cleric);
+                Effect(knight, CE.TriggerType.OnKill, null, null, CE.EffectType.ClearDebuff).Trigger(null, knight);
+                Assert.Equal("Blessed", knight.StatusEffects.Single().Name);
 
                 b.Context.EventHandler.OnAnyEvent += (e, a) => { if (e == "Unit.OnUnitResisted") resisted.Add(a[1]); };
                 Effect(knight, CE.TriggerType.OnTargetResist, null, null, CE.EffectType.AwardGold);
