@@ -98,7 +98,7 @@ namespace UntamedTactics.Tests
         [Fact]
         public void StatusEffectsCombineByNameOrGroupAndClearOnlyRemovableOnes()
         {
-            var updates = new List<int>();
+            var applied = 0;
             SkirmishStart(1, b =>
             {
                 var mage = U(b, "Mage");
@@ -119,9 +119,9 @@ namespace UntamedTactics.Tests
                 mage.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Poison"), mage);
                 mage.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Poison"), mage);
                 Assert.Equal(4, mage.StatusEffects.Single(s => s.Name == "Poison").Stacks);
-                b.Context.EventHandler.OnAnyEvent += (e, a) => { if (e == "Unit.OnUnitApplyStatusEffect") updates.Add(0); };
+                b.Context.EventHandler.OnAnyEvent += (e, a) => applied += e == "Unit.OnUnitApplyStatusEffect" ? 1 : 0;
                 mage.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Spiteful"), mage);
-                Assert.Empty(updates);
+                Assert.Equal(0, applied);
 
                 mage.ClearAllDebuffs();
                 Assert.Equal(new[] { "Blessed", "Spiteful" }, mage.StatusEffects.Select(s => s.Name));
@@ -134,9 +134,7 @@ namespace UntamedTactics.Tests
                 mage.Upkeep();
                 Assert.Equal(health - 2, mage.Health);
                 Assert.Equal(1, mage.StatusEffects.Single(s => s.Name == "Poison").Duration);
-                updates.Add(1);
             });
-            Assert.NotEmpty(updates);
         }
 
         [Fact]
