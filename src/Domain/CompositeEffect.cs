@@ -183,9 +183,9 @@ namespace UntamedTactics.Domain
                 case CompositeEffectData.ConditionType.TargetHasStatus:
                     return target.StatusEffects.Any(s => s.Name == condition.StringParameter);
                 case CompositeEffectData.ConditionType.TargetDoesntHaveStatus:
-                    return target.StatusEffects.Any(s => s.Name == condition.StringParameter);
+                    return !target.StatusEffects.Any(s => s.Name == condition.StringParameter);
                 case CompositeEffectData.ConditionType.TargetHasBuff:
-                    return target.StatusEffects.Any(s => !s.IsBuff);
+                    return target.StatusEffects.Any(s => s.IsBuff);
                 case CompositeEffectData.ConditionType.OutOfRange:
                     return target.coords.Value.GetHamiltonianDistance(UnitOwner.coords.Value) >= condition.IntParameter;
             }
@@ -453,10 +453,10 @@ namespace UntamedTactics.Domain
                     hasEffect = true;
                     break;
                 case CompositeEffectData.EffectType.ClearDebuff:
-                    if (target.StatusEffects.Any())
+                    if (target.StatusEffects.Any(s => !s.IsBuff))
                     {
-                        // One status is picked at random and cleared by its Id.
-                        target.ClearStatusEffect(target.StatusEffects.Randomize().First().Id);
+                        // One debuff is picked at random and cleared by its Id.
+                        target.ClearStatusEffect(target.StatusEffects.Where(s => !s.IsBuff).Randomize().First().Id);
                         hasEffect = true;
                     }
                     break;
@@ -480,7 +480,7 @@ namespace UntamedTactics.Domain
                     var buffsSelf = UnitOwner.StatusEffects.Where(s => s.IsBuff).ToList();
                     if (buffsSelf.Any())
                     {
-                        target.ClearStatusEffect(buffsSelf.Randomize().First().Id);
+                        UnitOwner.ClearStatusEffect(buffsSelf.Randomize().First().Id);
                         hasEffect = true;
                     }
                     break;
@@ -497,17 +497,19 @@ namespace UntamedTactics.Domain
                     }
                     break;
                 case CompositeEffectData.EffectType.StealBuffSelf:
-                    var stealBuffsSelf = UnitOwner.StatusEffects.Where(s => s.IsBuff).ToList();
+                    var stealBuffsSelf = target.StatusEffects.Where(s => s.IsBuff).ToList();
                     if (stealBuffsSelf.Any())
                     {
-                        target.ClearStatusEffect(stealBuffsSelf.Randomize().First().Id);
+                        var stolen = stealBuffsSelf.Randomize().First();
+                        target.ClearStatusEffect(stolen.Id);
+                        UnitOwner.ApplyStatusEffect(stolen, UnitOwner);
                         hasEffect = true;
                     }
                     break;
                 case CompositeEffectData.EffectType.ClearDebuffSelf:
-                    if (UnitOwner.StatusEffects.Any())
+                    if (UnitOwner.StatusEffects.Any(s => !s.IsBuff))
                     {
-                        UnitOwner.ClearStatusEffect(UnitOwner.StatusEffects.Randomize().First().Id);
+                        UnitOwner.ClearStatusEffect(UnitOwner.StatusEffects.Where(s => !s.IsBuff).Randomize().First().Id);
                         hasEffect = true;
                     }
                     break;
