@@ -288,9 +288,9 @@ namespace UntamedTactics.Tests
                     goblin.AddModifier(new ValueModifier("Attack", 100, ValueModifier.AttributeChangeType.Subtraction));
                     attackFloor = Attack(goblin);
                 });
-                Assert.Equal(difficulty == 1 ? (37, 37, true, 2, "Stab,Cleave") : (48, 48, true, 2, ""), seen["Warlord"]);
+                Assert.Equal(difficulty == 1 ? (37, 37, true, 2, "Stab,Cleave") : (48, 48, true, 2, "Stab,Cleave"), seen["Warlord"]);
                 Assert.Equal(difficulty == 1 ? (13, 13, false, 0, "Stab") : (16, 16, false, 0, "Stab,Cleave"), seen["Goblin"]);
-                Assert.Equal(difficulty == 1 ? (35, 35, false, 1, "Club") : (42, 42, false, 2, ""), seen["Ogre"]);
+                Assert.Equal(difficulty == 1 ? (35, 35, false, 1, "Club") : (42, 42, false, 2, "Club"), seen["Ogre"]);
                 Assert.Equal(0, magePower);
                 Assert.Equal(0, attackFloor);
             }
