@@ -56,7 +56,12 @@ namespace UntamedTactics.Example
                     return (response.Actions.FirstOrDefault(a => a is EndTurnAction) ?? response.Actions[0], new object[0]);
                 var words = System.Text.RegularExpressions.Regex.Matches(line, "\"[^\"]*\"|\\S+").Select(m => m.Value.Trim('"')).ToArray();
                 if (words.Length > 0 && int.TryParse(words[0], out var n) && n >= 0 && n < response.Actions.Count)
-                    return (response.Actions[n], words.Skip(1).Select(w => int.TryParse(w, out var v) ? (object)v : w).ToArray());
+                {
+                    if (words.Length > 1 || !response.Actions[n].RequiresTarget)
+                        return (response.Actions[n], words.Skip(1).Select(w => int.TryParse(w, out var v) ? (object)v : w).ToArray());
+                    Console.WriteLine("This action needs a target.");
+                    continue;
+                }
                 Console.WriteLine($"Choose an action from 0 to {response.Actions.Count - 1}.");
             }
         }
