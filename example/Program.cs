@@ -20,10 +20,10 @@ namespace UntamedTactics.Example
         public static int Main(string[] args)
         {
             var name = args.Length > 0 ? args[0] : "Skirmish";
-            battle = Battle.Create(name, args.Length > 1 ? int.Parse(args[1]) : 1);
+            var data = Overworld.GameDataController.Load(Battle.DataPath);
+            battle = Battle.Create(name, args.Length > 1 ? int.Parse(args[1]) : 1, data);
             if (battle == null)
             {
-                var data = Overworld.GameDataController.Load(Battle.DataPath);
                 Console.WriteLine($"Unknown encounter '{name}'. Encounters: {string.Join(", ", data.EncounterNames)}");
                 return 1;
             }

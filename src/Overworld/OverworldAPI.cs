@@ -77,7 +77,7 @@ namespace UntamedTactics.Overworld.Domain
         public void EquipItem(Item item, int heroId)
         {
             var hero = FindHero(heroId);
-            if (hero != null && !hero.Items.Any(i => i == item || i.Id == item.Id)) hero.Items.Add(item);
+            if (hero != null && !hero.Items.Any(i => i.Id == item.Id)) hero.Items.Add(item);
         }
 
         public void UnequipItem(int itemId, int heroId)

@@ -17,7 +17,7 @@ public class NestObject : DataBucket
 
     public PlayerActor Owner { get; set; }
 
-    public void Trigger<T>(params object[] a) where T : Delegate => Context?.Trigger<T>(this, a ?? new object[1]);
+    public void Trigger<T>(params object[] a) where T : Delegate => Context?.Trigger<T>(this, a);
     public void Destroy() => Context?.DestroyNestObject(this);
 
     protected virtual void OnCreate() { }
