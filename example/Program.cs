@@ -5,6 +5,7 @@ using Nest.Core.Domain;
 using Nest.Core.Flows;
 using UntamedTactics.Domain;
 using UntamedTactics.PlayerActions;
+using DesignHero = UntamedTactics.Overworld.Domain.GameDesign.Battle.Hero;
 
 namespace UntamedTactics.Example
 {
@@ -17,11 +18,22 @@ namespace UntamedTactics.Example
     {
         private static Battle battle;
 
+        /// <summary>
+        /// The parley effects that Unit.ParleyEffectUsed carries out itself, without the data file.
+        /// </summary>
+        private static readonly string[] Remarks = { "Charming Joke", "Charming Joke 2", "Charming Joke +", "Hilarious Joke", "Charming Joke + 2", "Hilarious Joke 2", "Seductive Remark", "Seductive Remark 2" };
+
         public static int Main(string[] args)
         {
             var name = args.Length > 0 ? args[0] : "Skirmish";
             var data = Overworld.GameDataController.Load(Battle.DataPath);
-            battle = Battle.Create(name, args.Length > 1 ? int.Parse(args[1]) : 1, data);
+            var difficulty = 1;
+            if (args.Length > 1 && !(int.TryParse(args[1], out difficulty) && difficulty >= 0 && difficulty <= 3))
+            {
+                Console.WriteLine($"Difficulty '{args[1]}' is not a number from 0 to 3.");
+                return 1;
+            }
+            battle = Battle.Create(name, difficulty, data);
             if (battle == null)
             {
                 Console.WriteLine($"Unknown encounter '{name}'. Encounters: {string.Join(", ", data.EncounterNames)}");
@@ -57,13 +69,36 @@ namespace UntamedTactics.Example
                 var words = System.Text.RegularExpressions.Regex.Matches(line, "\"[^\"]*\"|\\S+").Select(m => m.Value.Trim('"')).ToArray();
                 if (words.Length > 0 && int.TryParse(words[0], out var n) && n >= 0 && n < response.Actions.Count)
                 {
-                    if (words.Length > 1 || !response.Actions[n].RequiresTarget)
-                        return (response.Actions[n], words.Skip(1).Select(w => int.TryParse(w, out var v) ? (object)v : w).ToArray());
-                    Console.WriteLine("This action needs a target.");
+                    var parameters = words.Skip(1).Select(w => int.TryParse(w, out var v) ? (object)v : w).ToArray();
+                    var problem = Problem(response.Actions[n], parameters);
+                    if (problem == null)
+                        return (response.Actions[n], parameters);
+                    Console.WriteLine(problem);
                     continue;
                 }
                 Console.WriteLine($"Choose an action from 0 to {response.Actions.Count - 1}.");
             }
+        }
+
+        /// <summary>
+        /// What the line lacks for the action, or names that the action doesn't offer; null when
+        /// the action can take it.
+        /// </summary>
+        private static string Problem(PlayerAction a, object[] p)
+        {
+            var hero = battle.Local.OriginalHeroes.FirstOrDefault(h => p.Length > 0 && h.OverworldId.Equals(p[0]));
+            var party = battle.Overworld.Heroes.FirstOrDefault(h => h.Id == hero?.OverworldId);
+            return a switch
+            {
+                _ when a.RequiresTarget && !a.AvailableTargets.Any(t => p.Length > 0 && t.Id.Equals(p[0])) => "This action needs one of its listed targets.",
+                ParleyAction when p.Length < 3 || !(p[2] is int) => "Parley needs a minion tile, an effect and a level.",
+                ParleyAction when battle.Data.GetDefaultAbility(p[1].ToString()) == null && !Remarks.Contains(p[1].ToString()) => $"The data file holds no effect '{p[1]}'.",
+                LootItemAction or LootRuneAction or LootGemAction or LootTomeAction when hero == null => "Give the OW id of a party hero.",
+                LootItemAction when p.Length > 1 && party?.Items.Any(i => i.Id.Equals(p[1])) != true => "That hero holds no such item.",
+                LootRuneAction when p.Length > 1 && party?.Runes.Any(r => r.Id.Equals(p[1])) != true => "That hero holds no such rune.",
+                LootGemAction when !hero.Abilities.Any(ab => p.Length > 1 && ab.StaticId == p[1].ToString()) => "Give an ability name of that hero.",
+                _ => null
+            };
         }
 
         private static string Describe(PlayerAction a)
@@ -72,14 +107,22 @@ namespace UntamedTactics.Example
             {
                 ActivateUnitAbility u => $"{a.Name} {u.ability.StaticId} (cost {u.ability.PowerCost})",
                 SellLootAction s => $"{a.Name} {s.Item.Value.Name} for {s.Item.Value.SellPrice}",
-                LootItemAction l => $"{a.Name} {l.Item.Value.Name} [hero OW id, item to replace]",
-                LootRuneAction l => $"{a.Name} {l.Rune.Value.Name} [hero OW id, rune to replace]",
+                LootItemAction l => $"{a.Name} {l.Item.Value.Name} [hero OW id, item to replace]{Held(h => h.Items)}",
+                LootRuneAction l => $"{a.Name} {l.Rune.Value.Name} [hero OW id, rune to replace]{Held(h => h.Runes)}",
                 LootGemAction l => $"{a.Name} {l.Gem.Value.Name} [hero OW id, ability name]",
                 LootTomeAction l => $"{a.Name} {l.Tome.Value.Name} [hero OW id]",
                 LootResourceAction l => $"{a.Name} {l.LootItem.Value.Name}",
                 ParleyAction => $"{a.Name} [minion tile, effect, level]",
                 _ => a.Name
             };
+        }
+
+        /// <summary>
+        /// Each party hero's items or runes, id and name, for the second param of a loot keep.
+        /// </summary>
+        private static string Held(Func<DesignHero, IEnumerable<Nest.Core.Domain.Data.DataObject>> held)
+        {
+            return string.Concat(battle.Overworld.Heroes.Select(h => $"; OW#{h.Id} {h.Name}: {string.Join(", ", held(h).Select(o => $"{o.Id} {o.Name}"))}"));
         }
 
         private static void PrintBoard()
