@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Nest.Core.Domain;
+using UntamedTactics.BonusObjectives;
 using UntamedTactics.Domain;
 using UntamedTactics.Overworld;
 using UntamedTactics.Overworld.Domain;
@@ -41,8 +42,15 @@ namespace UntamedTactics.Example
             Overworld = new OverworldAPI(CurrentSession, new LootController(data.GameDesign));
             Flow = new MainGameFlow(Context, this, data, Overworld, encounter);
             var bonus = data.GetBonusObjective(encounter.Name);
-            if (bonus != null)
-                Context.EventHandler.Subscribe<MainGameFlow.BattleStart>(_ => BonusObjective = (BonusObjective)Activator.CreateInstance(Type.GetType($"UntamedTactics.BonusObjectives.{bonus}, UntamedTactics", true), Context, Local));
+            if (bonus == null) return;
+            Context.EventHandler.Subscribe<MainGameFlow.BattleStart>(_ => BonusObjective = (BonusObjective)Activator.CreateInstance(Type.GetType($"UntamedTactics.BonusObjectives.{bonus}, UntamedTactics", true), Context, Local));
+            // Persistent tracks nothing itself: the overworld sets it on a win in which none of
+            // the local player's heroes died.
+            Context.EventHandler.Subscribe<MainGameFlow.BattleEnd>(won =>
+            {
+                if (won && BonusObjective is BonusObjectiveNoDeaths && Local.OriginalHeroes.All(h => h.Health > 0))
+                    BonusObjective.UpdateProgress(BonusObjective.ProgressGoal);
+            });
         }
 
         /// <summary>

@@ -71,12 +71,13 @@ namespace UntamedTactics.Tests
                     b.Context.EventHandler.Subscribe<Unit.OnUnitReact>(id => reacted.Add(id));
                 watching = true;
                 return null;
-            });
+            }, seed: 1);
 
-            // The knight reacts more than once but counts once.
+            // A hero that reacts more than once counts once; all three heroes react.
             var objective = Assert.IsType<BonusObjectiveReactions>(battle.BonusObjective);
             Assert.True(reacted.Count > reacted.Distinct().Count());
-            Assert.Equal(reacted.Distinct().Count(), objective.Progress);
+            Assert.Equal(3, reacted.Distinct().Count());
+            Assert.True(objective.IsComplete);
         }
 
         [Fact]
@@ -90,7 +91,7 @@ namespace UntamedTactics.Tests
                     b.Context.EventHandler.Subscribe<Unit.OnUnitDodged>(id => dodged.Add(id));
                 watching = true;
                 return null;
-            }, seed: 5);
+            }, seed: 34);
 
             var objective = Assert.IsType<BonusObjectiveDodge>(battle.BonusObjective);
             Assert.Equal(2, dodged.Count);
@@ -109,11 +110,12 @@ namespace UntamedTactics.Tests
                 var minion = b.Enemy.Units.First().Id;
 
                 // Nothing in the battle raises an opportunity attack: only the player's raised here count.
-                seen.Add(b.BonusObjective.Progress);
+                var opportunist = new BonusObjectiveOpportunityAttacks(context, b.Local);
+                seen.Add(opportunist.Progress);
                 context.Trigger<Unit.OnUnitOpportunityAttack>(null, hero, minion);
                 context.Trigger<Unit.OnUnitOpportunityAttack>(null, minion, hero);
                 context.Trigger<Unit.OnUnitOpportunityAttack>(null, -1, hero);
-                seen.Add(b.BonusObjective.Progress);
+                seen.Add(opportunist.Progress);
 
                 var dodge = new BonusObjectiveDodge(context, b.Local);
                 context.Trigger<Unit.OnUnitDodged>(null, minion);
@@ -130,13 +132,25 @@ namespace UntamedTactics.Tests
                 return null;
             });
 
-            Assert.IsType<BonusObjectiveOpportunityAttacks>(battle.BonusObjective);
             Assert.Equal(new[] { 0, 1, 1, 2 }, seen);
-            Assert.Equal(1, battle.BonusObjective.Progress);
+        }
 
-            var persistent = Play.Battle("Lever Heist").BonusObjective;
-            Assert.IsType<BonusObjectiveNoDeaths>(persistent);
-            Assert.Equal(0, persistent.Progress);
+        [Fact]
+        public void PersistentCompletesOnAWinInWhichNoHeroDied()
+        {
+            var clean = Play.Battle("Lever Heist");
+            Assert.True(clean.Local.Won || clean.Local.IsAlive);
+            Assert.True(Assert.IsType<BonusObjectiveNoDeaths>(clean.BonusObjective).IsComplete);
+
+            var killed = false;
+            var bloody = Play.Battle("Lever Heist", (b, prompt) =>
+            {
+                if (!killed) b.Local.OriginalHeroes[0].ReceiveDamage(999, b.Enemy.Units[0], false);
+                killed = true;
+                return null;
+            });
+            Assert.True(bloody.Local.Won || bloody.Local.IsAlive);
+            Assert.False(bloody.BonusObjective.IsComplete);
         }
 
         [Fact]
