@@ -246,14 +246,10 @@ namespace UntamedTactics.Domain
                         {
                             usedAbilities.Add(ability.StaticId);
                             
-                            // A negative PowerCost drains all remaining Power instead of adding
-                            // it; a cost of 2 at Power 4 leaves 2.
-                            if(ability.PowerCost >= 0)
-                                AdjustPower(-ability.PowerCost);
-                            else
-                            {
+                            // UseOnTile has taken the cost once: a cost of 2 at Power 4 leaves 2.
+                            // A negative PowerCost drains all remaining Power instead of adding it.
+                            if(ability.PowerCost < 0)
                                 Power = 0;
-                            }
                             
                             CastAbility(ability);
                             // Removing from Items while it is iterated is avoided only because

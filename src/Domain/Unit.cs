@@ -743,7 +743,7 @@ namespace UntamedTactics.Domain
 
         public void React(Unit source = null)
         {
-            if (IsStunned || Reactions <= 0 || Reaction == null) return;
+            if (IsStunned || Reactions <= 0 || Reaction == null || !IsAlive) return;
             if (source == null) return;
             if (source.Id == Id) return;
             // No reaction is made to a unit that is itself in the middle of reacting. This stops

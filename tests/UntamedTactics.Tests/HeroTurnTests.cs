@@ -290,9 +290,11 @@ namespace UntamedTactics.Tests
             Run("Skirmish",
                 ("Knight", Listen(events, Cast("Move", 22, b => (spider, knight) = (U(b, "Spider").Id, H(b, "Knight").Id)))),
                 ("Knight", Cast("Hook", 33)),
-                ("Knight", Cast("Venom Strike", 33)),
+                ("Knight", Cast("Venom Strike", 33, b => U(b, "Spider").Reactions = 1)),
                 ("Knight", Check((b, p) =>
                 {
+                    // The spider, killed by the strike with a reaction left, makes no reaction.
+                    Assert.Contains(events, e => e.evt == "Unit.OnUnitDeath" && (int)e.args[0] == spider);
                     Assert.Single(events, e => e.evt == "Unit.OnUnitReact" && (int)e.args[0] == spider);
                     Assert.DoesNotContain(events, e => e.evt == "Unit.OnUnitReact" && (int)e.args[0] == knight);
                     events.Clear();
@@ -326,7 +328,7 @@ namespace UntamedTactics.Tests
                 })),
                 ("Knight", Check((b, p) => power.Add(knight.Power))),
                 ("Knight", Check((b, p) => power.Add(knight.Power))));
-            Assert.Equal(new[] { 3, 1, 4, 6 }, power);
+            Assert.Equal(new[] { 3, 2, 5, 6 }, power);
             Assert.True(battle.Local.IsAlive);
             Assert.DoesNotContain(battle.CurrentSession.Party.Heroes.Single(h => h.Name == "Knight").Items, i => i.Name == "Healing Potion");
         }
