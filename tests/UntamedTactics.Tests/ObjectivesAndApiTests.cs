@@ -77,6 +77,7 @@ namespace UntamedTactics.Tests
             var objective = Assert.IsType<BonusObjectiveReactions>(battle.BonusObjective);
             Assert.True(reacted.Count > reacted.Distinct().Count());
             Assert.Equal(3, reacted.Distinct().Count());
+            Assert.Equal(3, objective.Progress);
             Assert.True(objective.IsComplete);
         }
 
