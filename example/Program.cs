@@ -86,17 +86,18 @@ namespace UntamedTactics.Example
         /// </summary>
         private static string Problem(PlayerAction a, object[] p)
         {
-            var hero = battle.Local.OriginalHeroes.FirstOrDefault(h => p.Length > 0 && h.OverworldId.Equals(p[0]));
+            var (first, second) = (p.ElementAtOrDefault(0), p.ElementAtOrDefault(1));
+            var hero = battle.Local.OriginalHeroes.FirstOrDefault(h => h.OverworldId.Equals(first));
             var party = battle.Overworld.Heroes.FirstOrDefault(h => h.Id == hero?.OverworldId);
             return a switch
             {
-                _ when a.RequiresTarget && !a.AvailableTargets.Any(t => p.Length > 0 && t.Id.Equals(p[0])) => "This action needs one of its listed targets.",
+                _ when a.RequiresTarget && !a.AvailableTargets.Any(t => t.Id.Equals(first)) => "This action needs one of its listed targets.",
                 ParleyAction when p.Length < 3 || !(p[2] is int) => "Parley needs a minion tile, an effect and a level.",
-                ParleyAction when battle.Data.GetDefaultAbility(p[1].ToString()) == null && !Remarks.Contains(p[1].ToString()) => $"The data file holds no effect '{p[1]}'.",
+                ParleyAction when battle.Data.GetDefaultAbility(second.ToString()) == null && !Remarks.Contains(second.ToString()) => $"The data file holds no effect '{second}'.",
                 LootItemAction or LootRuneAction or LootGemAction or LootTomeAction when hero == null => "Give the OW id of a party hero.",
-                LootItemAction when p.Length > 1 && party?.Items.Any(i => i.Id.Equals(p[1])) != true => "That hero holds no such item.",
-                LootRuneAction when p.Length > 1 && party?.Runes.Any(r => r.Id.Equals(p[1])) != true => "That hero holds no such rune.",
-                LootGemAction when !hero.Abilities.Any(ab => p.Length > 1 && ab.StaticId == p[1].ToString()) => "Give an ability name of that hero.",
+                LootItemAction when second != null && party?.Items.Any(i => i.Id.Equals(second)) != true => "That hero holds no such item.",
+                LootRuneAction when second != null && party?.Runes.Any(r => r.Id.Equals(second)) != true => "That hero holds no such rune.",
+                LootGemAction when !hero.Abilities.Any(ab => ab.StaticId == second?.ToString()) => "Give an ability name of that hero.",
                 _ => null
             };
         }
