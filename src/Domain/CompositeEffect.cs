@@ -26,6 +26,7 @@ namespace UntamedTactics.Domain
         public List<CompositeEffectData.ConditionSetup> Conditions;
         public List<CompositeEffectData.EffectSetup> Effects;
         public List<NestObject> ModifiedEntities = new List<NestObject>();
+        private readonly List<StatusEffectInflict> addedInflicts = new List<StatusEffectInflict>();
 
         /// <summary>
         /// Falls back to the owner when no separate source was set.
@@ -93,6 +94,7 @@ namespace UntamedTactics.Domain
                 if (m == null) return;
                 Logger.Log($"[CompositeEffect] Removing modifiers with id {Id} given to {m}", Logger.LogLevel.Verbose);
                 m.RemoveModifiersWithId(Id);
+                (m as Ability)?.ValueOf<List<StatusEffectInflict>>(Ability.Attr.AppliedStatusEffects.ToString()).RemoveAll(addedInflicts.Contains);
             });
         }
 
@@ -535,8 +537,10 @@ namespace UntamedTactics.Domain
                     abilities.ForEach(a =>
                     {
                         // A fresh inflict entry is appended on every trigger, so repeated triggers
-                        // add further entries.
-                        a.ValueOf<List<StatusEffectInflict>>(Ability.Attr.AppliedStatusEffects.ToString()).Add(new StatusEffectInflict { InflictChance = effect.IntParameter, StatusEffect = objectFactory.GetDefaultBuff(effect.StatusEffectParameter) });
+                        // add further entries; ClearEffect removes them all.
+                        var inflict = new StatusEffectInflict { InflictChance = effect.IntParameter, StatusEffect = objectFactory.GetDefaultBuff(effect.StatusEffectParameter) };
+                        a.ValueOf<List<StatusEffectInflict>>(Ability.Attr.AppliedStatusEffects.ToString()).Add(inflict);
+                        addedInflicts.Add(inflict);
                         ModifiedEntities.Add(a);
                     }); 
                     hasEffect = true;
@@ -545,12 +549,12 @@ namespace UntamedTactics.Domain
                     var heroSelfStackPower = UnitOwner as Hero;
                     if (heroSelfStackPower != null)
                     {
-                        heroSelfStackPower.AdjustPower(effect.IntParameter);
+                        heroSelfStackPower.AdjustPower(effect.IntParameter * Stacks);
                         hasEffect = true;
                     }
                     break;
                 case CompositeEffectData.EffectType.AdjustPowerToTargetPerStack:
-                    var heroTargetStackPower = UnitOwner as Hero;
+                    var heroTargetStackPower = target as Hero;
                     if (heroTargetStackPower != null)
                     {
                         // Power is adjusted by the triggering status's stack count, or by 1 when

@@ -328,7 +328,6 @@ namespace UntamedTactics.Domain
 				        if (ability == null) return;
 				        
 				        ability.RemoveCurrentGem();
-				        OverworldApi.EquipGem(gemLoot, heroId, abilityId);
 				        ability.Gem = gemLoot.Name;
 				        ObjectFactory.UpdateAbilityMidGame(ability);
 			        });

@@ -252,12 +252,11 @@ namespace UntamedTactics.Domain
             // entirely, and no turn-end event is raised from here. StunHandler and SleepHandler
             // raise that event instead.
             if (IsSleeping || IsStunned) return;
-            if (ActiveCompositeEffects == null || !ActiveCompositeEffects.Any()) return;
-
-            ActiveCompositeEffects.Where(p => p.TriggerType == CompositeEffectData.TriggerType.OnEndOfTurn).ToList().ForEach(p =>
-            {
-                if(IsAlive) p.Trigger(null, null, -1, null, Tile);
-            });
+            if (ActiveCompositeEffects != null && ActiveCompositeEffects.Any())
+                ActiveCompositeEffects.Where(p => p.TriggerType == CompositeEffectData.TriggerType.OnEndOfTurn).ToList().ForEach(p =>
+                {
+                    if(IsAlive) p.Trigger(null, null, -1, null, Tile);
+                });
             
             StatusEffects.ToList().ForEach(s =>
             {

@@ -56,10 +56,12 @@ namespace UntamedTactics.Tests
         {
             var log = new List<string>();
             List<string> opening = null;
+            List<int> heroes = null;
             Unit wolf = null;
             var battle = Play.Battle("Skirmish", Logged(log, (b, p) =>
             {
                 opening ??= b.Flow.allUnitsPool.Select(u => u.UniqueId).ToList();
+                heroes ??= b.Local.HeroesAlive.Select(h => h.Id).ToList();
                 var summon = Play.Cast(p, "Summon Wolf");
                 if (wolf != null || summon == null) return null;
                 var before = b.Local.Units.ToList();
@@ -79,6 +81,8 @@ namespace UntamedTactics.Tests
             Assert.True(turns.Count > 2);
             Assert.Equal(8, turns[1].Count);
             Assert.True(log.Count(e => e.StartsWith("Unit.OnUnitTurnEnd(")) >= turns.Sum(t => t.Count));
+            // Each hero's turn ends with the event, the Mage's too, though it has no passives.
+            Assert.All(heroes, h => Assert.Contains($"Unit.OnUnitTurnEnd({h})", log));
             Assert.False(battle.Local.IsAlive);
         }
 

@@ -47,11 +47,11 @@ namespace UntamedTactics.Tests
             }, difficulty);
         }
 
-        private static CompositeEffect Effect(Unit owner, CE.TriggerType trigger, CE.ConditionType? condition, string parameter, CE.EffectType effect, int amount = 1)
+        private static CompositeEffect Effect(Unit owner, CE.TriggerType trigger, CE.ConditionType? condition, string parameter, CE.EffectType effect, int amount = 1, StatusEffect status = null)
         {
             var data = new CE { Trigger = trigger, Effects = { new CE.EffectSetup { Effect = effect, IntParameter = amount } } };
             if (condition != null) data.Conditions.Add(new CE.ConditionSetup { Condition = condition.Value, StringParameter = parameter });
-            var e = ObjectFactory.GenerateCompositeEffect(null, data);
+            var e = ObjectFactory.GenerateCompositeEffect(status, data);
             owner.AddCompositeEffect(e, owner);
             return e;
         }
@@ -192,6 +192,20 @@ namespace UntamedTactics.Tests
                 Assert.Equal(1, b.Overworld.Gold);
                 probes.ToList().ForEach(e => e.Trigger(null, cleric));
                 Assert.Equal(111, b.Overworld.Gold);
+
+                Hero k = (Hero)knight, m = (Hero)mage, c = (Hero)cleric;
+                k.Power = m.Power = c.Power = 0;
+                Effect(knight, CE.TriggerType.OnKill, null, null, CE.EffectType.AdjustPowerToTargetPerStack).Trigger(null, cleric);
+                var poisoned = mage.StatusEffects.Single();
+                Effect(mage, CE.TriggerType.OnKill, null, null, CE.EffectType.AdjustPowerToSelfPerStack, 1, poisoned).Trigger();
+                Assert.Equal((0, poisoned.Stacks, 1), (k.Power, m.Power, c.Power));
+                var inflicts = Play.Cast(p, "Venom Strike").ability.ValueOf<List<StatusEffectInflict>>("AppliedStatusEffects");
+                var appended = Effect(knight, CE.TriggerType.OnKill, null, null, CE.EffectType.ApplyToSelfOnSpecificAbilityUse);
+                appended.Effects[0].StatusEffectParameter = "Blessed";
+                appended.Trigger();
+                Assert.Equal(2, inflicts.Count);
+                knight.RemoveCompositeEffect(appended);
+                Assert.Single(inflicts);
 
                 knight.ApplyStatusEffect(f.GenerateDefaultStatusEffect("Blessed"), knight);
                 Effect(knight, CE.TriggerType.OnKill, null, null, CE.EffectType.RemoveBuffSelf).Trigger(null, cleric);
