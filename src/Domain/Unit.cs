@@ -253,10 +253,12 @@ namespace UntamedTactics.Domain
             // raise that event instead.
             if (IsSleeping || IsStunned) return;
             if (ActiveCompositeEffects != null && ActiveCompositeEffects.Any())
+            {
                 ActiveCompositeEffects.Where(p => p.TriggerType == CompositeEffectData.TriggerType.OnEndOfTurn).ToList().ForEach(p =>
                 {
                     if(IsAlive) p.Trigger(null, null, -1, null, Tile);
                 });
+            }
             
             StatusEffects.ToList().ForEach(s =>
             {
