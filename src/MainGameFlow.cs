@@ -330,9 +330,10 @@ namespace UntamedTactics
             finished = true;
             timeFinish = DateTime.Now;
 
-            // Only the gold handler is cleared; the upgrade and artefact handlers added in the
-            // constructor stay attached.
+            // The handlers added in the constructor are cleared.
             overworldApi.OnGainGold = null;
+            overworldApi.OnGainUpgrades = null;
+            overworldApi.OnGainArtefacts = null;
             overworldApi.AddBattleStats(GenerateBattleStats());
             context.Trigger<BattleEnd>(null, playerWon);
             if (s_instance != null) s_instance = null; 

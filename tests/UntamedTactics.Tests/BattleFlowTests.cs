@@ -296,6 +296,21 @@ namespace UntamedTactics.Tests
             var end = log.SkipWhile(e => e != "MainGameFlow.FightEnd()").ToList();
             Assert.Equal(new[] { "MainGameFlow.FightEnd()", "Player.LootingStart()" }, end.Take(2));
             Assert.Equal("MainGameFlow.BattleEnd(True)", log.Last());
+
+            // A later battle on the same overworld hears the upgrades and artefacts once; the ended one no more.
+            var next = new Context();
+            new Player(next, "You");
+            new Player(next, "Enemy");
+            var heard = new List<string>();
+            next.EventHandler.OnAnyEvent += (e, a) => { if (e.StartsWith("Player.OnPlayerReceive")) heard.Add(e); };
+            FlowRunner.Run(new MainGameFlow(next, battle, battle.Data, battle.Overworld, battle.Encounter), next, p =>
+            {
+                if (!heard.Any()) { battle.Overworld.OnGainUpgrades(1, 1); battle.Overworld.OnGainArtefacts(1, 1); }
+                return Play.Default(p);
+            });
+            Assert.Equal(new[] { "Player.OnPlayerReceiveUpgrades", "Player.OnPlayerReceiveArtefacts" }, heard.Take(2));
+            Assert.Equal("MainGameFlow.BattleEnd(True)", log.Last());
+            Assert.Equal(2, battle.Overworld.ReceivedBattleStats.Count);
         }
     }
 }
