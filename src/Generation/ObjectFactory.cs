@@ -478,10 +478,10 @@ namespace UntamedTactics.Generation
 
             if(dat is UntamedTactics.Overworld.Domain.GameDesign.Battle.Hero)
             {
-                // A hero needs an owner whose Player has an active party. First throws if the
-                // party has no hero with that display name, so the null check below never matters.
+                // A hero needs an owner whose Player has an active party. If the party has no hero
+                // with that display name, the default data stays.
                 var heroes = (owner.Player as Player).OverworldApi.ActiveParty.Heroes;
-                var hero = heroes.First(h => h.DisplayName == dat.DisplayName);
+                var hero = heroes.FirstOrDefault(h => h.DisplayName == dat.DisplayName);
                 // The party's copy of the hero, carrying its current items and stats, takes the
                 // place of the default data.
                 if(hero != null) dat = hero;

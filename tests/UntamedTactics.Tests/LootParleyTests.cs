@@ -91,7 +91,7 @@ namespace UntamedTactics.Tests
             Interactable shrine = null, totem = null;
             int shrineUses = 0;
             Minion wolf = null;
-            Play.Battle("Skirmish", (b, p) =>
+            var battle = Play.Battle("Skirmish", (b, p) =>
             {
                 shrine ??= b.Context.NestObjects.OfType<Interactable>().First(i => i.InteractableId.Value == "Shrine");
                 totem ??= b.Context.NestObjects.OfType<Interactable>().First(i => i.InteractableId.Value == "Wolf Totem");
@@ -127,6 +127,11 @@ namespace UntamedTactics.Tests
 
             Assert.Equal(2, shrineUses);
             Assert.NotNull(wolf);
+
+            // A summoned hero that the party lacks comes with its default data.
+            battle.CurrentSession.Party.Heroes.RemoveAll(h => h.Name == "Knight");
+            var knight = battle.Local.ObjectFactory.GenerateDefaultUnit("Knight", BattleSetup.Grid.Tiles.Cast<Tile>().First(t => t.HasFreeSpot), battle.Local.Actor);
+            Assert.Equal(30, Assert.IsType<Hero>(knight).MaxHealth);
         }
 
         [Fact]
