@@ -92,11 +92,11 @@ namespace UntamedTactics.Generation
             if(!String.IsNullOrEmpty(ability.Gem) && Instance.dataController != null)
             {
                 var gemObject = Instance.dataController.GetDefaultObject(ability.Gem);
-                // The 'as' cast gives null if the object is not a Gem, and the log line then reads
-                // DisplayName from that null.
+                // The 'as' cast gives null if the object is not a Gem; ApplyGemEffects then does
+                // nothing.
                 var gemRecipe = gemObject as Gem;
 
-                Logger.Log($"[ObjectFactory] Applying Gem #{ability.Gem} ({gemRecipe.DisplayName}) on ability {ability.StaticId}", 1);
+                Logger.Log($"[ObjectFactory] Applying Gem #{ability.Gem} ({gemRecipe?.DisplayName}) on ability {ability.StaticId}", 1);
                 ability.ApplyGemEffects(gemRecipe);
             }
 
@@ -112,7 +112,7 @@ namespace UntamedTactics.Generation
                 var gemObject = Instance.dataController.GetDefaultObject(ability.Gem);
                 var gemRecipe = gemObject as Gem;
 
-                Logger.Log($"<color=magenta>[ObjectFactory][loot] Updating Gem ({gemRecipe.DisplayName}) on ability {ability.ToString()}</color>", 1);
+                Logger.Log($"<color=magenta>[ObjectFactory][loot] Updating Gem ({gemRecipe?.DisplayName}) on ability {ability.ToString()}</color>", 1);
                 ability.ApplyGemEffects(gemRecipe);
             }
         }
@@ -130,10 +130,10 @@ namespace UntamedTactics.Generation
             int diffScale = 1;
             if(owner != null)
             {
-                // With an owner, the session factors replace the default of 1. If the player, API
-                // or session is missing, they become 0, not 1.
-                levelScale = (owner.Player as Player)?.OverworldApi?.ActiveSession.LevelScaleFactor ?? 0;
-                diffScale = (owner.Player as Player)?.OverworldApi?.ActiveSession.CurrentDifficultyFactor ?? 0;
+                // With an owner, the session factors replace the default of 1. If the player or
+                // API is missing, they stay 1.
+                levelScale = (owner.Player as Player)?.OverworldApi?.ActiveSession.LevelScaleFactor ?? 1;
+                diffScale = (owner.Player as Player)?.OverworldApi?.ActiveSession.CurrentDifficultyFactor ?? 1;
             }
 
             return GenerateUnit(data, tile, context, owner, levelScale, false, diffScale);
@@ -298,11 +298,11 @@ namespace UntamedTactics.Generation
             // Nothing drops for this type, and the roll is skipped.
             if(lootDrop.LootType == LootDrop.LootDropType.Nothing) return loot;
 
-            // The roll is an integer. The item drops when the roll is at or below BaseDropChance,
-            // so a chance of 0 can still drop when the roll is 0.
+            // The roll is an integer from 0 to 99. The item drops when the roll is below
+            // BaseDropChance, so a chance of 0 never drops.
             var lootChance = Nest.Core.Util.RNG.Range(0, 100);
 
-            if(lootChance > lootDrop.BaseDropChance) return loot;
+            if(lootChance >= lootDrop.BaseDropChance) return loot;
 
             LootItem itemDrop = null;
             switch(lootDrop.LootType)
