@@ -537,7 +537,8 @@ namespace UntamedTactics
             if (noTilesFound)
             {
                 var tile = context.NestObjects.First(o => o.Id == tileId) as Tile;
-                return tile.AllNeighbours.Select(
+                // Null entries in AllNeighbours are skipped, as in the other neighbour scans.
+                return tile.AllNeighbours.Where(t => t != null).Select(
                    t => t.Id
                 ).ToList();
             }

@@ -131,9 +131,9 @@ namespace UntamedTactics.Generation
             if(owner != null)
             {
                 // With an owner, the session factors replace the default of 1. If the player or
-                // API is missing, they stay 1.
+                // API is missing, the level scale stays 1 and the difficulty becomes 0.
                 levelScale = (owner.Player as Player)?.OverworldApi?.ActiveSession.LevelScaleFactor ?? 1;
-                diffScale = (owner.Player as Player)?.OverworldApi?.ActiveSession.CurrentDifficultyFactor ?? 1;
+                diffScale = (owner.Player as Player)?.OverworldApi?.ActiveSession.CurrentDifficultyFactor ?? 0;
             }
 
             return GenerateUnit(data, tile, context, owner, levelScale, false, diffScale);
