@@ -19,11 +19,7 @@ namespace UntamedTactics.Domain
         /// modifiers applied under the Health name change what Health reads.
         /// </summary>
         public int Health { get => ValueOf<int>(Unit.UnitAttr.Health.ToString()); set => UpdateValue(Unit.UnitAttr.Health.ToString(), value);}
-        /// <summary>
-        /// The getter reads the Health value while the setter writes MaxHealth, so reading
-        /// MaxHealth returns current health.
-        /// </summary>
-        public int MaxHealth { get => ValueOf<int>(Unit.UnitAttr.Health.ToString()); set => UpdateValue(Unit.UnitAttr.MaxHealth.ToString(), value); }
+        public int MaxHealth { get => ValueOf<int>(Unit.UnitAttr.MaxHealth.ToString()); set => UpdateValue(Unit.UnitAttr.MaxHealth.ToString(), value); }
         public bool IsAlive { get => Health > 0; }
         public ModVar<string> ObstacleId = new ModVar<string>("none", "obstacleid");
         public ModVar<bool> Destructable = new ModVar<bool>(true, "destructable");
@@ -39,6 +35,7 @@ namespace UntamedTactics.Domain
             Movable.Value = movable;
             DisablesTile.Value = disablesTile;
             Health = health;
+            MaxHealth = health;
         }
 
         public NestObject SourceComponent { get => this; }
@@ -57,10 +54,9 @@ namespace UntamedTactics.Domain
                 return;
             }
 
-            // The level is read from the obstacle itself, and the attack from the source, so
-            // source must not be null here.
-            int attackerLvl       = ValueOf<int>(Unit.UnitAttr.Level.ToString());
-            int attackerStat      = source.ValueOf<int>(Unit.UnitAttr.Attack.ToString());
+            // The level and the attack are read from the source; without one, both are 0.
+            int attackerLvl       = source?.ValueOf<int>(Unit.UnitAttr.Level.ToString()) ?? 0;
+            int attackerStat      = source?.ValueOf<int>(Unit.UnitAttr.Attack.ToString()) ?? 0;
             int modifiedAmount = GameAPI.CalculateDamage(attackerLvl, amount, attackerStat, 0);
 
             // The health event reports the expected new and old values before the modifier is

@@ -692,7 +692,7 @@ namespace UntamedTactics.Domain
 
             // The level used in the damage formula is read from this unit, not from the source.
             int sourceUnitLevel = ValueOf<int>(UnitAttr.Level.ToString());
-            int sourceUnitAttack = source.ValueOf<int>(UnitAttr.Attack.ToString());
+            int sourceUnitAttack = source?.ValueOf<int>(UnitAttr.Attack.ToString()) ?? 0;
             int targetUnitDefense = ValueOf<int>(UnitAttr.Defense.ToString());
             ResistanceLevel physicalResistance = (ResistanceLevel) ValueOf<int>(UnitAttr.ResistPhysical.ToString());
             ResistanceLevel elementalResistance = (ResistanceLevel) ValueOf<int>(UnitAttr.ResistElemental.ToString());

@@ -243,6 +243,16 @@ namespace UntamedTactics.Tests
                     Assert.Contains(events, e => e.evt == "Placeable.OnUnitHealthUpdate" && (int)e.args[2] == 5);
                     Assert.Contains(events, e => e.evt == "Unit.OnUnitUseAbility" && ((Ability)e.args[1]).StaticId == "Explode");
                 })));
+
+            // Hold the Line: the Knight swaps with the Goblin and bashes the Warlord into the Barrel,
+            // whose blast ends the battle. The Warlord's level 1 scales the 7 to (int)(7 * 1.1 * 1.4)
+            // = 10, plus its attack 5.
+            events.Clear();
+            Run("Hold the Line",
+                ("Knight", Listen(events, Cast("Move", 22))),
+                ("Knight", Cast("Switcheroo", 13)),
+                ("Knight", Cast("Shield Bash", 23)));
+            Assert.Contains(events, e => e.evt == "Placeable.OnUnitHealthUpdate" && (int)e.args[2] == 5 && (int)e.args[1] == 5 - 10 - 5);
         }
 
         [Fact]
