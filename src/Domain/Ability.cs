@@ -741,9 +741,9 @@ namespace UntamedTactics.Domain
 
         public List<Tile> EffectedTiles(Tile origin, Tile target)
         {
-            // Ranges of 0 and 1 use the range selector here. The cast selector would select a
-            // second square and double some effects.
-            if (CastRange <= 1)
+            // Ranges of 0 and 1 use the range selector here; Queen, whose CastRange is 0, keeps its own.
+            // The cast selector would select a second square and double some effects.
+            if (CastRange <= 1 && TargetingPattern != PatternType.Queen)
             {
                 Logger.Log("[Debug] Is Melee Attack!");
                 // Melee abilities don't need cast tiles, and can use the range selector instead

@@ -108,7 +108,15 @@ namespace UntamedTactics.Tests
                     Assert.Equal(Ids(00, 01, 11, 12, 13, 14, 20, 30, 21), Targets(p, "Arcane Lance"));
                     Assert.Equal(Ids(00, 20, 40, 11, 31, 02, 12, 22, 32, 13), Targets(p, "Blink"));
                 })),
-                ("Cleric", Check((b, p) => Assert.Equal(Ids(10, 30, 21), Targets(p, "Mend")))));
+                ("Cleric", Check((b, p) => Assert.Equal(Ids(10, 30, 21), Targets(p, "Mend")))),
+                // Next round the lance from 12 stops east at the Goblin on 22, clear of the Spider on 33.
+                ("Mage", Cast("Move", 12)),
+                ("Mage", Cast("Arcane Lance", 22)),
+                ("Mage", Check((b, p) =>
+                {
+                    Assert.True(U(b, "Goblin").Health < 6);
+                    Assert.Equal(13, U(b, "Spider").Health);
+                })));
         }
 
         [Fact]
