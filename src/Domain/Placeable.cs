@@ -258,8 +258,7 @@ namespace UntamedTactics.Domain
             if (path == null || !path.Any())
                 return;
 
-            // The event carries the last tile of the path, not the whole path.
-            Trigger<OnUnitStartMove>(Id, path[path.Count - 1].Id);
+            Trigger<OnUnitStartMove>(Id, path.Select(t => t.Id).ToList());
 
             foreach (Tile pathTile in path)
             {
@@ -294,7 +293,7 @@ namespace UntamedTactics.Domain
 
             // The path is searched twice, once in HasPathTo and again here.
             List<Tile> path = GetPathTo(tile).ToList();
-            Trigger<OnUnitStartMove>(Id, tile.Id);
+            Trigger<OnUnitStartMove>(Id, path.Select(t => t.Id).ToList());
 
             foreach (Tile pathTile in path)
             {

@@ -62,14 +62,17 @@ namespace UntamedTactics.Tests
         public void MoveOffersReachableFreeTilesAndSpendsMovePoints()
         {
             ActivateUnitAbility oldMove = null;
+            var moves = new List<List<int>>();
             Run("Skirmish",
                 ("Knight", (b, p) =>
                 {
                     Assert.Equal(Ids(20, 40, 11, 31, 41, 51, 02, 12, 22, 32, 42, 13), Targets(p, "Move"));
+                    b.Context.EventHandler.Subscribe<Placeable.OnUnitStartMove>((u, tiles) => moves.Add(tiles));
                     return Cast("Move", 22)(b, p);
                 }),
                 ("Knight", Check((b, p) =>
                 {
+                    Assert.Equal(new List<int> { T(b, 21).Id, T(b, 22).Id }, moves.Single());
                     Assert.Equal(22, At(H(b, "Knight")));
                     Assert.Equal(2, H(b, "Knight").MovePointsRemaining);
                     Assert.Equal(Ids(20, 11, 21, 31, 02, 12, 32, 42, 13), Targets(p, "Move"));
