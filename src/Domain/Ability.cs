@@ -288,6 +288,7 @@ namespace UntamedTactics.Domain
             if (currentGem == null) return;
             Logger.Log($"[Gem] Remove last Gem: {currentGem}");
             UpdateGemEffects(currentGem, false);
+            currentGem = null;
         }
 
         public void ApplyGemEffects(Gem gem)
@@ -596,9 +597,9 @@ namespace UntamedTactics.Domain
                 //DERP
                 var derp = ValueOf<bool>(Attr.ClearsDebuffs.ToString());
 
-                // Cleansing counts the target's beneficial effects when the target is friendly. An
-                // enemy always scores a flat 20000.
-                if(derp) score += isFriendly ? u.StatusEffects.Count(s => s.IsBeneficial) * 6000 : 20000;
+                // Cleansing counts the harmful effects of a friendly target. An enemy always costs a
+                // flat 20000.
+                if(derp) score += isFriendly ? u.StatusEffects.Count(s => !s.IsBeneficial) * 6000 : -20000;
 
 
                 //STATUS
