@@ -335,9 +335,7 @@ namespace UntamedTactics.Domain
                             else UpdateValue(f.Type.ToString(), ValueOf<int>(f.Type.ToString()) - f.IntValue);
                             break;
                         case GemEffectType.PushAmount:
-                            // Push is overwritten rather than added, and is not undone when the
-                            // gem is removed.
-                            UpdateValue(f.Type.ToString(), f.IntValue);
+                            UpdateValue(f.Type.ToString(), addEffect ? ValueOf<int>(f.Type.ToString()) + f.IntValue : ValueOf<int>(f.Type.ToString()) - f.IntValue);
                             break;
                         case GemEffectType.PullAmount:
                             var pullAmt = addEffect ? ValueOf<int>(f.Type.ToString()) + f.IntValue : ValueOf<int>(f.Type.ToString()) - f.IntValue;
@@ -530,9 +528,7 @@ namespace UntamedTactics.Domain
                         break;
                 }
 
-                // This assignment replaces the score accumulated so far, including earlier units
-                // and damage types, instead of adding to it.
-                if (u.Health - physicalMinMax <= 0) score = 1000 * (isFriendly ? -2 : 1);
+                if (u.Health - physicalMinMax <= 0) score += 1000 * (isFriendly ? -2 : 1);
 
                 // Each expected damage point is worth 200 against an enemy and -400 against a
                 // friend, so harming allies weighs double.
@@ -556,7 +552,7 @@ namespace UntamedTactics.Domain
                         break;
                 }
 
-                if (u.Health - elementalMinMax <= 0) score = 1000 * (isFriendly ? -2 : 1);
+                if (u.Health - elementalMinMax <= 0) score += 1000 * (isFriendly ? -2 : 1);
                 score += elementalMinMax * 200 * (isFriendly ? -2 : 1);
 
                 //MENTAL
@@ -577,7 +573,7 @@ namespace UntamedTactics.Domain
                         break;
                 }
 
-                if (u.Health - mentalMinMax <= 0) score = 1000 * (isFriendly ? -2 : 1);
+                if (u.Health - mentalMinMax <= 0) score += 1000 * (isFriendly ? -2 : 1);
 
                 score += mentalMinMax * 200 * (isFriendly ? -2 : 1);
 
@@ -1037,8 +1033,7 @@ namespace UntamedTactics.Domain
             {
                 Logger.Log($"[UTE] Clearing random positive effect from Unit {u.Id}");
 
-                // The first buff is taken in list order, so the pick is not random.
-                var res = u.StatusEffects.FirstOrDefault(s => s.IsBuff);
+                var res = u.StatusEffects.Where(s => s.IsBuff).Randomize().FirstOrDefault();
 
                 if (res != null) u.ClearStatusEffect(res);
             }
@@ -1049,7 +1044,7 @@ namespace UntamedTactics.Domain
             {
                 Logger.Log($"[UTE] Clearing random negative effect from Unit {u.Id}");
 
-                var res = u.StatusEffects.FirstOrDefault(s => !s.IsBuff);
+                var res = u.StatusEffects.Where(s => !s.IsBuff).Randomize().FirstOrDefault();
 
                 if (res != null) u.ClearStatusEffect(res);
             }
@@ -1396,9 +1391,8 @@ namespace UntamedTactics.Domain
             
             var healMax = ValueOf<int>(Attr.HealSelfMax.ToString());
 
-            // Self-heal only triggers when HealSelfMin is above zero. A range of 0 to N never
-            // heals, even though ScoreSelf scores it.
-            if (healMin > 0)
+            // Self-heal triggers when HealSelfMax is above zero, so a range of 0 to N heals too.
+            if (healMax > 0)
             {
                 var healAmount = RNG.Range(healMin, healMax + 1);
                 var hit = HitsCritical();

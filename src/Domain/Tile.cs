@@ -124,15 +124,15 @@ namespace UntamedTactics.Domain
                 throw new InvalidOperationException("A unit is already occupying this tile.");
             }
 
-            // Placing on its current tile keeps it on that tile without removing it, so it ends up
-            // listed twice in Placeables.
+            // Placing on its current tile keeps it on that tile without removing it, and it is
+            // listed once.
             if (placeable.Tile != null && placeable.Tile.Id != Id)
             {
                 placeable.Tile.RemovePlaceable(placeable);
             }
 
             placeable.Tile = this;
-            Placeables.Add(placeable);
+            if (!Placeables.Contains(placeable)) Placeables.Add(placeable);
 
             // Only units get the effect's status on entry; damage and healing come from
             // TriggerEffectOnTile.

@@ -15,6 +15,7 @@ namespace UntamedTactics.Selectors
             }
 
             var targets = new List<Tile>();
+            if (includeSelf) targets.Add(origin);
 
             // A line is cast toward every neighbour, so the selection reaches outward in all
             // directions; where lines meet, a tile can appear more than once.
