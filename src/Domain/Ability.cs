@@ -288,6 +288,7 @@ namespace UntamedTactics.Domain
             if (currentGem == null) return;
             Logger.Log($"[Gem] Remove last Gem: {currentGem}");
             UpdateGemEffects(currentGem, false);
+            currentGem = null;
         }
 
         public void ApplyGemEffects(Gem gem)
@@ -334,9 +335,7 @@ namespace UntamedTactics.Domain
                             else UpdateValue(f.Type.ToString(), ValueOf<int>(f.Type.ToString()) - f.IntValue);
                             break;
                         case GemEffectType.PushAmount:
-                            // Push is overwritten rather than added, and is not undone when the
-                            // gem is removed.
-                            UpdateValue(f.Type.ToString(), f.IntValue);
+                            UpdateValue(f.Type.ToString(), addEffect ? ValueOf<int>(f.Type.ToString()) + f.IntValue : ValueOf<int>(f.Type.ToString()) - f.IntValue);
                             break;
                         case GemEffectType.PullAmount:
                             var pullAmt = addEffect ? ValueOf<int>(f.Type.ToString()) + f.IntValue : ValueOf<int>(f.Type.ToString()) - f.IntValue;
@@ -529,9 +528,7 @@ namespace UntamedTactics.Domain
                         break;
                 }
 
-                // This assignment replaces the score accumulated so far, including earlier units
-                // and damage types, instead of adding to it.
-                if (u.Health - physicalMinMax <= 0) score = 1000 * (isFriendly ? -2 : 1);
+                if (u.Health - physicalMinMax <= 0) score += 1000 * (isFriendly ? -2 : 1);
 
                 // Each expected damage point is worth 200 against an enemy and -400 against a
                 // friend, so harming allies weighs double.
@@ -555,7 +552,7 @@ namespace UntamedTactics.Domain
                         break;
                 }
 
-                if (u.Health - elementalMinMax <= 0) score = 1000 * (isFriendly ? -2 : 1);
+                if (u.Health - elementalMinMax <= 0) score += 1000 * (isFriendly ? -2 : 1);
                 score += elementalMinMax * 200 * (isFriendly ? -2 : 1);
 
                 //MENTAL
@@ -576,7 +573,7 @@ namespace UntamedTactics.Domain
                         break;
                 }
 
-                if (u.Health - mentalMinMax <= 0) score = 1000 * (isFriendly ? -2 : 1);
+                if (u.Health - mentalMinMax <= 0) score += 1000 * (isFriendly ? -2 : 1);
 
                 score += mentalMinMax * 200 * (isFriendly ? -2 : 1);
 
@@ -596,9 +593,9 @@ namespace UntamedTactics.Domain
                 //DERP
                 var derp = ValueOf<bool>(Attr.ClearsDebuffs.ToString());
 
-                // Cleansing counts the target's beneficial effects when the target is friendly. An
-                // enemy always scores a flat 20000.
-                if(derp) score += isFriendly ? u.StatusEffects.Count(s => s.IsBeneficial) * 6000 : 20000;
+                // Cleansing counts the harmful effects of a friendly target. An enemy always costs a
+                // flat 20000.
+                if(derp) score += isFriendly ? u.StatusEffects.Count(s => !s.IsBeneficial) * 6000 : -20000;
 
 
                 //STATUS
@@ -741,9 +738,9 @@ namespace UntamedTactics.Domain
 
         public List<Tile> EffectedTiles(Tile origin, Tile target)
         {
-            // Ranges of 0 and 1 use the range selector here. The cast selector would select a
-            // second square and double some effects.
-            if (CastRange <= 1)
+            // Ranges of 0 and 1 use the range selector here; Queen, whose CastRange is 0, keeps its own.
+            // The cast selector would select a second square and double some effects.
+            if (CastRange <= 1 && TargetingPattern != PatternType.Queen)
             {
                 Logger.Log("[Debug] Is Melee Attack!");
                 // Melee abilities don't need cast tiles, and can use the range selector instead
@@ -1036,8 +1033,7 @@ namespace UntamedTactics.Domain
             {
                 Logger.Log($"[UTE] Clearing random positive effect from Unit {u.Id}");
 
-                // The first buff is taken in list order, so the pick is not random.
-                var res = u.StatusEffects.FirstOrDefault(s => s.IsBuff);
+                var res = u.StatusEffects.Where(s => s.IsBuff).Randomize().FirstOrDefault();
 
                 if (res != null) u.ClearStatusEffect(res);
             }
@@ -1048,7 +1044,7 @@ namespace UntamedTactics.Domain
             {
                 Logger.Log($"[UTE] Clearing random negative effect from Unit {u.Id}");
 
-                var res = u.StatusEffects.FirstOrDefault(s => !s.IsBuff);
+                var res = u.StatusEffects.Where(s => !s.IsBuff).Randomize().FirstOrDefault();
 
                 if (res != null) u.ClearStatusEffect(res);
             }
@@ -1395,9 +1391,8 @@ namespace UntamedTactics.Domain
             
             var healMax = ValueOf<int>(Attr.HealSelfMax.ToString());
 
-            // Self-heal only triggers when HealSelfMin is above zero. A range of 0 to N never
-            // heals, even though ScoreSelf scores it.
-            if (healMin > 0)
+            // Self-heal triggers when HealSelfMax is above zero, so a range of 0 to N heals too.
+            if (healMax > 0)
             {
                 var healAmount = RNG.Range(healMin, healMax + 1);
                 var hit = HitsCritical();

@@ -62,14 +62,17 @@ namespace UntamedTactics.Tests
         public void MoveOffersReachableFreeTilesAndSpendsMovePoints()
         {
             ActivateUnitAbility oldMove = null;
+            var moves = new List<List<int>>();
             Run("Skirmish",
                 ("Knight", (b, p) =>
                 {
                     Assert.Equal(Ids(20, 40, 11, 31, 41, 51, 02, 12, 22, 32, 42, 13), Targets(p, "Move"));
+                    b.Context.EventHandler.Subscribe<Placeable.OnUnitStartMove>((u, tiles) => moves.Add(tiles));
                     return Cast("Move", 22)(b, p);
                 }),
                 ("Knight", Check((b, p) =>
                 {
+                    Assert.Equal(new List<int> { T(b, 21).Id, T(b, 22).Id }, moves.Single());
                     Assert.Equal(22, At(H(b, "Knight")));
                     Assert.Equal(2, H(b, "Knight").MovePointsRemaining);
                     Assert.Equal(Ids(20, 11, 21, 31, 02, 12, 32, 42, 13), Targets(p, "Move"));
@@ -108,7 +111,15 @@ namespace UntamedTactics.Tests
                     Assert.Equal(Ids(00, 01, 11, 12, 13, 14, 20, 30, 21), Targets(p, "Arcane Lance"));
                     Assert.Equal(Ids(00, 20, 40, 11, 31, 02, 12, 22, 32, 13), Targets(p, "Blink"));
                 })),
-                ("Cleric", Check((b, p) => Assert.Equal(Ids(10, 30, 21), Targets(p, "Mend")))));
+                ("Cleric", Check((b, p) => Assert.Equal(Ids(10, 30, 21), Targets(p, "Mend")))),
+                // Next round the lance from 12 stops east at the Goblin on 22, clear of the Spider on 33.
+                ("Mage", Cast("Move", 12)),
+                ("Mage", Cast("Arcane Lance", 22)),
+                ("Mage", Check((b, p) =>
+                {
+                    Assert.True(U(b, "Goblin").Health < 6);
+                    Assert.Equal(13, U(b, "Spider").Health);
+                })));
         }
 
         [Fact]
@@ -243,6 +254,16 @@ namespace UntamedTactics.Tests
                     Assert.Contains(events, e => e.evt == "Placeable.OnUnitHealthUpdate" && (int)e.args[2] == 5);
                     Assert.Contains(events, e => e.evt == "Unit.OnUnitUseAbility" && ((Ability)e.args[1]).StaticId == "Explode");
                 })));
+
+            // Hold the Line: the Knight swaps with the Goblin and bashes the Warlord into the Barrel,
+            // whose blast ends the battle. The Warlord's level 1 scales the 7 to (int)(7 * 1.1 * 1.4)
+            // = 10, plus its attack 5.
+            events.Clear();
+            Run("Hold the Line",
+                ("Knight", Listen(events, Cast("Move", 22))),
+                ("Knight", Cast("Switcheroo", 13)),
+                ("Knight", Cast("Shield Bash", 23)));
+            Assert.Contains(events, e => e.evt == "Placeable.OnUnitHealthUpdate" && (int)e.args[2] == 5 && (int)e.args[1] == 5 - 10 - 5);
         }
 
         [Fact]
