@@ -1355,7 +1355,7 @@ namespace UntamedTactics.Domain
                 Logger.Log($"[UTE] Summoning obstacle on tile");
                 
                 var success = (Owner.Owner.Player as Player)?.OverworldApi?.ActiveSession;
-                var levelScale = success?.LevelScaleFactor ?? 0;
+                var levelScale = success?.LevelScaleFactor ?? 1;
                 var difficultyFactor = success?.CurrentDifficultyFactor ?? 0;
                 
                 var wall = ObjectFactory.GenerateObstacle(obs, t, levelScale, difficultyFactor);
@@ -1376,7 +1376,7 @@ namespace UntamedTactics.Domain
                 Logger.Log($"[UTE] Summoning unit on tile");
                 
                 var success = (Owner.Owner.Player as Player)?.OverworldApi?.ActiveSession;
-                var levelScale = success?.LevelScaleFactor ?? 0;
+                var levelScale = success?.LevelScaleFactor ?? 1;
                 var difficultyFactor = success?.CurrentDifficultyFactor ?? 0;
                 
                 var newString = ObjectFactory.GenerateUnit(unit, t, Owner.Context, Owner.Owner, levelScale, false, difficultyFactor);
