@@ -131,9 +131,9 @@ namespace UntamedTactics
             // An unknown hero is ignored silently, but an unknown abilityId still throws at First.
             if (hero == null) return;
 
-            var equipment = hero.Abilities.First(a => a.Id == abilityId);
+            var ability = hero.Abilities.First(a => a.Id == abilityId);
             // Only the gem's name is stored on the ability.
-            equipment.Gem = gem.Name;
+            ability.Gem = gem.Name;
         }
 
         /// <summary>
@@ -495,8 +495,8 @@ namespace UntamedTactics
         public List<int> GetCircleRange(int tileId, int range)
         {
             // True when the tile exists. A missing tile returns null, not an empty list.
-            var noTilesFound = context.NestObjects.Any(o => o.Id == tileId);
-            if (noTilesFound)
+            var tileFound = context.NestObjects.Any(o => o.Id == tileId);
+            if (tileFound)
             {
                 var tile = context.NestObjects.First(o => o.Id == tileId) as Tile;
                 return tile.Grid.GetTilesAroundByDistance(tile, range, true).Select(
@@ -513,9 +513,9 @@ namespace UntamedTactics
         public List<int> GetSquareRange(int tileId, int range)
         {
             // True when the tile exists. A missing tile returns null.
-            var noTilesFound = context.NestObjects.Any(o => o.Id == tileId);
+            var tileFound = context.NestObjects.Any(o => o.Id == tileId);
 
-            if (noTilesFound)
+            if (tileFound)
             {
                 var tile = context.NestObjects.First(o => o.Id == tileId) as Tile;
                 return tile.Grid.GetTilesAroundBySearch(tile, range, true).Select(
@@ -532,9 +532,9 @@ namespace UntamedTactics
         public List<int> GetNeighbourTiles(int tileId)
         {
             // True when the tile exists. A missing tile returns null.
-            var noTilesFound = context.NestObjects.Any(o => o.Id == tileId);
+            var tileFound = context.NestObjects.Any(o => o.Id == tileId);
 
-            if (noTilesFound)
+            if (tileFound)
             {
                 var tile = context.NestObjects.First(o => o.Id == tileId) as Tile;
                 // Null entries in AllNeighbours are skipped, as in the other neighbour scans.

@@ -76,13 +76,13 @@ namespace UntamedTactics
             {
                 context.Trigger<Player.OnPlayerReceiveGold>(null, context.Players.First().Id, newGold, newTotal);
             };
-            overworldApi.OnGainUpgrades += delegate (int newGold, int newTotal)
+            overworldApi.OnGainUpgrades += delegate (int newUpgrades, int newTotal)
             {
-                context.Trigger<Player.OnPlayerReceiveUpgrades>(null, context.Players.First().Id, newGold, newTotal);
+                context.Trigger<Player.OnPlayerReceiveUpgrades>(null, context.Players.First().Id, newUpgrades, newTotal);
             };
-            overworldApi.OnGainArtefacts += delegate (int newGold, int newTotal)
+            overworldApi.OnGainArtefacts += delegate (int newArtefacts, int newTotal)
             {
-                context.Trigger<Player.OnPlayerReceiveArtefacts>(null, context.Players.First().Id, newGold, newTotal);
+                context.Trigger<Player.OnPlayerReceiveArtefacts>(null, context.Players.First().Id, newArtefacts, newTotal);
             };
         }
         /// <summary>

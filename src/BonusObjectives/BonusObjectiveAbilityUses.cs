@@ -16,7 +16,7 @@ namespace UntamedTactics.BonusObjectives
 
         public override int ProgressGoal => 1;
 
-        private List<int> HeroesReacted = new List<int>();
+        private List<int> HeroesUsedAbility = new List<int>();
 
         public BonusObjectiveAbilityUses(Context context, Player mainPlayer) : base(context, mainPlayer)
         {
@@ -37,7 +37,7 @@ namespace UntamedTactics.BonusObjectives
             if (unit is Hero hero && hero.Owner.Player.Id == Player.Id)
             {
                 UpdateProgress(Progress - 1);
-                HeroesReacted.Add(hero.Id);
+                HeroesUsedAbility.Add(hero.Id);
             }
 
             Logger.Log($@"[BonusObjective] Updating objective {Progress}");

@@ -579,21 +579,21 @@ namespace UntamedTactics.Domain
                 var healMin = ValueOf<int>(Attr.HealMin.ToString());
                 var healMax = ValueOf<int>(Attr.HealMax.ToString());
                 var healMinMax = (healMin + healMax) / 2.0;
-                var missingHealth = Math.Min(healMinMax, u.MaxHealth - u.Health);
+                var restoredHealth = Math.Min(healMinMax, u.MaxHealth - u.Health);
                 // Healing a friend is worth 65 per point actually restored. Healing an enemy costs
                 // twice that.
-                score += missingHealth * 65 * (isFriendly ? 1 : -2);
+                score += restoredHealth * 65 * (isFriendly ? 1 : -2);
 
                 //PUSH
                 var push = ValueOf<int>(Attr.PushAmount.ToString());
                 score += push * 500 * (isFriendly ? -1 : 1);
 
-                //DERP
-                var derp = ValueOf<bool>(Attr.ClearsDebuffs.ToString());
+                //CLEANSE
+                var clearsDebuffs = ValueOf<bool>(Attr.ClearsDebuffs.ToString());
 
                 // Cleansing counts the harmful effects of a friendly target. An enemy always costs a
                 // flat 20000.
-                if(derp) score += isFriendly ? u.StatusEffects.Count(s => !s.IsBeneficial) * 6000 : -20000;
+                if(clearsDebuffs) score += isFriendly ? u.StatusEffects.Count(s => !s.IsBeneficial) * 6000 : -20000;
 
 
                 //STATUS
@@ -1009,17 +1009,17 @@ namespace UntamedTactics.Domain
         {
             Logger.Log($"[UTE] Applying effects on Unit {u.Id}");
 
-            var derp = ValueOf<bool>(Attr.ClearsDebuffs.ToString());
+            var clearsDebuffs = ValueOf<bool>(Attr.ClearsDebuffs.ToString());
 
-            if (derp)
+            if (clearsDebuffs)
             {
                 Logger.Log($"[UTE] Clearing negative status effects from Unit {u.Id}");
                 u.ClearAllDebuffs();
             }
 
-            var herp = ValueOf<bool>(Attr.ClearsBuffs.ToString());
+            var clearsBuffs = ValueOf<bool>(Attr.ClearsBuffs.ToString());
 
-            if (herp)
+            if (clearsBuffs)
             {
                 Logger.Log($"[UTE] Clearing positive status effects from Unit {u.Id}");
                 u.ClearAllBuffs();
@@ -1153,14 +1153,14 @@ namespace UntamedTactics.Domain
         {
             // CanPlace stands in for "empty" here. A tile the owner could stand on is treated as
             // unoccupied for the TargetsEmptyTile rule.
-            var origin = t.CanPlace(Owner);
+            var isUnoccupied = t.CanPlace(Owner);
             var emptyOk = ValueOf<bool>(Attr.TargetsEmptyTile.ToString());
                     
-            if(origin && emptyOk == false) return false;
+            if(isUnoccupied && emptyOk == false) return false;
             
             var anyMatchingTargets = t.Placeables.Any(ShouldApply);
 
-            if(!origin && !anyMatchingTargets) return false;
+            if(!isUnoccupied && !anyMatchingTargets) return false;
             
             if(t.Placeables.OfType<Interactable>().Any()) return false;
             
@@ -1243,13 +1243,13 @@ namespace UntamedTactics.Domain
             //SKIP
             if (damagePhysical <= 0 && damageElemental <= 0 && damageMental <= 0)
             {
-                if (p is Unit plsRun)
+                if (p is Unit undamagedUnit)
                 {
-                    plsRun.Trigger<Unit.OnUnitNoDamage>(plsRun.Id);
+                    undamagedUnit.Trigger<Unit.OnUnitNoDamage>(undamagedUnit.Id);
                 }
-                else if (p is Obstacle plsRunyoont)
+                else if (p is Obstacle undamagedObstacle)
                 {
-                    plsRunyoont.Trigger<Unit.OnUnitNoDamage>(plsRunyoont.Id);
+                    undamagedObstacle.Trigger<Unit.OnUnitNoDamage>(undamagedObstacle.Id);
                 }
                 return false;
             }
@@ -1298,11 +1298,11 @@ namespace UntamedTactics.Domain
 
         private void ApplyPull(Placeable p)
         {
-            var towards = ValueOf<int>(Attr.PullAmount.ToString());
+            var pull = ValueOf<int>(Attr.PullAmount.ToString());
 
-            if (towards <= 0 || p.Movable == false) return;
+            if (pull <= 0 || p.Movable == false) return;
             
-            Logger.Log($"[UTE] Applying {towards} pull on {p}");
+            Logger.Log($"[UTE] Applying {pull} pull on {p}");
 
             var origin = OriginalTile;
                 
@@ -1314,7 +1314,7 @@ namespace UntamedTactics.Domain
                 origin = Owner.Tile;
             }
 
-            p.PullTowards(origin, towards, Owner);
+            p.PullTowards(origin, pull, Owner);
         }
 
         private void ApplyPush(Placeable p)
@@ -1352,9 +1352,9 @@ namespace UntamedTactics.Domain
             {
                 Logger.Log($"[UTE] Summoning obstacle on tile");
                 
-                var success = (Owner.Owner.Player as Player)?.OverworldApi?.ActiveSession;
-                var levelScale = success?.LevelScaleFactor ?? 1;
-                var difficultyFactor = success?.CurrentDifficultyFactor ?? 0;
+                var session = (Owner.Owner.Player as Player)?.OverworldApi?.ActiveSession;
+                var levelScale = session?.LevelScaleFactor ?? 1;
+                var difficultyFactor = session?.CurrentDifficultyFactor ?? 0;
                 
                 var wall = ObjectFactory.GenerateObstacle(obs, t, levelScale, difficultyFactor);
                 wall.Trigger<Unit.OnUnitSummoned>(wall.Id);
@@ -1373,13 +1373,13 @@ namespace UntamedTactics.Domain
             {
                 Logger.Log($"[UTE] Summoning unit on tile");
                 
-                var success = (Owner.Owner.Player as Player)?.OverworldApi?.ActiveSession;
-                var levelScale = success?.LevelScaleFactor ?? 1;
-                var difficultyFactor = success?.CurrentDifficultyFactor ?? 0;
+                var session = (Owner.Owner.Player as Player)?.OverworldApi?.ActiveSession;
+                var levelScale = session?.LevelScaleFactor ?? 1;
+                var difficultyFactor = session?.CurrentDifficultyFactor ?? 0;
                 
-                var newString = ObjectFactory.GenerateUnit(unit, t, Owner.Context, Owner.Owner, levelScale, false, difficultyFactor);
-                MainGameFlow.s_instance.AddNewUnitToOrder(newString);
-                newString.Trigger<Unit.OnUnitSummoned>(newString.Id);
+                var summoned = ObjectFactory.GenerateUnit(unit, t, Owner.Context, Owner.Owner, levelScale, false, difficultyFactor);
+                MainGameFlow.s_instance.AddNewUnitToOrder(summoned);
+                summoned.Trigger<Unit.OnUnitSummoned>(summoned.Id);
             }
         }
 

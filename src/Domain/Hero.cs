@@ -151,9 +151,9 @@ namespace UntamedTactics.Domain
             Runes.Remove(rune);
         }
 
-        public void Loot(List<Pickup> pickup)
+        public void Loot(List<Pickup> pickups)
         {
-            pickup.ForEach(p => p.Loot(this));
+            pickups.ForEach(p => p.Loot(this));
         }
 
         protected override Coroutine ActHandler()
@@ -201,7 +201,7 @@ namespace UntamedTactics.Domain
 
                 actions.Add(
                     new ActivateUnitAbility(this, moveAbility,
-                        (ability, tile1) => HasMoved = true));
+                        (ability, tile) => HasMoved = true));
             }
 
             // Excludes abilities already used this turn and those costing more than current Power;
@@ -262,16 +262,16 @@ namespace UntamedTactics.Domain
                 });
             }
 
-            var neighbours = Tile.AllNeighbours
+            var adjacentInteractables = Tile.AllNeighbours
                 .SelectMany(t => (t as Tile).Placeables
                     .Where(p => p is IInteractable && (p as IInteractable).IsActive))
                 .Cast<IInteractable>()
                 .ToList();
 
-            if (neighbours.Any())
+            if (adjacentInteractables.Any())
             {
                 actions.Add(new InteractAction(this, Owner.Player as Player,
-                    neighbours));
+                    adjacentInteractables));
             }
 
             var player = Owner.Player as Player;

@@ -9,6 +9,6 @@ namespace UntamedTactics.Domain
     {
         Player PlayerLooter { get; }
 
-        void Loot(List<Pickup> pickup);
+        void Loot(List<Pickup> pickups);
     }
 }

@@ -42,9 +42,9 @@ namespace UntamedTactics.Domain {
     /// Builds a single-use chest that only grants loot; uses, destroy-after-use and cost keep the
     /// constructor defaults.
     /// </summary>
-    public static Interactable GenerateLootChest(List<LootItem> lootItem, Context context = null) {
+    public static Interactable GenerateLootChest(List<LootItem> lootItems, Context context = null) {
       Interactable interactable = new Interactable("LootChest", context);
-      interactable.UpdateValue(InteractableAttr.Loot.ToString(), lootItem);
+      interactable.UpdateValue(InteractableAttr.Loot.ToString(), lootItems);
       return interactable;
     }
 
@@ -118,7 +118,7 @@ namespace UntamedTactics.Domain {
         Tile.RemovePlaceable(this);
 
         Unit minion = player.ObjectFactory.GenerateDefaultUnit(summonedUnit, freeTile, unit.Owner);
-        if (minion is Minion minionometer) minionometer.DetermineHeroProximity();
+        if (minion is Minion summonedMinion) summonedMinion.DetermineHeroProximity();
         MainGameFlow.s_instance.AddNewUnitToOrder(minion);
       }
 

@@ -362,12 +362,12 @@ namespace UntamedTactics.Domain
             // Lowering MaxHealth below the current Health pulls Health down to match. Raising
             // MaxHealth never adds health. Example: at 10/10, MaxHealth 6 gives 6/6, and raising
             // it back to 10 leaves 6/10. Dead units are left untouched.
-            AttributeOf(UnitAttr.MaxHealth.ToString()).Value.OnValueChange += newHealth =>
+            AttributeOf(UnitAttr.MaxHealth.ToString()).Value.OnValueChange += newMaxHealth =>
             {
                 if (!IsAlive) return;
-                if ((int)newHealth < Health)
+                if ((int)newMaxHealth < Health)
                 {
-                    Health = (int)newHealth;
+                    Health = (int)newMaxHealth;
                 }
             };
             
@@ -598,10 +598,10 @@ namespace UntamedTactics.Domain
         {
             // A debuff is any harmful effect, or one with negative stacks. Only effects marked as
             // removable are cleared.
-            List<StatusEffect> allBuffs = StatusEffects.Where(s => (!s.IsBeneficial || s.Stacks < 0) && s.ValueOf<bool>(StatusEffect.StatusAttr.CanBeRemoved.ToString())).ToList();
-            if (allBuffs.Any())
+            List<StatusEffect> allDebuffs = StatusEffects.Where(s => (!s.IsBeneficial || s.Stacks < 0) && s.ValueOf<bool>(StatusEffect.StatusAttr.CanBeRemoved.ToString())).ToList();
+            if (allDebuffs.Any())
             {
-                allBuffs.ForEach(ClearStatusEffect);
+                allDebuffs.ForEach(ClearStatusEffect);
             }
         }
 

@@ -76,13 +76,13 @@ namespace UntamedTactics.Generation
             return dataController.GetDefaultBuff(staticId);
         }
 
-        public static Ability GenerateAbility(AbilityData abilityDataData)
+        public static Ability GenerateAbility(AbilityData abilityData)
         {
             // The values 3 and 0 are fixed constructor arguments; any attribute in the data can
             // still override fields through UpdateValue below.
-            var ability = new Ability(abilityDataData.Name, 3, 0);
+            var ability = new Ability(abilityData.Name, 3, 0);
 
-            foreach(var v in abilityDataData.Attributes)
+            foreach(var v in abilityData.Attributes)
             {
                 ability.UpdateValue(v.Key, v.Value.Value.Value);
             }
@@ -235,10 +235,10 @@ namespace UntamedTactics.Generation
                     if(isElite)
                     {
                         // Elitify
-                        var eliteLevel = // On Nightmare they change statuses depending the gear so they are like mini mooses
+                        var eliteRuneAmount = // On Nightmare they change statuses depending the gear so they are like mini mooses
                         difficultyScaling == 3 ? 2 : 1;
 
-                        spawn.Elitify(runeAmount: eliteLevel);
+                        spawn.Elitify(runeAmount: eliteRuneAmount);
                     }
 
                     // Status Effects

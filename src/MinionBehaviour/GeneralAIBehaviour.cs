@@ -182,9 +182,9 @@ namespace UntamedTactics.MinionBehaviour
         /// </summary>
         private List<Tile> AvailableMoveTiles(Unit unit)
         {
-            var minTileMove = unit.ValueOf<int>(Unit.UnitAttr.Move.ToString());
+            var moveRange = unit.ValueOf<int>(Unit.UnitAttr.Move.ToString());
             return Pathfinder
-                .FindReachableTiles(unit.Tile, minTileMove, t => unit.CanMoveTo(t as UntamedTactics.Domain.Tile))
+                .FindReachableTiles(unit.Tile, moveRange, t => unit.CanMoveTo(t as UntamedTactics.Domain.Tile))
                 .Select(t => t as Tile)
                 .ToList();
         }
@@ -223,14 +223,14 @@ namespace UntamedTactics.MinionBehaviour
                         }
                     });
                 });
-                var moveScore1 = CalculateMoveScore(unit.Tile, moveTile);
+                var moveOnlyScore = CalculateMoveScore(unit.Tile, moveTile);
                 scores.Add(new ScoreNode
                 {
                     Ability = null,
                     CastTile = null,
                     AbilityScore = 0.1,
                     MoveTile = moveTile,
-                    MoveScore = moveScore1
+                    MoveScore = moveOnlyScore
                 });
             });
             return scores.OrderByDescending(s => s.Score).ToList();
@@ -331,11 +331,11 @@ namespace UntamedTactics.MinionBehaviour
             hasMoved = true;
 
             // Uses the remaining move points, plus one, as the step limit.
-            var moveTiles = Pathfinder.ApproachTile(unit.Tile, target, 400, unit.CanWalkToTile, null, false, move + 1);
-            unit.MoveOnPath(moveTiles.Select(t => t as Tile).ToList());
+            var path = Pathfinder.ApproachTile(unit.Tile, target, 400, unit.CanWalkToTile, null, false, move + 1);
+            unit.MoveOnPath(path.Select(t => t as Tile).ToList());
 
 
-            (unit as Minion).CurrentMovementPath = moveTiles;
+            (unit as Minion).CurrentMovementPath = path;
             //Gets total afected tiles
             CacheStartingTileStatus(unit);
         }
