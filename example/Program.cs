@@ -136,7 +136,7 @@ namespace UntamedTactics.Example
                 Console.WriteLine($"  {u} {(u.Owner == battle.Local.Actor ? "yours" : "enemy")} HP {u.Health}/{u.MaxHealth} at ({u.Tile.Coordinates.Value.X},{u.Tile.Coordinates.Value.Y})" +
                     (u is Hero h ? $" power {h.Power}/{h.PowerMax} moves {h.MovePointsRemaining}" : "") + (u.IsSleeping ? " asleep" : "") + (u.IsStunned ? " stunned" : "") +
                     string.Concat(u.StatusEffects.Where(s => !s.IsHidden).Select(s => $" [{s.Name} {s.Duration}]")));
-            Console.WriteLine($"  parley {battle.Local.ParleyBarFill}/15, gold {battle.Overworld.Gold}");
+            Console.WriteLine($"  parley {battle.Local.ParleyBarFill}/{GlobalSettings.ParleyBarFillMax}, gold {battle.Overworld.Gold}");
         }
 
         private static string Cell(Tile t)

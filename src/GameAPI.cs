@@ -220,7 +220,7 @@ namespace UntamedTactics
             var sleepRange = unit.ValueOf<int>(UntamedTactics.Domain.Unit.UnitAttr.SleepRange.ToString());
 
             // A sleep range of zero or less falls back to 10 tiles.
-            if (sleepRange <= 0) sleepRange = 10;
+            if (sleepRange <= 0) sleepRange = GlobalSettings.SleepRange;
 
             var tilesBySleepRange = unit.Tile.Grid.GetTilesAroundByDistance((Tile)unit.Tile, sleepRange, false);
 
@@ -311,7 +311,7 @@ namespace UntamedTactics
         {
             // Truncated toward zero. For example, level 2 with 4 base stacks gives 4 + 2*0.75*4 =
             // 10.
-            var stacks = (int)(baseStacks + (level * 0.75 * baseStacks));
+            var stacks = (int)(baseStacks + (level * GlobalSettings.DamageScaleFactorDoTsPerLevel * baseStacks));
             return stacks;
         }
 
@@ -321,7 +321,7 @@ namespace UntamedTactics
         public static int CalculateBuffStacks(int level, int baseStacks)
         {
             // For example, level 2 with 4 base stacks gives 4 + 2*0.5*4 = 8.
-            var stacks = (int)(baseStacks + (level * 0.5 * baseStacks));
+            var stacks = (int)(baseStacks + (level * GlobalSettings.BuffScaleFactorPerLevel * baseStacks));
             return stacks;
         }
 
@@ -332,9 +332,9 @@ namespace UntamedTactics
         public static int CalculateDamage(int level, int baseValue, int attack, int defense)
         {
             // first scale applies 10% increase to the base value from skill and attack.
-            var scaledBaseValue = baseValue * 1.1;
+            var scaledBaseValue = baseValue * GlobalSettings.BaseDamageMultiplier;
             // second scale applies an increase of 40% for each level over.
-            var scaledLevelValue = (int)(scaledBaseValue + (level * 0.4 * scaledBaseValue));
+            var scaledLevelValue = (int)(scaledBaseValue + (level * GlobalSettings.DamageScaleFactorPerLevel * scaledBaseValue));
             // substracts deffence value.
             var total = (scaledLevelValue + attack - defense);
             // Not clamped, so a defense higher than the scaled value gives a negative result. For
@@ -352,7 +352,7 @@ namespace UntamedTactics
         {
             // The base is scaled by 1.1 and truncated here, then the damage formula scales it by
             // 1.1 again. For example, base 10 becomes 11 here and 12.1 inside.
-            var scaledBaseValue = (int)(baseValue * 1.1);
+            var scaledBaseValue = (int)(baseValue * GlobalSettings.MinionDamageMultiplier);
             var totalDamage = CalculateDamage(level, scaledBaseValue, attack, defense, sourceType, physicalRes, elementalRes, mentalRes);
             return totalDamage;
         }
@@ -399,13 +399,13 @@ namespace UntamedTactics
             if (isResWeak)
             {
                 // Truncated. For example, 21 becomes 31.
-                totalDamage = (int)(totalDamage * 1.50);
+                totalDamage = (int)(totalDamage * GlobalSettings.WeaknessModifier);
             }
             // half damage
             else if (isResStrong)
             {
                 // Truncated. For example, 21 becomes 10.
-                totalDamage = (int)(totalDamage * 0.50);
+                totalDamage = (int)(totalDamage * GlobalSettings.ResistanceModifier);
             }
             // no damage
             else if (isResImmune)
@@ -423,12 +423,12 @@ namespace UntamedTactics
         public static int CalculateHealing(int level, int baseValue, int attack, int defense)
         {
             // first scale keeps the base value unchanged.
-            var scaledBaseValue = baseValue * 1.0;
+            var scaledBaseValue = baseValue * GlobalSettings.BaseHealingMultiplier;
             // second scale applies an increase of 40% for each level over.
             var scaledLevelValue = (int)(scaledBaseValue + (level * 0.4 * scaledBaseValue));
             // Half of attack is added after truncation. For example, level 1, base 10 and attack 5
             // give 14 + 2 = 16.
-            var scaledAttackValue = scaledLevelValue + (int)(attack * 0.5);
+            var scaledAttackValue = scaledLevelValue + (int)(attack * GlobalSettings.HealingAttackMultiplier);
             var total = (scaledAttackValue);
             return total;
         }

@@ -434,7 +434,7 @@ namespace UntamedTactics.Domain
                 // nothing.
                 var minMaxHeal = minHeal + (maxHeal - minHeal) / 2.0;
                 var existingHeal = Math.Min(minMaxHeal, missingHealth);
-                score += existingHeal * 65;
+                score += existingHeal * GlobalSettings.AIScore_HealPoint;
             }
 
             if (HasAttribute(Attr.StatusEffectsSelf.ToString()))
@@ -447,7 +447,7 @@ namespace UntamedTactics.Domain
                     {
                         // Self effects score +2000 each if beneficial and -2000 each if harmful.
                         // Their inflict chance is ignored.
-                        score += b.StatusEffect.ValueOf<bool>(StatusEffect.StatusAttr.IsBeneficial.ToString()) ? 2000 : -2000;
+                        score += b.StatusEffect.ValueOf<bool>(StatusEffect.StatusAttr.IsBeneficial.ToString()) ? GlobalSettings.AIScore_StatusEffect : -GlobalSettings.AIScore_StatusEffect;
                     });
                 }
             }
@@ -477,7 +477,7 @@ namespace UntamedTactics.Domain
             {
                 // A summon onto a safe tile scores 60000 and returns early. On a damaging tile
                 // effect, the score drops to -20000 and scoring continues with the units there.
-                score += 60000;
+                score += GlobalSettings.AIScore_SummonUnit;
                 if (tile.TileEffect != null && tile.TileEffect.IsDamaging)
                 {
                     score = -20000;
@@ -526,11 +526,11 @@ namespace UntamedTactics.Domain
                         break;
                 }
 
-                if (u.Health - physicalMinMax <= 0) score += 1000 * (isFriendly ? -2 : 1);
+                if (u.Health - physicalMinMax <= 0) score += GlobalSettings.AIScore_KillingBlow * (isFriendly ? -2 : 1);
 
                 // Each expected damage point is worth 200 against an enemy and -400 against a
                 // friend, so harming allies weighs double.
-                score += physicalMinMax * 200 * (isFriendly ? -2 : 1);
+                score += physicalMinMax * GlobalSettings.AIScore_DamagePoint * (isFriendly ? -2 : 1);
 
                 //ELEMENTAL
                 var elementalMin = ValueOf<int>(Attr.DamageMinElemental.ToString());
@@ -550,8 +550,8 @@ namespace UntamedTactics.Domain
                         break;
                 }
 
-                if (u.Health - elementalMinMax <= 0) score += 1000 * (isFriendly ? -2 : 1);
-                score += elementalMinMax * 200 * (isFriendly ? -2 : 1);
+                if (u.Health - elementalMinMax <= 0) score += GlobalSettings.AIScore_KillingBlow * (isFriendly ? -2 : 1);
+                score += elementalMinMax * GlobalSettings.AIScore_DamagePoint * (isFriendly ? -2 : 1);
 
                 //MENTAL
                 var mentalMin = ValueOf<int>(Attr.DamageMinMental.ToString());
@@ -571,9 +571,9 @@ namespace UntamedTactics.Domain
                         break;
                 }
 
-                if (u.Health - mentalMinMax <= 0) score += 1000 * (isFriendly ? -2 : 1);
+                if (u.Health - mentalMinMax <= 0) score += GlobalSettings.AIScore_KillingBlow * (isFriendly ? -2 : 1);
 
-                score += mentalMinMax * 200 * (isFriendly ? -2 : 1);
+                score += mentalMinMax * GlobalSettings.AIScore_DamagePoint * (isFriendly ? -2 : 1);
 
                 //HEAL
                 var healMin = ValueOf<int>(Attr.HealMin.ToString());
@@ -582,11 +582,11 @@ namespace UntamedTactics.Domain
                 var restoredHealth = Math.Min(healMinMax, u.MaxHealth - u.Health);
                 // Healing a friend is worth 65 per point actually restored. Healing an enemy costs
                 // twice that.
-                score += restoredHealth * 65 * (isFriendly ? 1 : -2);
+                score += restoredHealth * GlobalSettings.AIScore_HealPoint * (isFriendly ? 1 : -2);
 
                 //PUSH
                 var push = ValueOf<int>(Attr.PushAmount.ToString());
-                score += push * 500 * (isFriendly ? -1 : 1);
+                score += push * GlobalSettings.AIScore_PushPoint * (isFriendly ? -1 : 1);
 
                 //CLEANSE
                 var clearsDebuffs = ValueOf<bool>(Attr.ClearsDebuffs.ToString());
@@ -608,7 +608,7 @@ namespace UntamedTactics.Domain
                         // Each inflicted effect is worth ±2000 per stack. A beneficial effect
                         // counts positive on friends and negative on enemies, and a harmful one
                         // the reverse.
-                        score += b.StatusEffect.ValueOf<bool>(StatusEffect.StatusAttr.IsBeneficial.ToString()) ? isFriendly ? 2000 * stacks : -2000 * stacks : isFriendly ? -2000 * stacks : 2000 * stacks;
+                        score += b.StatusEffect.ValueOf<bool>(StatusEffect.StatusAttr.IsBeneficial.ToString()) ? isFriendly ? GlobalSettings.AIScore_StatusEffect * stacks : -GlobalSettings.AIScore_StatusEffect * stacks : isFriendly ? -GlobalSettings.AIScore_StatusEffect * stacks : GlobalSettings.AIScore_StatusEffect * stacks;
                     });
                 }
             });

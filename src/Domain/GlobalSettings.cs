@@ -72,12 +72,12 @@ namespace UntamedTactics.Domain
         /// </summary>
         public static Dictionary<string, double> Scaling_ScaleFactorsPerLevel = new Dictionary<string, double>()
         {
-            { "MaxHealth", 0.35 },
+            { "MaxHealth", HealthScaleFactorPerLevel },
             { "Attack", Scaling_DefaultScaleFactorPerLevel },
             { "Defense", Scaling_DefaultScaleFactorPerLevel },
             { "Dodge", 0 },
             { "Speed", Scaling_DefaultScaleFactorPerLevel },
-            { "CritChance", 0.05 },
+            { "CritChance", CriticalHitScaleFactorPerLevel },
             { "CritDamage", 0 },
         };
         

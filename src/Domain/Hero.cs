@@ -75,7 +75,7 @@ namespace UntamedTactics.Domain
             HeroId.Value = staticId;
             // Every hero starts with a maximum of 5 Power; current Power starts at whatever the
             // base unit holds.
-            PowerMax = 5;
+            PowerMax = GlobalSettings.PowerHeroMax;
         }
 
         public override string ToString()
@@ -90,7 +90,7 @@ namespace UntamedTactics.Domain
 
         public Player PlayerLooter => Player;
 
-        int IGameActor.Initiative => ValueOf<int>("Initiative");
+        int IGameActor.Initiative => ValueOf<int>(UnitAttr.Initiative.ToString());
         public override string UniqueId => HeroId.Value;
 
         protected override void OnCreate()
@@ -311,7 +311,7 @@ namespace UntamedTactics.Domain
             HasMoved = false;
             usedAbilities.Clear();
 
-            AdjustPower(3);
+            AdjustPower(GlobalSettings.PowerHeroGainPerTurn);
             MovedPoints = 0;
             Tile.TriggerEffectOnTile();
         }
@@ -326,7 +326,7 @@ namespace UntamedTactics.Domain
             foreach (var a in Abilities)
                 usedAbilities.Add(a.StaticId);
             
-            AdjustPower(3);
+            AdjustPower(GlobalSettings.PowerHeroGainPerTurn);
             // Setting moved points to the full Move value leaves no movement for the turn.
             MovedPoints = ValueOf<int>(UnitAttr.Move.ToString());
             Reactions = 0;

@@ -118,7 +118,7 @@ namespace UntamedTactics.Domain
                     if (this is IAttackable attackable)
                     {
                         if (applyDamage)
-                            attackable.ReceiveDamage(7, this, false, DamageType.Pure,
+                            attackable.ReceiveDamage(GlobalSettings.CollisionDamage, this, false, DamageType.Pure,
                                 DamageSourceType.Environmental);
                         Trigger<OnEntityCollided>(attackable.SourceComponent.Id);
                     }
@@ -146,7 +146,7 @@ namespace UntamedTactics.Domain
                     if (this is IAttackable attackable)
                     {
                         if (applyDamage)
-                            attackable.ReceiveDamage(7, source, false, DamageType.Pure,
+                            attackable.ReceiveDamage(GlobalSettings.CollisionDamage, source, false, DamageType.Pure,
                                 DamageSourceType.Environmental);
                         Trigger<OnEntityCollided>(attackable.SourceComponent.Id);
                     }
@@ -159,7 +159,7 @@ namespace UntamedTactics.Domain
                         .ForEach(at =>
                         {
                             if (applyDamage)
-                                at.ReceiveDamage(7, this, false, DamageType.Pure, DamageSourceType.Environmental);
+                                at.ReceiveDamage(GlobalSettings.CollisionDamage, this, false, DamageType.Pure, DamageSourceType.Environmental);
                             Trigger<OnEntityCollided>((at as Placeable).Id);
                         });
 
@@ -174,7 +174,7 @@ namespace UntamedTactics.Domain
                     if (this is IAttackable destroyable)
                     {
                         if (applyDamage)
-                            destroyable.ReceiveDamage(7, this, false, DamageType.Pure, DamageSourceType.Environmental);
+                            destroyable.ReceiveDamage(GlobalSettings.CollisionDamage, this, false, DamageType.Pure, DamageSourceType.Environmental);
                         Trigger<OnEntityCollided>(Id);
                     }
 

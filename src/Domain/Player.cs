@@ -155,7 +155,7 @@ namespace UntamedTactics.Domain
         {
 	        // Once the bar reaches 15 it stops filling and sends no update; the call only sets the
 	        // meter active again.
-	        if (ParleyBarFill >= 15)
+	        if (ParleyBarFill >= GlobalSettings.ParleyBarFillMax)
 	        {
 		        ParleyMeterActive = true;
 		        return;
@@ -165,7 +165,7 @@ namespace UntamedTactics.Domain
 	        // it.
 	        ParleyBarFill += value;
 
-	        if (ParleyBarFill >= 15)
+	        if (ParleyBarFill >= GlobalSettings.ParleyBarFillMax)
 	        { 
 		        ParleyMeterActive = true;
 	        }
@@ -180,7 +180,7 @@ namespace UntamedTactics.Domain
 	        // removed.
 	        ParleyBarFill = 0;
 	        ParleyMeterActive = false;
-	        Actor.Context.Trigger<UpdateParleyMeter>(null, 1, 0, -15);
+	        Actor.Context.Trigger<UpdateParleyMeter>(null, 1, 0, -GlobalSettings.ParleyBarFillMax);
         }
 
         public void SetOriginalHeroesAmount()

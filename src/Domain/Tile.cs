@@ -79,8 +79,8 @@ namespace UntamedTactics.Domain
         /// Damaging effects weigh -10000, other harmful ones -2500 and beneficial ones 500, so
         /// paths steer well clear of damage but tend to cross helpful tiles.
         /// </summary>
-        public override double PathfinderValue => tileEffect == null ? 0 : tileEffect.IsDamaging ? -10000 :
-            tileEffect.IsPositive ? 500 : -2500;
+        public override double PathfinderValue => tileEffect == null ? 0 : tileEffect.IsDamaging ? GlobalSettings.AIScore_DamagingTile :
+            tileEffect.IsPositive ? GlobalSettings.AIScore_PositiveTile : GlobalSettings.AIScore_NegativeTile;
 
         /// <summary>
         /// A fresh list on every read, so adding to or clearing the result never touches

@@ -391,7 +391,7 @@ namespace UntamedTactics.Domain
             Elite = true;
             // Multiplies MaxHealth by 1.3 and truncates, so 25 becomes 32 (32.5 rounded down).
             // Current Health is not raised along with it.
-            UpdateValue(UnitAttr.MaxHealth.ToString(), (int) (ValueOf<int>(UnitAttr.MaxHealth.ToString()) * 1.3));
+            UpdateValue(UnitAttr.MaxHealth.ToString(), (int) (ValueOf<int>(UnitAttr.MaxHealth.ToString()) * GlobalSettings.EliteHealthBonus));
 
             List<Rune> runePool = ((Player) Owner.Player).ObjectFactory.lootController.contentController.EliteRunePool;
             if (!HasAttribute(UnitAttr.Runes.ToString())) UpdateValue(UnitAttr.Runes.ToString(), new List<string>());

@@ -223,7 +223,7 @@ namespace UntamedTactics.Generation
                     spawn.UpdateValue(Unit.UnitAttr.Elite.ToString(), isElite);
 
                     // Scale Unit's attributes. Elite scaling +1 level
-                    var scaleLevel = isElite || spawn.Boss ? levelScaling + 1 : levelScaling;
+                    var scaleLevel = isElite || spawn.Boss ? levelScaling + GlobalSettings.EliteLevelScaling : levelScaling;
 
                     // Apply Factory Scaling for gear
                     scaleLevel += Instance.heroGearScaling;
@@ -236,7 +236,7 @@ namespace UntamedTactics.Generation
                     {
                         // Elitify
                         var eliteRuneAmount = // On Nightmare they change statuses depending the gear so they are like mini mooses
-                        difficultyScaling == 3 ? 2 : 1;
+                        difficultyScaling == 3 ? GlobalSettings.VeryHardEliteRuneAmount : GlobalSettings.EliteRuneAmount;
 
                         spawn.Elitify(runeAmount: eliteRuneAmount);
                     }
@@ -248,7 +248,7 @@ namespace UntamedTactics.Generation
                     
                     // Raise max health by 30%
                     spawn.UpdateValue(Unit.UnitAttr.MaxHealth.ToString(), 
-                        (int)(spawn.ValueOf<int>(Unit.UnitAttr.MaxHealth.ToString())*1.3));
+                        (int)(spawn.ValueOf<int>(Unit.UnitAttr.MaxHealth.ToString())*GlobalSettings.MinionHealthMultiplier));
 
                     if(mData.Loot != null)
                     {

@@ -33,7 +33,7 @@ namespace UntamedTactics.MinionBehaviour
             public Ability Ability { get; set; }
             public Tile CastTile { get; set; }
             public Tile MoveTile { get; set; }
-            public double Score => (AbilityScore * 1.0) + (MoveScore * 0.7);
+            public double Score => (AbilityScore * GlobalSettings.AIScore_UtilityImportance) + (MoveScore * GlobalSettings.AIScore_PositionImportance);
         }
 
         public GeneralAIBehaviour(ITargetSelector targetSelector)
@@ -168,10 +168,10 @@ namespace UntamedTactics.MinionBehaviour
 
             //Calculate distance to target.
             var distance = Pathfinder.GetHamiltonianDistance(t.Coordinates, target.Tile.Coordinates);
-            Logger.Log($"[AI] Distance Value: {distance * 500.0}");
+            Logger.Log($"[AI] Distance Value: {distance * GlobalSettings.AIScore_ProximityValue}");
             var pathfinderValue = t.PathfinderValue;
             Logger.Log($"[AI] PF Value: {pathfinderValue}");
-            return pathfinderValue - (distance * 500.0);
+            return pathfinderValue - (distance * GlobalSettings.AIScore_ProximityValue);
 
 
         }
