@@ -222,7 +222,7 @@ namespace UntamedTactics
             // A sleep range of zero or less falls back to 10 tiles.
             if (sleepRange <= 0) sleepRange = GlobalSettings.SleepRange;
 
-            var tilesBySleepRange = unit.Tile.Grid.GetTilesAroundByDistance((Tile)unit.Tile, sleepRange, false);
+            var tilesBySleepRange = unit.Tile.Grid.GetTilesAroundByDistance(unit.Tile, sleepRange, false);
 
             for (int i = 0; i < tilesBySleepRange.Count; i++)
             {
@@ -429,8 +429,7 @@ namespace UntamedTactics
             // Half of attack is added after truncation. For example, level 1, base 10 and attack 5
             // give 14 + 2 = 16.
             var scaledAttackValue = scaledLevelValue + (int)(attack * GlobalSettings.HealingAttackMultiplier);
-            var total = (scaledAttackValue);
-            return total;
+            return scaledAttackValue;
         }
 
         /// <summary>

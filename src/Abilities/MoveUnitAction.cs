@@ -41,7 +41,7 @@ namespace UntamedTactics.Abilities
             sw.Start();
             // Uses hero.Tile as it is at construction, so if the hero moves, the list stays stale
             // until a new action is made.
-            AvailableMoveTiles = Nest.Components.Grid.Pathfinder.FindReachableTiles((Nest.Components.Grid.Tile)hero.Tile, range, t => (t as Tile).HasFreeSpot).Select(t => t as Tile).ToList();
+            AvailableMoveTiles = Nest.Components.Grid.Pathfinder.FindReachableTiles(hero.Tile, range, t => (t as Tile).HasFreeSpot).Select(t => t as Tile).ToList();
             sw.Stop();
             Logger.Log($"[Pathfinder] Took {sw.ElapsedMilliseconds}ms to find {AvailableMoveTiles.Count} available move tiles for {range} speed.");
         }

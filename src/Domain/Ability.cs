@@ -957,7 +957,7 @@ namespace UntamedTactics.Domain
 
                 if (ValueOf<bool>(Attr.GainGold.ToString()))
                 {
-                    (Owner.EnemyPlayer).OverworldApi.AwardGold(RNG.Range(1, 3), true);
+                    Owner.EnemyPlayer.OverworldApi.AwardGold(RNG.Range(1, 3), true);
                 }
 
                 if (!a.IsAlive)

@@ -167,13 +167,12 @@ namespace UntamedTactics.Domain
             switch (condition.Condition)
             {
                 case CompositeEffectData.ConditionType.Stranger:
-                    // The owner's Id is read through DataBucket so that the owning unit itself is
-                    // excluded, even though it shares the owner's team Id.
-                    return target.Owner.Id != UnitOwner.Owner.Id && target.Id != (UnitOwner as DataBucket).Id;
+                    // The owning unit itself is excluded, even though it shares the owner's team Id.
+                    return target.Owner.Id != UnitOwner.Owner.Id && target.Id != UnitOwner.Id;
                 case CompositeEffectData.ConditionType.Ally:
-                    return target.Owner.Id == UnitOwner.Owner.Id && target.Id != (UnitOwner as DataBucket).Id;
+                    return target.Owner.Id == UnitOwner.Owner.Id && target.Id != UnitOwner.Id;
                 case CompositeEffectData.ConditionType.Self:
-                    return target.Id == (UnitOwner as DataBucket).Id;
+                    return target.Id == UnitOwner.Id;
                 case CompositeEffectData.ConditionType.AdjacentToBearer:
                     return target.coords.Value.GetHamiltonianDistance(UnitOwner.coords.Value) == 1;
                 case CompositeEffectData.ConditionType.WithinRange:
@@ -368,9 +367,8 @@ namespace UntamedTactics.Domain
                 case CompositeEffectData.EffectType.ChangeTileOfUnit:
                     var tileType = effect.StringParameter;
                     // Strings that do not parse leave the tile unchanged and raise no event.
-                    var parsed = Enum.TryParse(tileType, out Tile.TileType tileTypeEnum);
+                    var parsed = Enum.TryParse(tileType, out Tile.TileType type);
                     if (!parsed) break;
-                    var type = (Tile.TileType)Enum.Parse(typeof(Tile.TileType), tileType);
                     // None, Hidden, or the tile's current type all return before anything changes,
                     // so no trigger event fires.
                     if (target.Tile.Type == type.ToString() || type.ToString() == Tile.TileType.None.ToString() || type.ToString() == Tile.TileType.Hidden.ToString()) return;

@@ -97,8 +97,7 @@ namespace UntamedTactics.Domain
             Logger.Log($"{source?.Name}#{source?.Id} pushed unit {Name}#{Id} from {origin.Id} for {steps}.", LogLevel.Debug);
             Trigger<OnUnitPushStart>(Id);
 
-            List<Tile> pushedTo = Shove(Util.CalculateDirection(origin, Tile), steps, source);
-            return pushedTo;
+            return Shove(Util.CalculateDirection(origin, Tile), steps, source);
         }
 
         public void CastAbility(NestObject source, string id)

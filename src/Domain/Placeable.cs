@@ -81,7 +81,7 @@ namespace UntamedTactics.Domain
             Trigger<OnUnitPullStart>(Id);
             // The result is discarded, and damage is off, so a pull never hurts the pulled piece
             // or whatever it runs into.
-            List<Tile> path = Shove(Util.CalculateDirection(tile, origin), steps, source, false);
+            Shove(Util.CalculateDirection(tile, origin), steps, source, false);
         }
 
         public virtual List<Tile> PushAway(Tile origin, int steps, NestObject source = null)
@@ -91,8 +91,7 @@ namespace UntamedTactics.Domain
                 LogTier.DEBUG
             );
             Trigger<OnUnitPushStart>(Id);
-            List<Tile> path = Shove(Util.CalculateDirection(origin, tile), steps, source);
-            return path;
+            return Shove(Util.CalculateDirection(origin, tile), steps, source);
         }
 
         /// <summary>

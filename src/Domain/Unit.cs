@@ -723,7 +723,7 @@ namespace UntamedTactics.Domain
             {
                 // The event carries the new health first and the old health second, and it is
                 // raised before the subtraction. Example: 10 health taking 4 sends 6 and 10.
-                Trigger<OnUnitHealthUpdate>(Id, Health - amount, Health, (int) damageSourceType, ((DataBucket) source)?.Id, 
+                Trigger<OnUnitHealthUpdate>(Id, Health - amount, Health, (int) damageSourceType, source?.Id, 
                     (int) damageType, isCrit);
                 // Damage is applied as a subtraction modifier, not written straight into Health.
                 AddModifier(new ValueModifier(UnitAttr.Health.ToString(), amount,
@@ -753,7 +753,7 @@ namespace UntamedTactics.Domain
                 
             Tile target = source?.Tile ?? Tile;
             // Self-targeting reactions always aim at this unit's own tile.
-            if (((DataBucket) Reaction).ValueOf<bool>(Ability.Attr.TargetsSelf.ToString()))
+            if (Reaction.ValueOf<bool>(Ability.Attr.TargetsSelf.ToString()))
             {
                 target = Tile;
             } 
@@ -767,7 +767,7 @@ namespace UntamedTactics.Domain
             }
             // A reaction with a cast range of 1 fires only if it lands on the source's own tile.
             // If the fallback tile was used, it does not fire.
-            if(Reaction.CastRange == 1 && ((DataBucket) source.Tile).Id != ((DataBucket) target).Id) return;
+            if(Reaction.CastRange == 1 && source.Tile.Id != target.Id) return;
             
             // IsReacting is set only while the reaction resolves, so a reaction it provokes in
             // return is refused.
@@ -817,7 +817,7 @@ namespace UntamedTactics.Domain
             
             // Healing is capped at MaxHealth. Example: 8/10 healed by 5 ends at 10. The event
             // carries the capped new value, then the old one.
-            Trigger<OnUnitHealthUpdate>(Id, Math.Min(Health + healAmount, MaxHealth), Health, 0, ((DataBucket) source)?.Id, 1, isCrit);
+            Trigger<OnUnitHealthUpdate>(Id, Math.Min(Health + healAmount, MaxHealth), Health, 0, source?.Id, 1, isCrit);
             Health = Math.Min(Health + healAmount, MaxHealth);
             
             if (ability != null && source is Unit sourceUnit)

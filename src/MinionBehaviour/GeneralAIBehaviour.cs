@@ -332,7 +332,7 @@ namespace UntamedTactics.MinionBehaviour
 
             // Uses the remaining move points, plus one, as the step limit.
             var path = Pathfinder.ApproachTile(unit.Tile, target, 400, unit.CanWalkToTile, null, false, move + 1);
-            unit.MoveOnPath(path.Select(t => t as Tile).ToList());
+            unit.MoveOnPath(path);
 
 
             (unit as Minion).CurrentMovementPath = path;
