@@ -328,16 +328,13 @@ namespace UntamedTactics.Domain
                         case GemEffectType.AuraRange:
                         case GemEffectType.PowerCost:
                         case GemEffectType.PushAmount:
+                        case GemEffectType.PullAmount:
                             // Numeric gem effects add their amount when the gem is applied and
                             // subtract it when it is removed. Applying and then removing the same
                             // gem restores the original value. This relies on each GemEffectType
                             // name matching an attribute key.
                             if(addEffect) UpdateValue(f.Type.ToString(), ValueOf<int>(f.Type.ToString()) + f.IntValue);
                             else UpdateValue(f.Type.ToString(), ValueOf<int>(f.Type.ToString()) - f.IntValue);
-                            break;
-                        case GemEffectType.PullAmount:
-                            var pullAmt = addEffect ? ValueOf<int>(f.Type.ToString()) + f.IntValue : ValueOf<int>(f.Type.ToString()) - f.IntValue;
-                            UpdateValue(f.Type.ToString(), pullAmt);
                             break;
                         case GemEffectType.Pierce:
                             // Line abilities read Piercing, so the gem's Pierce is written there; the
